@@ -1,0 +1,33 @@
+using ZALRIVO.CS.Core.Interfaces.Component;
+
+namespace ZALRIVO.CS.Core.Interfaces.Logger
+{
+    [System.Flags]
+    public enum LogMessageType
+    {
+        None = 0,
+        All = 2,
+        Fatal = 1 << 2,             // level 0
+        Error = 1 << 3,             // level 1
+        Warning = 1 << 4,           // level 2
+        Info = 1 << 5,              // level 3
+        Debug = 1 << 6,             // level 4
+        Entry = 1 << 7,             // level 5
+        Param = 1 << 8,             // level 5
+        Exit = 1 << 9,              // level 5
+        Telegram = 1 << 10,         // level 5
+        Comm = 1 << 11,             // level 6
+        Event = 1 << 12,            // level 6
+        IPC = 1 << 13,              // level 6
+        Lock = 1 << 14,             // level 6
+        Timing = 1 << 15,           // level 7
+        Other = 1 << 16,            // level 8
+        Trace = 1 << 17,            // level 9
+    }
+
+    public interface ILogger : IComponent
+    {
+        void Log(ILogSource src, LogMessageType type, string fmtMsg, params object[] objects);
+        string[] GetLatestLogMessages(int lines, bool reverse);
+    }
+}

@@ -1,0 +1,4 @@
+namespace ZALRIVO.CS.Core.Loader
+{
+  public delegate string RemoteCommandHandler(string cmd);
+}

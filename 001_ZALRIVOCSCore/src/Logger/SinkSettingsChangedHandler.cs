@@ -1,0 +1,4 @@
+namespace ZALRIVO.CS.Core.Logger
+{
+  public delegate void SinkSettingsChangedHandler(ILogSink sink);
+}

@@ -1,0 +1,9 @@
+namespace ZALRIVO.CS.Core.Util
+{
+  public enum PlatformType
+  {
+    WinFullFramework,
+    WinCompactFramework,
+    Unix
+  }
+}

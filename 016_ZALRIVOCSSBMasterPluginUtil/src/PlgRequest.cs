@@ -1,0 +1,5 @@
+using ZALRIVO.CS.SBUtils;
+
+namespace ZALRIVO.CS.SBMaster_PluginUtil
+{
+}

@@ -1,0 +1,7 @@
+namespace ZALRIVO.CS.SBMaster_UsbPlugin
+{
+    public interface IPcdDeviceFinder
+    {
+        IDeviceName[] FindPcdDevices();
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZALRIVO.CS.SBMaster_UsbPlugin.Windows
+{
+	class WindowsDeviceFinder
+	{
+	}
+}

@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using ZALRIVO.CS.Core.Interfaces.WebServer;
+using ZALRIVO.CS.WebFTPServer.Exceptions;
+using ZALRIVO.CS.WebFTPServer.Interfaces;
+
+namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
+{
+  public class FTP_CGI_Get_Command : FTP_CGICommand
+  {
+    #region Constants
+
+    private const String KEY_METHOD = "GET";
+    private const String KEY_QUERY_KEY0 = "get";
+    public static String KEY
+    {
+      get { return FTPCommand.GenerateKey(KEY_URI_LOCALPATH, KEY_METHOD, KEY_QUERY_KEY0); }
+    }
+
+    #endregion
+
+    #region Local Properties
+
+    private string user;
+    private string password;
+    private string path;
+    private string filename;
+
+    #endregion
+
+    #region Command Handling Methods
+
+    public override void Execute(IHttpRequest iRequest)
+    {
+      try
+      {
+        foreach (String queryKey in iRequest.Query)
+        {
+          switch (queryKey.ToLower())
+          {
+            case "pwd":
+              {
+                path = iRequest.Query[queryKey];
+                break;
+              }
+            case "usr":
+              {
+                String[] s = iRequest.Query[queryKey].Split(',');
+                if (s.Length > 1) password = s[1].Trim(' ');
+                if (s.Length > 0) user = s[0].Trim(' ');
+                break;
+              }
+            case KEY_QUERY_KEY0:
+              {
+                filename = iRequest.Query[queryKey];
+                break;
+              }
+          }
+        }
+
+        if (!CommandContext.AccessManager.GrantAccess(user, password, path, EAction.canGet))
+        {
+          throw new UnauthorizedAccessException("Access restricted");
+        }
+
+        String absolutePath = CommandContext.getAbsolutePath(path);
+        String dstAbsolutePath = CombineInside(absolutePath, filename);
+        DateTime currentDate = DateTime.Now;
+        DateTime lastModifiedDate = System.IO.File.GetLastWriteTime(dstAbsolutePath);
+
+        iRequest.Response.SetHeader("Date", currentDate.ToString("R"));
+        iRequest.Response.SetHeader("LastModified", lastModifiedDate.ToString("R"));
+        iRequest.Response.SetHeader("Server", "Lanverex.NET/WebFTPServer");
+
+        iRequest.Response.ResponseCode = "200";        
+        iRequest.Response.SetContentTypeByExtension(Path.GetExtension(dstAbsolutePath));
+        if (String.IsNullOrEmpty(iRequest.Response.ContentType))
+          iRequest.Response.ContentType = "application/octet-stream";
+        iRequest.Response.ResponseContent = new System.IO.FileStream(dstAbsolutePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        iRequest.Response.ContentLength = iRequest.Response.ResponseContent.Length;
+      }
+      catch (FileNotFoundException)
+      {
+        iRequest.Response.ResponseCode = "404";
+      }
+      catch (IOException)
+      {
+        iRequest.Response.ResponseCode = "500";
+      }
+      catch (DeviceTemporarilyNotAvailableException)
+      {
+        iRequest.Response.ResponseCode = "503";
+      }
+    }
+
+    private static String CombineInside(String iBasePath, String iName)
+    {
+      String basePath = String.IsNullOrEmpty(iBasePath) ? "." : iBasePath;
+      String fullBase = Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+      String fullPath = Path.GetFullPath(Path.Combine(basePath, iName));
+      if (!fullPath.StartsWith(fullBase, StringComparison.Ordinal))
+        throw new UnauthorizedAccessException("Access restricted");
+      return fullPath;
+    }
+
+    #endregion
+
+  }
+}
