@@ -1208,7 +1208,7 @@ namespace ZALRIVO.LibCgi {
             }
             String response = this.SendRequestString(resender.ToString());
 
-            if (response.Trim().Equals("Done"))
+            if (!response.Trim().TrimEnd('.').Equals("Done"))
                 throw new ResponseException("Invalid response from PCD. Expected 'Done.' received: '" + response + "'");
         }
         #endregion
