@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using ZALRIVO.CS.Core.Interfaces.Component;
 using ZALRIVO.CS.Core.Interfaces.Logger;
-using ZALRIVO.CS.Core.Interfaces.ConfigLoader;
 using ZALRIVO.CS.Core.Interfaces.WebServer;
 using System.IO;
 using System.Reflection;
@@ -12,7 +11,7 @@ using ZALRIVO.CS.Core.Interfaces.FileServer;
 
 
 namespace ZALRIVO.CS.Core.FileServer {
-	public class FileServer : AComponent, IFileServer, IWebContentProvider {
+	public class FileServer : AComponent, IFileServer, IWebContentProvider, ILogSource {
 
 		private const string ID = "ZALRIVO.CS.FileServer";
 

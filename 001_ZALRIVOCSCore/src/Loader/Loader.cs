@@ -18,7 +18,7 @@ using System.Globalization;
 
 namespace ZALRIVO.CS.Core.Loader
 {
-	public class Loader : AComponent, ILoader, IWebConfigContentProvider
+	public class Loader : AComponent, ILoader, IWebConfigContentProvider, ILogger, ILogSource
 	{
 
 		#region Constants

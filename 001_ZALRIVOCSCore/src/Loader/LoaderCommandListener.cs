@@ -266,7 +266,8 @@ namespace ZALRIVO.CS.Core.Loader
         private void SendCallback(IAsyncResult ar)
         {
             // set thread name for this thread (appears in logs)
-            Thread.CurrentThread.Name = THREAD_NAME;
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = THREAD_NAME;
 
             // Retrieve the socket from the state object.
             Socket handler = (Socket)ar.AsyncState;

@@ -79,7 +79,7 @@ namespace ZALRIVO.CS.Core.Logger
                     }
                     catch(Exception ex)
                     {
-                        logger.Log(logger, LogMessageType.Error,
+                        logger.Log((ILogSource)logger, LogMessageType.Error,
                             "Error while applying settings for FileSystemSink. Error: " + ex.Message);
                     }
                 }
@@ -122,7 +122,7 @@ namespace ZALRIVO.CS.Core.Logger
                         FileStream fs = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                         logFileWriter = new StreamWriter(fs);
                         logFileCharCount = 0;
-                        logger.Log(logger, LogMessageType.Information,
+                        logger.Log((ILogSource)logger, LogMessageType.Info,
                             "Created new log file {0}", logFile);
                     }
                     catch (Exception ex)
@@ -150,7 +150,7 @@ namespace ZALRIVO.CS.Core.Logger
                 FileStream fs = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                 logFileWriter = new StreamWriter(fs);
 
-                logger.Log(logger, LogMessageType.Information, "Created new log file {0}", logFile);
+                logger.Log((ILogSource)logger, LogMessageType.Info, "Created new log file {0}", logFile);
             }
             catch (Exception ex)
             {
@@ -191,7 +191,7 @@ namespace ZALRIVO.CS.Core.Logger
             string lnk = request.Query["link"];
             if (lnk != "GetLogFile")
             {
-                logger.Log(logger, LogMessageType.Error,
+                logger.Log((ILogSource)logger, LogMessageType.Error,
                     "Got unhandleable link request: " + lnk);
 
                 throw new HttpRequestException("400");
@@ -230,7 +230,7 @@ namespace ZALRIVO.CS.Core.Logger
             }
             catch(Exception ex)
             {
-                logger.Log(logger, LogMessageType.Error,
+                logger.Log((ILogSource)logger, LogMessageType.Error,
                     "FileSystemSink, SetProperties: Could not change Logfile path: " + ex.Message);
                 
                 return "Could not change log directory (" + ex.Message + ")";

@@ -13,7 +13,7 @@ using ZALRIVO.CS.Core.Interfaces.WebServer;
 
 namespace ZALRIVO.CS.Core.Logger
 {
-    public class Logger : AComponent, ILogger, IWebConfigContentProvider
+    public class Logger : AComponent, ILogger, IWebConfigContentProvider, ILogSource, ILoadable
     {
         private const string ID = "ZALRIVO.CS.Logger";
         private const string NAME = "Logger";

@@ -153,7 +153,8 @@ namespace ZALRIVO.CS.Core.WebServer
 
         private void StopOldServer(object oldServer)
         {
-            Thread.CurrentThread.Name = "KillOldHTTPServer";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "KillOldHTTPServer";
             loader.Logger.Log(this, LogMessageType.Debug, "Killing old server in {0}ms", OLD_SERVER_KILL_TIMEOUT);
 
             Thread.Sleep(OLD_SERVER_KILL_TIMEOUT);

@@ -17,7 +17,7 @@ namespace ZALRIVO.CS.Core.Logger.RemoteLog
     /// 
     /// UDP protocol is used for transport to make it possible to fire and forget log messages.
     /// </summary>
-    public class RemoteLogReceiver : AComponent, ILogSource
+    public class RemoteLogReceiver : AComponent, ILogSource, ILoadable
     {
         private const string ID = "ZALRIVO.CS.Logger.RemoteLog.Receiver";
         private const string NAME = "Remote Log Message Receiver";
