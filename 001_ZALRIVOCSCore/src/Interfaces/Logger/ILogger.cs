@@ -23,6 +23,8 @@ namespace ZALRIVO.CS.Core.Interfaces.Logger
         Timing = 1 << 15,           // level 7
         Other = 1 << 16,            // level 8
         Trace = 1 << 17,            // level 9
+        SpecInfo = Info,            // alias (026)
+        SpecInfo3 = Debug,          // alias (026)
     }
 
     public interface ILogger : IComponent
