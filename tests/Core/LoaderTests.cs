@@ -36,16 +36,18 @@ namespace ZALRIVO.Tests.Core
 			}
 		}
 
-		[Fact]
-		public void DisabledComponentStaysOffAtStart()
+		[Theory]
+		[InlineData("scssettings", false)]
+		[InlineData("othersettings", true)] // a foreign file is not taken
+		public void SettingsFileSwitchesAComponentOff(string root, bool started)
 		{
 			string file = ProgramRun.TempFile("s.xml");
-			File.WriteAllText(file, "<scssettings version=\"1.0\"><components><component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings>" +
+			File.WriteAllText(file, "<" + root + " version=\"1.0\"><components><component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings>" +
 				"<components><component id=\"ZALRIVO.CS.Core.AccountManager\" enabled=\"False\" /></components>" +
-				"</loader_settings></component></components></scssettings>");
+				"</loader_settings></component></components></" + root + ">");
 			using (var run = new ProgramRun("--configFile=" + file))
 			{
-				Assert.DoesNotContain("StartComponent (ZALRIVO.CS.Core.AccountManager)", run.Output);
+				Assert.Equal(started, run.Output.Contains("StartComponent (ZALRIVO.CS.Core.AccountManager)"));
 				Assert.Contains("StartComponent (ZALRIVO.CS.Logger.RemoteLog.Receiver)", run.Output);
 			}
 		}

@@ -395,8 +395,8 @@ namespace ZALRIVO.CS.Core.Configuration
 
 				// See if we have the correct root node (and a supported version)
                 if (doc.DocumentElement != null &&
-                    doc.DocumentElement.Name != SETTINGS_ROOT_NODE &&
-                    doc.DocumentElement.GetAttribute("version") != SETTINGS_VERSION)
+                    (doc.DocumentElement.Name != SETTINGS_ROOT_NODE ||
+                    doc.DocumentElement.GetAttribute("version") != SETTINGS_VERSION))
                 {
                     loader.Logger.Log(
                         this,
