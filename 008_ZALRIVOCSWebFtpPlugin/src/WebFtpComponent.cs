@@ -19,7 +19,7 @@ namespace ZALRIVO.CS.WebFtpPlugin
 
         public string GetId()
         {
-            return ID;
+            return Id;
         }
     }
 }

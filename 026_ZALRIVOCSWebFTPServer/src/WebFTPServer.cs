@@ -20,7 +20,7 @@ namespace ZALRIVO.CS.WebFTPServer
 	/// <summary>
 	/// WebFTPServer main component.
 	/// </summary>
-	public class WebFTPServer : AComponent, IWebConfigContentProvider, ICommandContext
+	public class WebFTPServer : AComponent, ILoadable, ILogSource, IWebContentProvider, IWebConfigContentProvider, IAccountManagerComponentConfigProvider, ICommandContext
 	{	
 		#region constants
 		/// <summary>
@@ -542,10 +542,10 @@ namespace ZALRIVO.CS.WebFTPServer
                 if (url.StartsWith(cgpHP))
                 {
                 	//this is a Dynamic Page
-                    return RequestHandableResponse.ImageResourceAssemblyResource;
+                    return RequestHandableResponse.CanHandleRequest;
                 }
             }
-            return RequestHandableResponse.DontHandle;
+            return RequestHandableResponse.CanNotHandleRequest;
 		}
 
 		/// <summary>

@@ -28,7 +28,7 @@ namespace ZALRIVO.CS.WebFTPServer
             return GetComponentData(GetACM(), iUsername);
         }
 
-        private static UserPrivilege JsonToPrivileges(ZALRIVO.CS.Utils.Data.Json.JsonData iJsonData)
+        private static UserPrivilege JsonToPrivileges(JsonData iJsonData)
         {
             return new UserPrivilege(iJsonData);
         }

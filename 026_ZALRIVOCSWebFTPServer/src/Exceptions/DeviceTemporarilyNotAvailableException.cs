@@ -3,7 +3,6 @@
  * matching base constructor.
  */
 using System;
-using Utils;
 
 namespace ZALRIVO.CS.WebFTPServer.Exceptions
 {
