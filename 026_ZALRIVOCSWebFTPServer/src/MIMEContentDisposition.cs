@@ -15,7 +15,7 @@ namespace ZALRIVO.CS.WebFTPServer
         }
         public const string DISPOSITION_TYPE_INLINE = "inline";
         public const string DISPOSITION_TYPE_ATTACHMENT = "attachment";
-        public const string DISPOSITION_TYPE_FORM_DATE = "form-date";
+        public const string DISPOSITION_TYPE_FORM_DATE = "form-data";
 
         public const string DISPOSITION_TYPE_PARAMETER_NAME = "name";
         public const string DISPOSITION_TYPE_PARAMETER_CREATION_DATE = "creation-date";

@@ -164,7 +164,6 @@ namespace ZALRIVO.CS.WebFTPServer
                             }
                             else
                             {
-                                buffer.Add((byte) readChar);
                                 byte[] bytes = buffer.ToArray();
                                 retStream.Write(bytes, 0, bytes.Length);
 
@@ -172,6 +171,7 @@ namespace ZALRIVO.CS.WebFTPServer
 
                                 charCounter = 0;
                                 readUntilState = EReadUntilState.copying;
+                                goto case EReadUntilState.copying; // the byte that broke the match may start the boundary
                             }
                         }
                         break;

@@ -42,7 +42,7 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
 
         foreach (MIMEEntity entity in mimeEntity.MIMEBody.MultiPartEntities)
         {
-          if ((!entity.HasContentDisposition) && (entity.ContentDisposition.IsForm_Date))
+          if ((!entity.HasContentDisposition) || (!entity.ContentDisposition.IsForm_Date))
             continue;
           String formName = entity.ContentDisposition.Parameters["name"];
           if (String.IsNullOrEmpty(formName))
