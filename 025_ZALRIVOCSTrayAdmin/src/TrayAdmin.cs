@@ -76,7 +76,8 @@ namespace ZALRIVO.CS.TrayAdmin {
                 // Disposal runs through the same UI context runner that created adw.
                 loader.GetUIContextRunner().RunTask(
                    delegate {
-                       adw.Dispose();
+                       if( adw != null )
+                           adw.Dispose();
                    }
                 );
             } catch( Exception e ) {
