@@ -58,7 +58,7 @@ namespace ZALRIVO.CS.WebFTPServer
                             {
                                 case -1: break;
                                 case 10: if (iBodyData.PeekChar() == 13) { iBodyData.Read(); }
-                                    if (CheckLWS(iBodyData))
+                                    if (builder.Length > 0 && CheckLWS(iBodyData)) // the blank line ending the headers folds nothing
                                     {
                                         builder.Append(' ');
                                         state = ELineParseState.overreadLWSP;
@@ -69,7 +69,7 @@ namespace ZALRIVO.CS.WebFTPServer
 
                                 case 13:
                                     if (iBodyData.PeekChar() == 10) { iBodyData.Read(); }
-                                    if (CheckLWS(iBodyData))
+                                    if (builder.Length > 0 && CheckLWS(iBodyData)) // the blank line ending the headers folds nothing
                                     {
                                         builder.Append(' ');
                                         state = ELineParseState.overreadLWSP;
