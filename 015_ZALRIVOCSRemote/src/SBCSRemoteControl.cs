@@ -498,7 +498,7 @@ namespace ZALRIVO.CS.Remote
             
             String dir = Directory.GetParent(cd).ToString();
 
-            String args = String.Empty;
+            String args = "--httpPort=" + httpPort;
             StartWebConnect(dir,args);
         }
 

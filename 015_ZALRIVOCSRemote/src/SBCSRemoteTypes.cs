@@ -107,7 +107,7 @@ namespace ZALRIVO.CS.Remote
             }
             set
             {
-                if (port < 0 || port > 65335)
+                if (value < 0 || value > 65335)
                 {
                     throw new ArgumentException("Port value not valid port number");
                 }

@@ -130,14 +130,14 @@ namespace ZALRIVO.CS.Remote
             {
                 if (isModems || isModXx7) throw new Exception("'modem' cannot be null or empty when connectionType == modem...");
             }
-            if (tmp != null) Modem = tmp;
+            else Modem = tmp;
 
             tmp = settings["phoneNo"];
             if (tmp == null || tmp.Trim() == "")
             {
                 if (isModems || isModXx7) throw new Exception("'phoneNo' cannot be null or empty when connectionType == modem...");
             }
-            if (tmp != null) PhoneNumber = tmp;
+            else PhoneNumber = tmp;
 
             DialRetry = ParseInt("dialRetries", settings, 3, !isModems, 0, 65535);
 
@@ -998,7 +998,7 @@ namespace ZALRIVO.CS.Remote
             nvc.Add("groupName"      , GroupName);   
             nvc.Add("pcdIp"          , PcdIp);   
             nvc.Add("profiIp"        , ProfiIp);
-            nvc.Add("pcdSerial"      , PcdSerialNumber);   
+            nvc.Add("pcdSerialNo"    , PcdSerialNumber);   
             nvc.Add("modem"          , Modem);   
             nvc.Add("phoneNo"        , PhoneNumber);   
             nvc.Add("sbusStation"    , SBusStation.ToString());   
@@ -1022,12 +1022,12 @@ namespace ZALRIVO.CS.Remote
             nvc.Add("dkCDT"          , DkCDT.ToString());
             nvc.Add("dkResponseDelay", DkResponseDelay.ToString());
        
-            nvc.Add("wcUseSystemSettings", this.UseSystemSettings.ToString());
-            nvc.Add("wcSendHeader", this.SendHeader.ToString());
-            nvc.Add("sbusAutoStation", this.SBusAutoStation.ToString());
-            nvc.Add("sbusPGU", this.SBusPGU.ToString());
-            nvc.Add("wcSearchOrder", this.SearchOrder.ToString());
-            nvc.Add("wcConnectionCloseTimeout", this.ConnectionCloseTimeout.ToString());
+            nvc.Add("useSystemSettings", this.UseSystemSettings ? "1" : "0");
+            nvc.Add("sendHeader", this.SendHeader ? "1" : "0");
+            nvc.Add("sbusAutoStation", this.SBusAutoStation ? "1" : "0");
+            nvc.Add("sbusPGU", this.SBusPGU ? "1" : "0");
+            nvc.Add("searchOrder", this.SearchOrder.ToString());
+            nvc.Add("connectionCloseTimeout", this.ConnectionCloseTimeout.ToString());
             nvc.Add("retriesOnCommError", this.retriesOnCommError.ToString());
             nvc.Add("pcdWebServerSimEnabled", this.PcdWebServerSimEnabled ? "1" : "0");
             nvc.Add("pcdWebServerSimType", this.PcdWebServerSimType.ToString());
