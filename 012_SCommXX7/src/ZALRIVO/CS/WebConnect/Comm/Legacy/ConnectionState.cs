@@ -1,0 +1,7 @@
+namespace ZALRIVO.CS.WebConnect.Comm.Legacy
+{
+	public enum ConnectionState
+	{
+		CreatedIConnectionPointContainer,
+	}
+}
