@@ -116,7 +116,7 @@ namespace ZALRIVO.CS.TrayAdmin {
             try {
                 // Any error from starting the browser is swallowed, so the user sees no message
                 // for it.
-                try { Process.Start(cfg.HelpUrl, ""); } catch { }
+                try { OpenUrl(cfg.HelpUrl); } catch { }
             }
             finally {
                 displayingHelp = false;
@@ -142,7 +142,7 @@ namespace ZALRIVO.CS.TrayAdmin {
                     );
             } else {
                 String url = "http://localhost:" + port + "/~scs~/config";
-                try { Process.Start(url, ""); } catch { }
+                try { OpenUrl(url); } catch { }
             }
             // Reached after either branch, since the browser start catches its own errors, so a
             // later call is not blocked.
@@ -156,7 +156,7 @@ namespace ZALRIVO.CS.TrayAdmin {
             if( showingControlsWebsite ) return;
 
             showingControlsWebsite = true;
-            try { Process.Start("http://www.firm.example", ""); } catch { }
+            try { OpenUrl("http://www.firm.example"); } catch { }
             showingControlsWebsite = false;
         }
 
@@ -169,8 +169,19 @@ namespace ZALRIVO.CS.TrayAdmin {
             if( showingControlsWebsite ) return;
 
             showingControlsWebsite = true;
-            try { Process.Start("http://www.support.example", ""); } catch { }
+            try { OpenUrl("http://www.support.example"); } catch { }
             showingControlsWebsite = false;
+        }
+
+        /// <summary>
+        /// Opens the URL in the default browser. On Linux, Mono (6.8) looks up xdg-open for a URL
+        /// but does not run it, so the opener is named there; the quotes keep a '#' in the URL.
+        /// </summary>
+        private static void OpenUrl(string url) {
+            if( Environment.OSVersion.Platform == PlatformID.Unix )
+                Process.Start("xdg-open", "\"" + url + "\"");
+            else
+                Process.Start(url, "");
         }
 
         /// <inheritdoc />
