@@ -16,16 +16,11 @@ namespace ZALRIVO.CS.TrayAdmin {
     /// </summary>
     internal class AdminWin : IDisposable
     {
-        private ILoader loader;
-        private TrayAdmin trayAdmin;
         private NotifyIcon notifyIcon;
         private ContextMenu menu;
         private Icon icon;
 
         public AdminWin(ILoader loader, TrayAdmin trayAdmin) {
-            this.loader = loader;
-            this.trayAdmin = trayAdmin;
-
             menu = new ContextMenu();
             AddItem("Configure", new WaitCallback(trayAdmin.ShowConfigure));
             AddItem("Help", new WaitCallback(trayAdmin.ShowHelp));
