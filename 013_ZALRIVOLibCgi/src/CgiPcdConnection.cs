@@ -278,7 +278,7 @@ namespace ZALRIVO.LibCgi {
             if (this.debugMsgHandler != null)
                 this.debugMsgHandler(Importance.Low, "Putting File: {0}, Size: {1}, Usr: {2}, Pass: {3}, Pwd: {4}", fileName, data.Length, user, "****", pathName);
             String contentType = "multipart/form-data; boundary=" + boundary;
-            this.SendRequest(CgiPcdConnection.WEBFTP_CGI.Substring(0, CgiPcdConnection.WEBFTP_CGI.Length - 1), "POST", contentType, null, mPartStream);
+            this.SendRequest(CgiPcdConnection.WEBFTP_CGI.Substring(0, CgiPcdConnection.WEBFTP_CGI.Length - 1), "POST", contentType, null, mPartStream).Close();
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace ZALRIVO.LibCgi {
             DirectoryEntry.SplitFilePath(filePath, true, out pathName, out fileName);
             // Send File
             try {
-                this.SendRequest("/cgi-bin/ftp.cgi?del=" + EscapeQueryValue(fileName) + "&pwd=" + EscapeQueryValue(pathName) + "&usr=" + EscapeQueryValue(user) + "," + EscapeQueryValue(pass), "GET");
+                this.SendRequest("/cgi-bin/ftp.cgi?del=" + EscapeQueryValue(fileName) + "&pwd=" + EscapeQueryValue(pathName) + "&usr=" + EscapeQueryValue(user) + "," + EscapeQueryValue(pass), "GET").Close();
             } catch (ResponseException ex) {
                 CgiPcdConnection.ProcessWebFtpException(ex);
             }
@@ -370,7 +370,7 @@ namespace ZALRIVO.LibCgi {
 
             // Send Dir
             try {
-                this.SendRequest("/cgi-bin/ftp.cgi?mkdir=" + EscapeQueryValue(fileName) + "&pwd=" + EscapeQueryValue(pathName) + "&usr=" + EscapeQueryValue(user) + "," + EscapeQueryValue(pass), "GET");
+                this.SendRequest("/cgi-bin/ftp.cgi?mkdir=" + EscapeQueryValue(fileName) + "&pwd=" + EscapeQueryValue(pathName) + "&usr=" + EscapeQueryValue(user) + "," + EscapeQueryValue(pass), "GET").Close();
             } catch (ResponseException ex) {
                 CgiPcdConnection.ProcessWebFtpException(ex);
             }
@@ -393,7 +393,7 @@ namespace ZALRIVO.LibCgi {
 
             // Send Dir
             try {
-                this.SendRequest("/cgi-bin/ftp.cgi?rmdir=" + EscapeQueryValue(fileName) + "&pwd=" + EscapeQueryValue(pathName) + "&usr=" + EscapeQueryValue(user) + "," + EscapeQueryValue(pass), "GET");
+                this.SendRequest("/cgi-bin/ftp.cgi?rmdir=" + EscapeQueryValue(fileName) + "&pwd=" + EscapeQueryValue(pathName) + "&usr=" + EscapeQueryValue(user) + "," + EscapeQueryValue(pass), "GET").Close();
             } catch (ResponseException ex) {
                 CgiPcdConnection.ProcessWebFtpException(ex);
             }

@@ -78,7 +78,7 @@ namespace ZALRIVO.Stubs {
                 string error = this.WritePdp(Uri.UnescapeDataString(pair.Substring(0, eq)), HttpUtility.UrlDecode(pair.Substring(eq + 1)));
                 if (error != null) return error;
             }
-            return "Done.";
+            return "Done";
         }
 
         private string StatusString() {
