@@ -21,7 +21,16 @@ namespace ZALRIVO.Examples {
             }
             string user = args.Length > 2 ? args[2] : "root";
             string pass = args.Length > 3 ? args[3] : "rootpasswd";
-            CgiPcdConnection conn = CgiPcdConnection.CreateConnection(args[0], int.Parse(args[1]), null, 5000, null);
+            try {
+                return Run(args[0], int.Parse(args[1]), user, pass);
+            } catch (Exception ex) {
+                Console.Error.WriteLine("Error: {0}", ex.Message);
+                return 1;
+            }
+        }
+
+        private static int Run(string host, int port, string user, string pass) {
+            CgiPcdConnection conn = CgiPcdConnection.CreateConnection(host, port, null, 5000, null);
             Console.WriteLine("Connected to a {0} PCD: {1}, firmware {2}", conn.PcdType, conn.GetPcdType(), conn.GetFirmwareVersion());
 
             // process data
