@@ -1,0 +1,8 @@
+/*
+ * Picks one channel of those offered, or null for none.
+ */
+namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
+    public interface IChannelChooser {
+        IChannel Choose(IChannel[] from);
+    }
+}

@@ -1,0 +1,7 @@
+/*
+ * Implemented by SettingsManager; nothing calls it through this interface.
+ */
+namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
+    public interface ISettingsManager {
+    }
+}
