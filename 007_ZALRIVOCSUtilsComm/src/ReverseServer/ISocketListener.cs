@@ -1,10 +1,7 @@
 /*
- * Listens for the connections of remote units on a port.
+ * Implemented by SocketListener; nothing calls it through this interface.
  */
 namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
     public interface ISocketListener {
-        int Port { get; set; }
-        void Start();
-        void Stop();
     }
 }
