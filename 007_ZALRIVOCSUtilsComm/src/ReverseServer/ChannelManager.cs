@@ -260,6 +260,7 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
                                 "Channel '#{0}' did not pass validator. Closing..",
                                 channel.ID);
                             channel.Close();
+                            break;
                         }
 
                         // Lookup and creation run while locker is held, so two channels turning
