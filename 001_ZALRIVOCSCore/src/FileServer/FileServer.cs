@@ -11,7 +11,7 @@ using ZALRIVO.CS.Core.Interfaces.FileServer;
 
 
 namespace ZALRIVO.CS.Core.FileServer {
-	public class FileServer : AComponent, IFileServer, IWebContentProvider, ILogSource {
+	public class FileServer : AComponent, IFileServer, IWebContentProvider, ILogSource, ILoadable {
 
 		private const string ID = "ZALRIVO.CS.FileServer";
 
@@ -289,9 +289,9 @@ namespace ZALRIVO.CS.Core.FileServer {
 		private void DeliverFile(IHttpRequest request, string file) {
 			loader.Logger.Log(this, LogMessageType.Debug, "Delivering file form web pages dir: " + file);
 
-			// No modification yet, so experationd ate is ok. Should
-			// be set by application.
-			if (request.IfModifiedSince != DateTime.MinValue) {
+			// The client's copy is current (HTTP dates have whole seconds): 304 without content.
+			if (request.IfModifiedSince != DateTime.MinValue && File.GetLastWriteTimeUtc(file) < request.IfModifiedSince.AddSeconds(1)) {
+				request.Response.ResponseCode = "304";
 				return;
 			}
 			if (request.IfUnmodifiedSince != DateTime.MinValue) {

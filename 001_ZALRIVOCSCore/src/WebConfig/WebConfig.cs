@@ -15,7 +15,7 @@ namespace ZALRIVO.CS.Core.WebConfig
     /// <summary>
     /// Central service to retrieve Web Configuration Pages
     /// </summary>
-    public class WebConfig : AComponent, IWebConfig, IWebContentProvider, ILogSource
+    public class WebConfig : AComponent, IWebConfig, IWebContentProvider, ILogSource, ILoadable
     {
         #region ID, NAME, PRIO
         private const string ID = "ZALRIVO.CS.WebConfig";

@@ -17,7 +17,7 @@ using Task = ZALRIVO.CS.Core.Interfaces.Loader.Task;
 
 namespace ZALRIVO.CS.Core.WebServer
 {
-    public class WebServer : AComponent, IWebServer, ILogSource, IWebConfigContentProvider
+    public class WebServer : AComponent, IWebServer, ILogSource, IWebConfigContentProvider, ILoadable
     {
         private const string ID = "ZALRIVO.CS.WebServer";
         private const string NAME = "Web Server";
@@ -55,6 +55,7 @@ namespace ZALRIVO.CS.Core.WebServer
             this.settings = new WebServerMemento(this.loader, this, this);
 
             this.loader.ComponentStarted += new ComponentStateChangedHandler(this.OnComponentListChanged);
+            this.loader.ComponentStopped += new ComponentStateChangedHandler(this.OnComponentListChanged);
             this.OnComponentListChanged(null, null);
 
             for (int i = 0; ; i++)
