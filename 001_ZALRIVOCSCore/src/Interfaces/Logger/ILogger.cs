@@ -25,6 +25,12 @@ namespace ZALRIVO.CS.Core.Interfaces.Logger
         Trace = 1 << 17,            // level 9
         SpecInfo = Info,            // alias (026)
         SpecInfo3 = Debug,          // alias (026)
+        LibDK = Debug,              // alias (014)
+        LibDKData = Trace,          // alias (014)
+        LibDKWarning = Warning,     // alias (014)
+        LibDKError = Error,         // alias (014)
+        Port = Comm,                // alias (014)
+        DataOutLibDK2 = Telegram,   // alias (014)
     }
 
     public interface ILogger : IComponent
