@@ -1141,7 +1141,7 @@ namespace ZALRIVO.CS.Remote
         int sbusRetry = 3;
         int dialRetries = 3;
         int profiPort = 1;
-        int profiStation;
+        int profiStation = 1;
         int profiSrcSAP = 12;
         int profiDestSAP = 10;
         int profiBcastSAP = 11;

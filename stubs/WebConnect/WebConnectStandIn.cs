@@ -58,7 +58,7 @@ namespace ZALRIVO.Stubs.WebConnect
 						StringBuilder list = new StringBuilder();
 						foreach (KeyValuePair<string, StationData> s in stations)
 							list.AppendFormat("{0}|{1}|{2}|{3}|{4}\n", s.Value.GroupName, s.Value.StationName,
-								s.Value.ConnectionType, s.Value.SBusStation, connected[s.Key] ? "1" : "0");
+								s.Value.ConnectionType, s.Value.ChannelNumber, connected[s.Key] ? "1" : "0");
 						reply = list.ToString();
 						break;
 					case "AddStation":
