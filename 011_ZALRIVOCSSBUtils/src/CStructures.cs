@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Threading;
 using ZALRIVO.CS.Core.Interfaces.Logger;
 using ZALRIVO.CS.Core.Interfaces.Loader;
-using ZALRIVO.CS.Core.Types;
 
 
 using ZALRIVO.CS.Core.Util;
@@ -229,7 +228,7 @@ namespace ZALRIVO.CS.SBUtils
             return res;
         }
 
-        private static String HexFormat1(Byte[] b)
+        internal static String HexFormat1(Byte[] b)
         {
             int i, j;
 

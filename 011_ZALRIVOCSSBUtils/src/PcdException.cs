@@ -41,6 +41,11 @@ namespace ZALRIVO.CS.SBUtils
       m_BaseMsgLen = m_BaseMsg.Length;
     }
 
+    public PcdException( string aFunction, ErrorCode aErrCode, string aMsg )
+      : this( aFunction, aErrCode, aMsg, "" )
+    {
+    }
+
     public PcdException( string aFunction, ErrorCode aErrCode, string aMsg, Exception aBaseException )
     {
       m_Function = aFunction;

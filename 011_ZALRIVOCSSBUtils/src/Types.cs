@@ -19,7 +19,16 @@ namespace ZALRIVO.CS.SBUtils
         Output,
         Flag,
         DataBlock,
-        Text
+        Text,
+        // aliases: the names 010 uses, after the S-Bus command bytes they answer
+        X1 = Register,      // commands 6 / 14
+        T3 = Counter,       // commands 0 / 10
+        X2 = Timer,         // commands 7 / 15
+        E8 = Flag,          // command 11
+        A8 = Output,        // command 13
+        PCD_INPUT = Input,
+        PCD_FLAG = Flag,
+        PCD_OUTPUT = Output
     }
 
 
@@ -88,6 +97,49 @@ namespace ZALRIVO.CS.SBUtils
         DRV_UNKNOWNSCMD = 13,
         DRV_INVALIDRESPONSE = 14,
         DRV_REQUEST_TYPE_NOTSUPPORTED = 15,
+        SYSTEM = 16,                    /* an unexpected (system) exception */
+        PCD_ADRESS_ALREADY_IN_USE = 17, /* the S-Bus address is already listened to */
+
+        // aliases: the names the other parts use
+        PCD_E_NOERROR = PCD_OK,
+        PCD_E_SBUS_NAK = PCD_NAK,
+        E_SERIAL_RECEIVE = PCD_NAK,
+        DRV_SNRC = PCD_NAK,
+        PCD_E_SBUS_MESSAGE = PCD_COMMERR,
+        E_COMM_INVALIDSBUSFRAME = PCD_COMMERR,
+        PCD_INVALID = PCD_COMMERR,
+        DRV_CRCERROR = PCD_COMMERR,
+        COMMFAIL = PCD_COMMERR,
+        CommunicationFailed = PCD_COMMERR,
+        PCD_E_IO = PCD_COMMERR,
+        SBMASTER_UTIL_ERR_SEND_DATA = PCD_COMMERR,
+        DRV_ACK_TIMEOUT = PCD_NORESPONSE,
+        DRV_NO_DATA = PCD_NORESPONSE,
+        NotOpen = PCD_NOTOPEN,
+        SessionClosed = PCD_NOTOPEN,
+        PORT_NOT_OPEN = PCD_NOTOPEN,
+        PCD_PORT_ALREADY_CLOSED = PCD_NOTOPEN,
+        InvalidState = PCD_NOTOPEN,
+        SERVER_SHUTDOWN = PCD_NOTOPEN,
+        AlreadyOpen = PCD_ALREADYOPEN,
+        SessionOpened = PCD_ALREADYOPEN,
+        NULL_ARG = PCD_BADPARM,
+        Param = PCD_BADPARM,
+        InvalidArgument = PCD_BADPARM,
+        INVALID_ARGUMENT = PCD_BADPARM,
+        ArgumentError = PCD_BADPARM,
+        INCOMPATIBLE_DATA_TYPE = PCD_BADPARM,
+        CommunicationNotOpen = PCD_NODRIVER,
+        NoCommunication = PCD_NODRIVER,
+        cErrDriverCommunicationFailure = PCD_NODRIVER,
+        PCD_E_SBUS_UNDEFINED = DRV_ACK,
+        COMMINGFAIL = DRV_PLGINERR,
+        GeneralOSError = DRV_PLGINERR,
+        PCD_OPEN = DRV_PLGINERR,
+        COMMAND_NOT_ACCEPTED = DRV_UNKNOWNSCMD,
+        INVALID_COMMAND = DRV_REQUEST_TYPE_NOTSUPPORTED,
+        SYSERR = SYSTEM,
+        ErrorUnknown = SYSTEM,
     }
 
     // PCD status codes
@@ -114,6 +166,15 @@ namespace ZALRIVO.CS.SBUtils
         PCD_CSTOP = 7,
         PCD_TRACE = 8,
         PCD_FWBOOT = 9,
+        // aliases: the names 019 decodes the status character into
+        Run = PCD_RUN,          // 'R'
+        Stop = PCD_STOP,        // 'S'
+        Halt = PCD_HALT,        // 'H'
+        Break = PCD_CRUN,       // 'C'
+        Load = PCD_DISCONN,     // 'D'
+        Boot = PCD_FWBOOT,      // 'B'
+        Invalid = PCD_BADSTAT,
+        PCDComError = PCD_OFFLINE,
     }
 
     public enum PCDPort : byte
@@ -124,6 +185,10 @@ namespace ZALRIVO.CS.SBUtils
         PCD_USB_SBUS = 4,
         PCD_MODEM_SBUS = 5,
         PCD_XX7_3964 = 6,
+        // aliases (010)
+        PCD_PORT_IP = PCD_ETHER_SBUS,
+        PCD_PORT_FDL = PCD_PROFI_SBUS,
+        PCD_PORT_SER = PCD_SERIAL_SBUS,
     }
 
     public enum RequestFlags : ulong
@@ -135,7 +200,8 @@ namespace ZALRIVO.CS.SBUtils
         FD_BADSEQU  = (1ul << 28),        /* request sequence number not equal reply */
         FD_BADAT    = (2ul << 28),        /* reply to a wrong request (AT numbering) */
         FD_NORESP   = (3ul << 28),        /* no response on bus        */
-        FD_NAKRESP  = (4ul << 28)         /* NAK on last reply         */
+        FD_NAKRESP  = (4ul << 28),        /* NAK on last reply         */
+        None        = F_NONE              /* alias (020) */
 }
 
     public enum RequestType : ushort
@@ -152,7 +218,52 @@ namespace ZALRIVO.CS.SBUtils
         /* Response from driver to DLL */
         DLL_MSG      = 8,  /* data from PCD response          */
         DLL_RSP      = 9,  /* special response from driver    */
-        DLL_ERSP     = 10  /* error response from driver      */
+        DLL_ERSP     = 10, /* error response from driver      */
+
+        /* Aliases: the names the drivers, clients and plug-ins send and switch on. */
+        /* master: client -> driver */
+        ComOpen                      = DRV_OPEN,
+        PCD_COM_OPEN                 = DRV_OPEN,
+        ComClose                     = DRV_CLOSE,
+        PCD_COM_CLOSE                = DRV_CLOSE,
+        PCD_COM_MSG                  = DRV_MSG,
+        ePCD                         = DRV_MSG,
+        PCD_CYCLIC                   = DRV_MSG,
+        PI                           = DRV_MSG,
+        PCD_IOlevel                  = DRV_MSG,
+        ExtendedCommand              = DRV_MSG,
+        PCDMaster                    = DRV_SCMD,
+        SPECIAL_CMD                  = DRV_SCMD,
+        /* master: driver / plug-in -> client */
+        Ack                          = DLL_MSG,  /* the PCD's data answer */
+        PCD_RESPONSE                 = DLL_RSP,
+        PCD_COM_ERROR                = DLL_ERSP, /* error data, or the one ACK/NAK byte */
+        Err                          = DLL_ERSP,
+        Exception                    = DLL_ERSP,
+        PCD_RETURN                   = DLL_ERSP,
+        ACK_NAK                      = DLL_ERSP,
+        eNAK                         = DLL_ERSP,
+        PCD_ANSWER                   = DLL_ERSP,
+        Wait                         = DRV_BUSY,
+        PCD_RETURN_DATA              = DRV_BUSY,
+        /* slave: client -> driver */
+        COM_OPEN                     = DRV_OPEN,
+        StartListening               = DRV_OPEN,
+        COM_CLOSE                    = DRV_CLOSE,
+        SCMD                         = DRV_SCMD,
+        COM_SENDMSG                  = DRV_RSP,  /* the answer with data */
+        Response                     = DRV_RSP,
+        PCDG_RESPONSE_ACK_POSITIVE   = DRV_RSP,
+        ASYNCRESP_SENDMSG_DRV_TO_DLL = DLL_ERSP, /* the ACK/NAK answer (PcdUtils) */
+        Status                       = DLL_ERSP,
+        /* slave: driver -> client */
+        Send                         = DLL_MSG,  /* an S-Bus request from the plug-in */
+        message                      = DLL_MSG,
+        SBus                         = DLL_MSG,
+        RESPONSE                     = DLL_RSP,
+        ERROR                        = DLL_ERSP,
+        exception                    = DLL_ERSP,
+        acknowledge                  = DRV_BUSY
     }
 
     public enum SbusAckNak : ushort {
@@ -173,7 +284,12 @@ namespace ZALRIVO.CS.SBUtils
     public enum SpecialCommands : ushort
     {
         SCMD_PLUGINS      = 0,
-        SCMD_PLUGIN_PORTS = 1
+        SCMD_PLUGIN_PORTS = 1,
+        // aliases (004, 021)
+        GET_VENDOR_LIST   = SCMD_PLUGINS,
+        GET_VENDOR_PORTS  = SCMD_PLUGIN_PORTS,
+        LOAD_PLUGIN       = SCMD_PLUGINS,
+        LOAD_PLUGIN_PORTS = SCMD_PLUGIN_PORTS
     }
 
     public enum SbusNumbers : byte

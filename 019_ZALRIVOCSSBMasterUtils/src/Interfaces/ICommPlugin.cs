@@ -33,6 +33,9 @@ namespace ZALRIVO.CS.SBMasterUtils.Interfaces
         DM_Standard_DataMode = 0,
         /// <summary> Encrypted data </summary>
         DM_Secure_DataMode = 1,
+        /// <summary> Aliases (005); the sequence byte that Program checks exists only in secure frames. </summary>
+        Secure = DM_Secure_DataMode,
+        Program = DM_Secure_DataMode,
     }
 
     /// <summary> Common Interface for any kind of ComPlugin to be usable in SBManager.dll. </summary>
