@@ -5,6 +5,7 @@ using ZALRIVO.CS.Core.Interfaces;
 using ZALRIVO.CS.SBUtils;
 using System.Runtime.InteropServices; 
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
+using Logger = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMasterUtils
 {

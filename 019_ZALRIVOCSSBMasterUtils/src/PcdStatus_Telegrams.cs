@@ -26,7 +26,7 @@ namespace ZALRIVO.CS.SBMasterUtils
             iISBMasterConnection.SBMasterClient.Logger.Log(LogMessageType.Debug, "{0} pcdconn={1}", "PcdRdStatus", iISBMasterConnection.PcdConn);
             iISBMasterConnection.SBMasterClient.Logger.Log(LogMessageType.DebugLow, "cpu = {0}", cpu);
 
-            if (cpu < 0 && cpu > 7)
+            if (cpu < 0 || cpu > 7)
             {
                 throw new PcdException("PcdRdStatus", ErrorCode.Param, "Invalid cpu number [0-7]", "");
             }
@@ -84,7 +84,7 @@ namespace ZALRIVO.CS.SBMasterUtils
             iISBMasterConnection.SBMasterClient.Logger.Log(LogMessageType.Debug, "{0} pcdconn={1}", "PcdRdStatus", iISBMasterConnection.PcdConn);
             iISBMasterConnection.SBMasterClient.Logger.Log(LogMessageType.DebugLow, "cpu = {0}", cpu);
 
-            if (cpu < 0 && cpu > 7)
+            if (cpu < 0 || cpu > 7)
             {
                 throw new PcdException("PcdRdStatus", ErrorCode.Param, "Invalid cpu number [0-7]", "");
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 using ZALRIVO.CS.SBUtils;
+using Logger = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMasterUtils
 {

@@ -43,4 +43,43 @@ namespace ZALRIVO.CS.SBMasterUtils
             m_count = 1;
         }
     }
+
+    public class CPluginList
+    {
+        private System.Collections.Hashtable m_pluginList = new System.Collections.Hashtable();
+
+        public void Add(ZALRIVO.CS.SBUtils.PCDPort port, int device, ICommPlugin plugin)
+        {
+            lock (m_pluginList)
+                m_pluginList.Add(new PluginListKey((int)port, device), new PluginListValue(plugin));
+        }
+
+        public PluginListValue FindAndIncrement(ZALRIVO.CS.SBUtils.PCDPort port, int device)
+        {
+            lock (m_pluginList)
+            {
+                PluginListValue p = (PluginListValue)m_pluginList[new PluginListKey((int)port, device)];
+                if (p != null)
+                    p.Count++;
+                return p;
+            }
+        }
+
+        public PluginListValue FindAndDecrement(ZALRIVO.CS.SBUtils.PCDPort port, int device)
+        {
+            lock (m_pluginList)
+            {
+                PluginListValue p = (PluginListValue)m_pluginList[new PluginListKey((int)port, device)];
+                if (p != null)
+                    p.Count--;
+                return p;
+            }
+        }
+
+        public void Remove(ZALRIVO.CS.SBUtils.PCDPort port, int device)
+        {
+            lock (m_pluginList)
+                m_pluginList.Remove(new PluginListKey((int)port, device));
+        }
+    }
 }

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Threading;
 using ZALRIVO.CS.Core.Interfaces.Logger;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
-using ZALRIVO.CS.SBMasterUtils.ServerComm;
 using ZALRIVO.CS.SBUtils;
 
 namespace ZALRIVO.CS.SBMasterUtils.ClientsServerComm
@@ -80,7 +79,7 @@ namespace ZALRIVO.CS.SBMasterUtils.ClientsServerComm
       /// The flag is tested and cleared under the lock, so only the first of several calls,
       /// including the one from the finalizer, goes on to close transactions and the base client.
       /// </summary>
-      public void Close()
+      public override void Close()
       {
          lock (this)
          {
