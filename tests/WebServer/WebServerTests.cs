@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace ZALRIVO.Tests.WebServer
+{
+	/// <summary>The web server, file server and setup pages of the running program, through HTTP.</summary>
+	[Collection("Program")]
+	public class WebServerTests
+	{
+		private const string Se = "/setup/comps/se/";
+
+		private static int FreePort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		/// <summary>Starts the program on a free HTTP port; with a web root when one is given.</summary>
+		private static ProgramRun Start(out string baseUrl, string webRoot = null)
+		{
+			string config = ProgramRun.TempFile("s.xml");
+			if (webRoot != null)
+				File.WriteAllText(config, "<scssettings version=\"1.0\"><components><component id=\"ZALRIVO.CS.FileServer\">" +
+					"<fileserver_settings webRoot=\"" + webRoot + "/\" allowDirectoryListing=\"True\" /></component></components></scssettings>");
+			int port = FreePort();
+			baseUrl = "http://127.0.0.1:" + port;
+			return new ProgramRun("--httpPort=" + port, "--configFile=" + config);
+		}
+
+		/// <summary>Status code and body of a request; post is a url-encoded body.</summary>
+		private static string Http(string url, out int code, string post = null, string auth = null, DateTime? ifModifiedSince = null)
+		{
+			var req = (HttpWebRequest)WebRequest.Create(url);
+			req.AllowAutoRedirect = false;
+			if (auth != null)
+				req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(auth));
+			if (ifModifiedSince != null)
+				req.IfModifiedSince = ifModifiedSince.Value;
+			if (post != null)
+			{
+				req.Method = "POST";
+				req.ContentType = "application/x-www-form-urlencoded";
+				byte[] body = Encoding.UTF8.GetBytes(post);
+				using (var s = req.GetRequestStream())
+					s.Write(body, 0, body.Length);
+			}
+			HttpWebResponse resp;
+			try { resp = (HttpWebResponse)req.GetResponse(); }
+			catch (WebException e) when (e.Response != null) { resp = (HttpWebResponse)e.Response; }
+			using (resp)
+			{
+				code = (int)resp.StatusCode;
+				return new StreamReader(resp.GetResponseStream()).ReadToEnd();
+			}
+		}
+
+		private static string Get(string url, int expectedCode)
+		{
+			int code;
+			string body = Http(url, out code);
+			Assert.True(expectedCode == code, url + " gave " + code + ":\n" + body);
+			return body;
+		}
+
+		[Fact]
+		public void ServesTheStartPageFilesListingsAndTheNotFoundPage()
+		{
+			string root = Path.GetDirectoryName(ProgramRun.TempFile("x"));
+			Directory.CreateDirectory(Path.Combine(root, "sub"));
+			File.WriteAllText(Path.Combine(root, "hello.txt"), "hello web");
+			File.WriteAllText(Path.Combine(root, "sub", "a.txt"), "a");
+			string b;
+			using (Start(out b, root))
+			{
+				Assert.Contains("<a href=\"/setup\">", Get(b + "/", 200));
+				Assert.Equal("hello web", Get(b + "/hello.txt", 200));
+				Assert.Contains("a.txt</a>", Get(b + "/sub/", 200));
+				Assert.Contains("decodeURIComponent('Not%20Found')", Get(b + "/missing.txt", 404));
+				Assert.Contains("/__scs__/style.css", Get(b + "/~scs~/config/", 200));
+			}
+		}
+
+		[Fact]
+		public void AnUnchangedFileGetsNotModified()
+		{
+			string root = Path.GetDirectoryName(ProgramRun.TempFile("x"));
+			File.WriteAllText(Path.Combine(root, "hello.txt"), "hello web");
+			string b;
+			using (Start(out b, root))
+			{
+				int code;
+				Assert.Equal("", Http(b + "/hello.txt", out code, ifModifiedSince: DateTime.Now.AddMinutes(1)));
+				Assert.Equal(304, code);
+				Assert.Equal("hello web", Http(b + "/hello.txt", out code, ifModifiedSince: DateTime.Now.AddDays(-1)));
+				Assert.Equal(200, code);
+			}
+		}
+
+		[Fact]
+		public void SetupSwitchesAComponentAndChangesAWebServerSetting()
+		{
+			string b, receiver = "ZALRIVO.CS.Logger.RemoteLog.Receiver";
+			using (Start(out b))
+			{
+				int code;
+				Http(b + "/setup", out code);
+				Assert.Equal(302, code);
+				string loader = b + Se + "ZALRIVO.CS.Core.Loader/";
+				Assert.Contains(receiver + "|Remote Log Message Receiver|1", Get(loader + "GetLoaderSettings", 200));
+				Http(loader + "SetLoaderSettings", out code, "newSettings=" + Uri.EscapeDataString(receiver + "|0"));
+				Assert.Contains(receiver + "|Remote Log Message Receiver|0", Get(loader + "GetLoaderSettings", 200));
+				Http(loader + "SetLoaderSettings", out code, "newSettings=" + Uri.EscapeDataString(receiver + "|1"));
+				Assert.Contains(receiver + "|Remote Log Message Receiver|1", Get(loader + "GetLoaderSettings", 200));
+
+				string web = b + Se + "ZALRIVO.CS.WebServer/";
+				Assert.EndsWith("|0", Get(web + "GetWebServerSettings", 200));
+				Assert.StartsWith("1|", Get(web + "SetWebServerSettings?allowDirListing=1", 200));
+				Assert.EndsWith("|1", Get(web + "GetWebServerSettings", 200));
+			}
+		}
+
+		[Fact]
+		public void AnAdminPasswordGuardsTheSetupArea()
+		{
+			string b;
+			using (Start(out b))
+			{
+				string acm = b + Se + "ZALRIVO.CS.Core.AccountManager/";
+				int code;
+				string reply = Http(acm + "SetSettings", out code, "settings=" + Uri.EscapeDataString("{\"accounts\":[{\"name\":\"admin\",\"password\":\"s3cret\"}]}"));
+				Assert.Contains("\"success\": true", reply);
+				Http(b + "/setup/SetupComponentInfo", out code);
+				Assert.Equal(401, code);
+				Http(b + "/setup/SetupComponentInfo", out code, auth: "admin:wrong");
+				Assert.Equal(401, code);
+				Assert.Contains("ZALRIVO.CS.WebServer|0", Http(b + "/setup/SetupComponentInfo", out code, auth: "admin:s3cret"));
+				Assert.Contains("ZALRIVO.Net", Get(b + "/setup/public/ServerString", 200));
+			}
+		}
+
+		[Fact]
+		public void ShutdownOnThePageStopsTheProgram()
+		{
+			string b;
+			using (var run = Start(out b))
+			{
+				Assert.Equal("Shutdown complete.", Get(b + Se + "ZALRIVO.CS.Core.Loader/Shutdown", 200));
+				Assert.True(run.WaitForExit(20000));
+			}
+		}
+	}
+}
