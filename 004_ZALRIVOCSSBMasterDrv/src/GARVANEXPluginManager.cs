@@ -7,6 +7,7 @@ using ZALRIVO.CS.SBUtils;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 using ZALRIVO.CS.SBMasterUtils;
 using Environment = ZALRIVO.CS.Core.Util.Environment;
+using Logger = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMasterDrv
 {

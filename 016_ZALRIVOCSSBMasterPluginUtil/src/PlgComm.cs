@@ -134,7 +134,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
           try
           {
             //wrong password
-            if ((m_PlgRequest.iRequest.Flags & 0xf0000000) == 0x40000000)
+            if (((ulong)m_PlgRequest.iRequest.Flags & 0xf0000000) == 0x40000000)
             {
               m_PlgRequest.CommStatus = 1; // wrong password interpreted as timeout
               m_PlgRequest.Answer = new byte[1];

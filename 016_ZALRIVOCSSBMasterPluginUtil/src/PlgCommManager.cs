@@ -204,7 +204,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
         }
 
         //only an AT command takes its retry count from the open data
-        if ((m_CurrentRequest.iRequest.Flags & ~0xf0000000L) != 2)
+        if (((long)m_CurrentRequest.iRequest.Flags & ~0xf0000000L) != 2)
           m_RetryCnt = 0;
         else
         {

@@ -22,6 +22,18 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
       DISP_CRCLowByte,
       DISP_DoneByte
     }
+    /// <summary> The same phases under the names the serial dispatcher uses </summary>
+    public enum EPlgDispatchPhases
+    {
+      DISPPlg_AT = (int)EDispatchPhases.DISP_ATByte,
+      DISPPlg_AckNak1 = (int)EDispatchPhases.DISP_AckNak1Byte,
+      DISPPlg_AckNak2 = (int)EDispatchPhases.DISP_AckNak2Byte,
+      DISPPlg_Length = (int)EDispatchPhases.DISP_LengthByte,
+      DISPPlg_Data = (int)EDispatchPhases.DISP_DataByte,
+      DISPPlg_CRC_High = (int)EDispatchPhases.DISP_CRCHighByte,
+      DISPPlg_CRC_Low = (int)EDispatchPhases.DISP_CRCLowByte,
+      DISPPlg_End = (int)EDispatchPhases.DISP_DoneByte
+    }
     #endregion
     #region local data
     /// <summary>

@@ -22,7 +22,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
             m_IRequest = aIRequest;
             m_IPcdOpenData = aIPcdOpenData;
             this.m_IsReady = false;
-            m_IsPcdReadStation = ((m_IRequest.Flags & 1) != 0);
+            m_IsPcdReadStation = (((ulong)m_IRequest.Flags & 1) != 0);
             m_IsReadyEvent = new ManualResetEvent(false);
         }
         public void CloseHandle()

@@ -11,6 +11,7 @@ using ZALRIVO.CS.Core.Util;
 using ZALRIVO.CS.SBMaster_PluginUtil;
 using ZALRIVO.CS.SBMaster_PluginUtil.Interfaces;
 using ZALRIVO.CS.SB_PluginUtils;
+using Logger = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMaster_UdpPlugin
 {
@@ -200,6 +201,11 @@ namespace ZALRIVO.CS.SBMaster_UdpPlugin
 				PcdException pcde = new PcdException("Unload", ErrorCode.PCD_E_IO, "Cannot Unload the plugin", ex);
 				throw pcde;
 			}
+		}
+
+		void IComm.ClosePort(SBMasterUtils.Interfaces.IPcdOpenData aIPcdOpenData)
+		{
+			m_CommSocket.CloseSocket();
 		}
 
 		void IComm.GetPluginPorts(out int[] oPorts, out string[] oPortNames)

@@ -8,6 +8,7 @@ using ZALRIVO.CS.SBMaster_PluginUtil.Interfaces;
 
 using ZALRIVO.CS.SB_PluginUtils;
 using ZALRIVO.CS.Core.Interfaces;
+using Logger = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMaster_UdpPlugin
 {
@@ -145,8 +146,8 @@ namespace ZALRIVO.CS.SBMaster_UdpPlugin
 							{
 								m_PlgRequest.CommStatus = (int)ErrorCode.PCD_E_SBUS_MESSAGE;
 								m_DispatchPhase = SB_PluginUtils.PlgGlobals.ABORT;
-                                PcdException pcde = new PcdException("ATByte", ErrorCode.PCD_E_SBUS_MESSAGE, "Data expected but RxCount == 0!\nAT byte: " + b.ToString(), "");
-								throw pcde;
+                                PcdException pcdr = new PcdException("ATByte", ErrorCode.PCD_E_SBUS_MESSAGE, "Data expected but RxCount == 0!\nAT byte: " + b.ToString(), "");
+								throw pcdr;
 							}
 							m_DispatchPhase = SB_PluginUtils.PlgGlobals.DATA;
 						}

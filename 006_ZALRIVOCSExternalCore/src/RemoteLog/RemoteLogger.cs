@@ -11,7 +11,7 @@ using ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.ExternalCore.RemoteLog
 {
-    public class RemoteLogger : AComponent, ILogger
+    public class RemoteLogger : AComponent, ILogger, ILogSource
     {
         private const string ID = "ZALRIVO.CS.Logger.RemoteLog.RemoteLogger";
         private const string NAME = "Remote Logger";
