@@ -236,6 +236,11 @@ namespace ZALRIVO.CS.SBMaster_SerialPlugin
                 throw pex;
             }
         }
+
+        void IComm.ClosePort(IPcdOpenData aIPcdOpenData)
+        {
+            m_CommSerial.ClosePort();
+        }
         #endregion
 
         #region IPlugin Members
