@@ -3,7 +3,6 @@ using System.Collections;
 using System.Threading;
 using ZALRIVO.CS.Core.Interfaces.Logger;
 using ZALRIVO.CS.SBUtils;
-using ZALRIVO.CS.SBSlave.ClientServerComm;
 using ZALRIVO.CS.SBSlave;
 using ZALRIVO.CS.SBSlave_PluginUtil.Interfaces;
 using ZALRIVO.CS.SBSlave_PluginUtil.ClientServerComm;

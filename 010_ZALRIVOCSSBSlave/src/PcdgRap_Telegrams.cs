@@ -128,7 +128,7 @@ namespace ZALRIVO.CS.SBSlave
     #region CMD=2, CMD=3, CMD=5
     public class PcdRdIOF_Telegram : ISBSlaveRequestHandler
     {
-        public static byte[] CMD_IDs = new byte[] {2, 3, 5}; // 2 - inputs, 3 - flags, 5 - outputs
+        public static byte[] CMD_IDs = new byte[] {2, 3, 5}; // 2 - flags, 3 - inputs, 5 - outputs
         public static int SIZE = 4;
 
         private ReadIOFHandler m_PcdRdIOF;
@@ -171,14 +171,14 @@ namespace ZALRIVO.CS.SBSlave
 
                 switch (b1)
                 {
-                    // BYTEFI - PCD_INPUT
+                    // BYTEF - PCD_FLAG
                     case 0x02:
-                        mediaType = MediaType.PCD_INPUT;
+                        mediaType = MediaType.PCD_FLAG;
                         break;
 
-                    // BYTEF - PCD_FLAG
+                    // BYTEFI - PCD_INPUT
                     case 0x03: 
-                        mediaType = MediaType.PCD_FLAG;
+                        mediaType = MediaType.PCD_INPUT;
                         break;
 
                     // BYTEFO - PCD_OUTPUT

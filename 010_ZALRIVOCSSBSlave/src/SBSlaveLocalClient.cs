@@ -141,7 +141,7 @@ namespace ZALRIVO.CS.SBSlave
 		/// <summary>
 		/// Closes the local client
 		/// </summary>
-		public void Close()
+		public override void Close()
 		{
 			// Only the test and clear of the flag are locked, so of several concurrent Close calls
 			// only one goes on to close transactions and the base.

@@ -7,13 +7,11 @@ using System.Net;
 using ZALRIVO.CS.SBUtils;
 using ZALRIVO.CS.SBSlave;
 using ZALRIVO.CS.SBSlave.Interfaces;
-using ZALRIVO.CS.SBSlave.Filter;
 using ZALRIVO.CS.SBSlave_PluginUtil;
 using ZALRIVO.CS.SBSlave_PluginUtil.Interfaces;
 using ZALRIVO.CS.Core.Interfaces;
 using ZALRIVO.CS.Core.Interfaces.Logger;
 using ZALRIVO.CS.Core.Util;
-using ZALRIVO.CS.CSConfiguration;
 using ZALRIVO.CS.SB_PluginUtils;
 
 namespace ZALRIVO.CS.SBSlave_UdpPlugin

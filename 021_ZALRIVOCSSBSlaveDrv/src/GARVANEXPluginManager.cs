@@ -6,7 +6,6 @@ using ZALRIVO.CS.SBSlave ;
 using ZALRIVO.CS.SBUtils;
 using ZALRIVO.CS.Core.Util;
 using ZALRIVO.CS.Core.Interfaces.Logger ;
-using ZALRIVO.CS.Core.Exceptions;
 using Environment = ZALRIVO.CS.Core.Util.Environment;
 
 namespace ZALRIVO.CS.SBSlaveDrv
@@ -93,7 +92,7 @@ namespace ZALRIVO.CS.SBSlaveDrv
                     FileInfo fInfo = new FileInfo(fileName);
                     if (fInfo.Extension.ToLower().Equals(".dll"))
                     {
-                        pObj = (ICommPlugin)GARVANEXPluginManager.GetInterface(fileName, "ZALRIVO.CS.SBSlaveUtils.Interfaces.ICommPlugin");
+                        pObj = (ICommPlugin)GARVANEXPluginManager.GetInterface(fileName, typeof(ICommPlugin).FullName);
                         if (pObj != null)
                         {
 							Globals.Logger.Log(LogMessageType.Trace, "GARVANEXPluginManager.GetPluginPorts: Found Plugin! {0} {1}", fInfo.Name, pObj.ID);
@@ -163,7 +162,7 @@ namespace ZALRIVO.CS.SBSlaveDrv
 					FileInfo fInfo = new FileInfo(fileName);
 					if (fInfo.Extension.ToLower().Equals(".dll"))
 					{
-						pObj = (ICommPlugin) GARVANEXPluginManager.GetInterface(fileName,"ZALRIVO.SCS.SBSlave.ICommPlugin");
+						pObj = (ICommPlugin) GARVANEXPluginManager.GetInterface(fileName,typeof(ICommPlugin).FullName);
 						if (pObj != null)
 						{
 							if (pObj.ID == (int)aPort)
