@@ -1,4 +1,6 @@
+using System.Collections.Specialized;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -36,20 +38,36 @@ namespace ZALRIVO.Tests.Core
 			}
 		}
 
-		[Theory]
-		[InlineData("scssettings", false)]
-		[InlineData("othersettings", true)] // a foreign file is not taken
-		public void SettingsFileSwitchesAComponentOff(string root, bool started)
+		[Fact]
+		public void ComponentSwitchedOffStaysOffAcrossARestart()
 		{
 			string file = ProgramRun.TempFile("s.xml");
-			File.WriteAllText(file, "<" + root + " version=\"1.0\"><components><component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings>" +
-				"<components><component id=\"ZALRIVO.CS.Core.AccountManager\" enabled=\"False\" /></components>" +
-				"</loader_settings></component></components></" + root + ">");
-			using (var run = new ProgramRun("--configFile=" + file))
+			using (var run = new ProgramRun("--remote", "--httpPort=18085", "--configFile=" + file))
 			{
-				Assert.Equal(started, run.Output.Contains("StartComponent (ZALRIVO.CS.Core.AccountManager)"));
 				Assert.Contains("StartComponent (ZALRIVO.CS.Logger.RemoteLog.Receiver)", run.Output);
+				using (var web = new WebClient())
+					web.UploadValues("http://127.0.0.1:18085/setup/comps/se/ZALRIVO.CS.Core.Loader/SetLoaderSettings",
+						new NameValueCollection { { "newSettings", "ZALRIVO.CS.Logger.RemoteLog.Receiver|0" } });
+				ProgramRun.Command("ping");
+				ProgramRun.Command("shutdown");
+				Assert.True(run.WaitForExit(20000));
 			}
+			using (var run = new ProgramRun("--httpPort=18085", "--configFile=" + file))
+			{
+				Assert.DoesNotContain("StartComponent (ZALRIVO.CS.Logger.RemoteLog.Receiver)", run.Output);
+				Assert.Contains("StartComponent (ZALRIVO.CS.Core.AccountManager)", run.Output);
+			}
+		}
+
+		[Fact]
+		public void ForeignSettingsFileIsNotTaken()
+		{
+			string file = ProgramRun.TempFile("s.xml");
+			File.WriteAllText(file, "<othersettings version=\"1.0\"><components><component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings>" +
+				"<components><component id=\"ZALRIVO.CS.Core.AccountManager\" enabled=\"False\" /></components>" +
+				"</loader_settings></component></components></othersettings>");
+			using (var run = new ProgramRun("--configFile=" + file))
+				Assert.Contains("StartComponent (ZALRIVO.CS.Core.AccountManager)", run.Output);
 		}
 
 		[Fact]
