@@ -331,7 +331,7 @@ namespace ZALRIVO.CS.Core.Logger
                 b.Append(e.Name);
                 var sendTypeList = new List<LogMessageType>();
                 foreach(LogMessageType tt in msgTypes) {
-                    if((t & tt) == tt) {
+                    if((t & tt) == tt && !sendTypeList.Contains(tt)) { // aliases share a value
                         sendTypeList.Add(tt);
                     }
                 }
