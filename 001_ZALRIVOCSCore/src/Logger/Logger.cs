@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Globalization;
 using System.Threading;
+using System.Reflection;
 using ZALRIVO.CS.Core.Util;
 using ZALRIVO.CS.Core.Interfaces.Configuration;
 using ZALRIVO.CS.Core.Interfaces.Component;
@@ -489,7 +490,9 @@ namespace ZALRIVO.CS.Core.Logger
             String threadName = thread.Name ?? thread.ManagedThreadId.ToString();
             if(threadName.Length>THREAD_NAME_LENGTH)
                 threadName = threadName.Substring(0, THREAD_NAME_LENGTH);
-            string logMsgTypeName = type.ToString();
+            // aliases share their member's value: name the type by the member declared first
+            FieldInfo typeField = Array.Find(typeof(LogMessageType).GetFields(BindingFlags.Public | BindingFlags.Static), f => (LogMessageType)f.GetValue(null) == type);
+            string logMsgTypeName = typeField != null ? typeField.Name : type.ToString();
             if(logMsgTypeName.Length > 5)
                 logMsgTypeName = logMsgTypeName.Substring(0, 5);
             String timeString = time.ToString("yyyy'/'MM'/'dd'-'HH':'mm':'ss'.'ffff");
