@@ -18,7 +18,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 {
 	public class ChannelManager
 	{
-		private static String DefaultSettingsFileName = "\\Channels.xml";
+		private static String DefaultSettingsFileName = "Channels.xml";
 		private ArrayList Channels;
 		string m_LastChannel = "";
 		string m_LastSettings = "";
@@ -27,7 +27,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public ChannelManager()
 		{
 			Channels = new ArrayList();
-			XMLFileName = Globals.GetStartupPath() + DefaultSettingsFileName;
+			XMLFileName = Path.Combine(Globals.GetStartupPath(), DefaultSettingsFileName);
 			LoadConfiguredChannels();
 		}
 
@@ -39,7 +39,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		{
 			Channels = new ArrayList();
 			if(SettingsFileName == null)
-				XMLFileName = Globals.GetStartupPath() + DefaultSettingsFileName;
+				XMLFileName = Path.Combine(Globals.GetStartupPath(), DefaultSettingsFileName);
 			else
 				XMLFileName = SettingsFileName;
 			LoadConfiguredChannels();
@@ -338,11 +338,8 @@ namespace ZALRIVO.CS.SBMasterDlg
 				// BaseChannel holds the dialog type name (ch.Name), not the user's channel name;
 				// loading uses it to pick the type through GetDlgInstance.
 				Writer.WriteAttributeString("BaseChannel", ch.Name);
-				// A null channel writes every channel's full data. Any other value writes full
-				// data only for that channel; the others get an element with just their
-				// BaseChannel attribute.
-				if((channel == null)||(channel == ch))
-					ch.SaveToFile(Writer);
+				// Every channel writes its full data, whichever channel the caller has changed.
+				ch.SaveToFile(Writer);
 				Writer.WriteEndElement();
 			}
 			Writer.WriteEndElement();

@@ -45,7 +45,12 @@ namespace ZALRIVO.CS.SBMasterDlg
 					try
 					{
 						string sPortNam = ss[kk].Substring(3, ss[kk].Length-3);
-						int intPortNam = int.Parse(sPortNam);
+						int intPortNam;
+						// Mono names port n /dev/ttyS(n-1), as PcdOpenData.SerialPortName maps it back
+						if (ss[kk].StartsWith("/dev/ttyS"))
+							intPortNam = int.Parse(ss[kk].Substring(9)) + 1;
+						else
+							intPortNam = int.Parse(sPortNam);
 						ntported[kk] = intPortNam;
 					}
 					catch{}

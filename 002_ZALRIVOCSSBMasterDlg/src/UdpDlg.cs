@@ -3,8 +3,6 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Xml;
 
-using ZALRIVO.CS.SBMasterUtils.Data;
-using ZALRIVO.CS.SBMasterUtils.Enums;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 
 namespace ZALRIVO.CS.SBMasterDlg

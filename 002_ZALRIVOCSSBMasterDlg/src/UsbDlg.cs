@@ -366,11 +366,11 @@ namespace ZALRIVO.CS.SBMasterDlg
 				try 
 				{
 					i = int.Parse(ov.Retry);
-					if (i < 1 || i > 10) return 3;
+					if (i < 1 || i > 10) return 2;
 				}
 				catch (FormatException)
 				{
-					return 3;
+					return 2;
 				}
             }
             return 	-1;
