@@ -7,7 +7,6 @@ using ZALRIVO.CS.SCommUtil;
 using ZALRIVO.CS.SBUtils;
 using ZALRIVO.CS.SCommUtil.Exceptions;
 using ZALRIVO.CS.SCommUtil.Interfaces;
-using ZALRIVO.CS.SCommDLL.Exceptions;
 using ZALRIVO.CS.Core.Util;
 
 namespace ZALRIVO.CS.SCommDLL
@@ -40,7 +39,7 @@ namespace ZALRIVO.CS.SCommDLL
                 throw new SCommException("SCommClient", SCommComStatus.DIAL, "no LoggerProxy");
             }
 
-              if (ZALRIVO.CS.Core.Util.Environment.Platform != PlatformType.Windows)
+              if (ZALRIVO.CS.Core.Util.Environment.Platform != PlatformType.WinFullFramework)
               {
                   m_Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Exception, "SCommClient: only supported under the full framework");
                   throw new SCommException("SCommClient", SCommComStatus.DIAL, "SCommClient, only supported under the full framework");
@@ -80,7 +79,7 @@ namespace ZALRIVO.CS.SCommDLL
                 throw new SCommException("SCommClient", SCommComStatus.DIAL, "no LoggerProxy");
             }
 
-              if (ZALRIVO.CS.Core.Util.Environment.Platform != PlatformType.Windows)
+              if (ZALRIVO.CS.Core.Util.Environment.Platform != PlatformType.WinFullFramework)
               {
                   m_Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Exception, "SCommClient: only supported under the full framework");
                   throw new SCommException("SCommClient", SCommComStatus.DIAL, "SCommClient, only supported under the full framework");

@@ -34,7 +34,7 @@ namespace ZALRIVO.CS.SCommDLL
 
 		public string[] FindAvailableModems ()
 		{
-			string [] modems = FindAvailableModems ();
+			string [] modems = System.IO.Ports.SerialPort.GetPortNames ();
 			return modems;
 		}
 
@@ -153,6 +153,7 @@ namespace ZALRIVO.CS.SCommDLL
 			if (comStatus != SCommComStatus.iPCD_COMCmdOK) {
 				throw new SCommException ("PcdComClose", comStatus, "");
 			}
+			m_Pcdconn = 0;
 		}
 
 		public IAsyncResult BeginPcdComClose (

@@ -58,6 +58,7 @@ namespace ZALRIVO.CS.SCommUtil
     public enum SCommComStatus  // type of PCD_COMSTATUS defines (enum, to avoid accidentily changed values in the dll source)
     {
         PCD_OK = 0,
+        iPCD_COMCmdOK = PCD_OK,
         PCD_NAK = 1,
         PCD_BCCERR = 3,     /* BCC error */
         PCD_INVALID = 4,    /* Invalid data received */
@@ -128,7 +129,8 @@ namespace ZALRIVO.CS.SCommUtil
         DRV_DISCONNECT,   /* Driver only, Disconnected from the channel, used with connection driver so that it shuts down */
         DRV_ENQUERY,      /* Driver only, PCD enquiry was sent but the code length of the received enquiry was wrong */
         DRV_SEQNUM,       /* Driver only, Wrong sequence number in the response */
-        DRV_SCOMMDLL_NOTAVAILABLE      /* Generic SComm dll failure since the dll is not found in the registry */
+        DRV_SCOMMDLL_NOTAVAILABLE,     /* Generic SComm dll failure since the dll is not found in the registry */
+        DIAL                           /* SCommClient cannot be set up: no logger, platform or native client */
     }
     #endregion
 

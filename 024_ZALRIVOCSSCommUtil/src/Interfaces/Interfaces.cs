@@ -13,7 +13,7 @@ namespace ZALRIVO.CS.SCommUtil.Interfaces
         ISCommNativeClient SCommNativeClient { get;}
     }
 
-    public enum ESCommNativeClientSearchPriority { PG5 = 0, LANVEREX_Communication_Driver };
+    public enum ESCommNativeClientSearchPriority { PG5 = 0, LANVEREX_Communication_Driver, CurrentUser = PG5, LocalMachine = LANVEREX_Communication_Driver };
 
 
     public delegate int DCallbackNotification(int iData, string iExtData);
