@@ -12,6 +12,7 @@ using ZALRIVO.CS.SBMaster_PluginUtil.Interfaces;
 
 using ZALRIVO.CS.Core.Util;
 using ZALRIVO.CS.Core.Interfaces;
+using Logger = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMaster_UsbPlugin
 {
@@ -233,7 +234,11 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
                     {
                         m_usbPort = m_pcdManager.ClaimPort(timeout, out timeSpent);
                     }
-                    if (m_usbPort == null) OnError(0, "USB Pcd not found or not available");
+                    if (m_usbPort == null)
+                    {
+                        OnError(0, "USB Pcd not found or not available");
+                        return;
+                    }
                     relTimeout = m_PlgRequest.iPcdOpenData.NoResponseTimeout - timeSpent;
                     m_usbPort.Timeout = (uint) relTimeout;
                     m_usbPort.Write(aFrame, aFrame.Length);
@@ -248,7 +253,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
 
                 m_Dispatcher.InitDispatcher(ref m_PlgRequest, m_PlgRequest.iRequest.RxCount);
 
-                if ((m_PlgRequest.iRequest.Flags & 0xF0000000) != 0x30000000)
+                if (((ulong)m_PlgRequest.iRequest.Flags & 0xF0000000) != 0x30000000)
                 {
                     Receive(RX_BUF_SIZE, m_PlgRequest.iPcdOpenData.NoResponseTimeout);
                 }
@@ -295,6 +300,15 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
                 SBUtils.Globals.Logger.Log(Logger.LogMessageType.Error, "UsbPlugin GARVANEXUsbCom.Unload: Error: {0}", e.Message);
                 PcdException ex = new PcdException("Unload", ErrorCode.SBMASTER_UTIL_ERR_SEND_DATA, "Cannot Unload the plugin", e);
                 throw ex;
+            }
+        }
+
+        void IComm.ClosePort(SBMasterUtils.Interfaces.IPcdOpenData aIPcdOpenData)
+        {
+            if (m_usbPort != null)
+            {
+                m_pcdManager.ReleasePort(m_usbPort);
+                m_usbPort = null;
             }
         }
 

@@ -71,7 +71,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
 					m_SocketHeader.dwSize = Globals.SwapDw(m_SocketHeader.dwSize);
 					m_SocketHeader.Sequence = Globals.SwapW(m_SocketHeader.Sequence);
 					ushort sequence = m_UsbComm.GetSequence(false);
-					if ((m_PlgRequest.iRequest.Flags & 4026531840u) == 268435456u)
+					if (((ulong)m_PlgRequest.iRequest.Flags & 4026531840u) == 268435456u)
 					{
 						sequence += 1;
 					}
@@ -112,7 +112,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
 			bool result;
 			try
 			{
-				if ((m_PlgRequest.iRequest.Flags & 4026531840u) == 536870912u)
+				if (((ulong)m_PlgRequest.iRequest.Flags & 4026531840u) == 536870912u)
 				{
 					b = 0;
 				}

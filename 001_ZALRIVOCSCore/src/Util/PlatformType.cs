@@ -4,6 +4,8 @@ namespace ZALRIVO.CS.Core.Util
   {
     WinFullFramework,
     WinCompactFramework,
-    Unix
+    Unix,
+    CE = WinCompactFramework,  // alias (018)
+    Win32 = WinFullFramework   // alias (018)
   }
 }
