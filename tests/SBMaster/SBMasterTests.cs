@@ -88,7 +88,7 @@ namespace ZALRIVO.Tests.SBMaster
 			DriverPort = FreePort();
 			string file = ProgramRun.TempFile("s.xml");
 			File.WriteAllText(file, "<scssettings version=\"1.0\"><components>" +
-				"<component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings cmdListenerPort=\"" + FreePort() + "\" /></component>" +
+				"<component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings cmdListenerPort=\"" + FreePort() + "\"><components /></loader_settings></component>" +
 				"<component id=\"ZALRIVO.CS.SBMasterDrv\">" +
 				"<sbmaster_drv_settings DriverIpAddress=\"127.0.0.1\" DriverPort=\"" + DriverPort + "\" PluginPath=\"SBMaster Plugins\" />" +
 				"</component></components></scssettings>");
@@ -147,6 +147,15 @@ namespace ZALRIVO.Tests.SBMaster
 				Assert.NotEqual(0, c.PcdConn);
 				Assert.Equal(new[] { 0x1234 }, c.PcdRdRTC('R', 7, 1));
 				Assert.Equal(B(9, 6, 0, 0, 7), f.Station.Last);     // station, read registers, count-1, address
+
+				// the plug-ins the driver finds in bin/SBMaster Plugins: Ether-S-Bus is 1
+				IRequest list = new CRequest(RequestType.DRV_SCMD, 0, 0, null);
+				CRequestBuilderEx builder = new CRequestBuilderEx(list);
+				builder.push((short)SpecialCommands.GET_VENDOR_LIST);
+				builder.update();
+				int[] ids;
+				new CRequestDecoderEx(client.SendRequest(c, list)).pop(out ids);
+				Assert.Contains(1, ids);
 
 				int conn = c.PcdConn;
 				c.PcdComClose(0);
