@@ -192,3 +192,28 @@ namespace ZALRIVO.Tests.SBSlave
 		}
 	}
 }
+
+namespace ZALRIVO.Tests.SBSlave
+{
+	public class SBSlaveLocalClientTests
+	{
+		/// <summary>A driver that takes requests and never answers.</summary>
+		class SilentServer : ISBSlaveServer
+		{
+			public void RegisterClient(ISBSlaveClient_ServerIfc c) { }
+			public void UnregisterClient(ISBSlaveClient_ServerIfc c) { }
+			public void ForwardReqResp(IRequest r, ISBSlaveClient_ServerIfc c) { }
+		}
+
+		[Fact]
+		public void ClosedByTheDriverTheLocalClientSendsNoMore()
+		{
+			var client = new SBSlaveLocalClient(new SilentServer(), new LoggerProxy());
+			((ISBSlaveClient_ServerIfc)client).Close();        // as the driver's StopAllClients does
+			SBSlaveConnection c = client.GetConnection();
+			c.TransactionTimeout = 200;
+			PcdException e = Assert.Throws<PcdException>(() => c.StartListening(new ConnectionSettings { m_Stations = new[] { 1 } }));
+			Assert.Contains("Server connection closed", e.Message);
+		}
+	}
+}
