@@ -28,6 +28,9 @@ class PcdEmulator
 
 	PcdEmulator(int station) { this.station = station; }
 
+	// MediaType has aliases (X1 = Register, ...): print the plain names
+	static string Name(MediaType t) { return new[] { "registers", "timers", "counters", "inputs", "outputs", "flags" }[(int)t]; }
+
 	static void Print(IRequestSource src, string what, params object[] args)
 	{
 		Console.WriteLine("{0:HH:mm:ss.fff} {1}: {2}", DateTime.Now, src, String.Format(what, args));
@@ -83,12 +86,12 @@ class PcdEmulator
 		{
 			var m = Media(words, type);
 			int[] r = Enumerable.Range(adr, n).Select(i => Get(m, i)).ToArray();
-			Print(s, "read {0} {1}..{2} -> {3}", type, adr, adr + n - 1, String.Join(" ", r));
+			Print(s, "read {0} {1}..{2} -> {3}", Name(type), adr, adr + n - 1, String.Join(" ", r));
 			return r;
 		};
 		c.OnWriteRTC = (a, s, type, adr, data) =>
 		{
-			Print(s, "write {0} {1}..{2} = {3}", type, adr, adr + data.Length - 1, String.Join(" ", data));
+			Print(s, "write {0} {1}..{2} = {3}", Name(type), adr, adr + data.Length - 1, String.Join(" ", data));
 			var m = Media(words, type);
 			for (int i = 0; i < data.Length; i++) m[adr + i] = data[i];
 		};
@@ -96,12 +99,12 @@ class PcdEmulator
 		{
 			var m = Media(bits, type);
 			var r = new BitArray(Enumerable.Range(adr, n).Select(i => Get(m, i)).ToArray());
-			Print(s, "read {0} {1}..{2} -> {3}", type, adr, adr + n - 1, String.Concat(r.Cast<bool>().Select(b => b ? "1" : "0")));
+			Print(s, "read {0} {1}..{2} -> {3}", Name(type), adr, adr + n - 1, String.Concat(r.Cast<bool>().Select(b => b ? "1" : "0")));
 			return r;
 		};
 		c.OnWriteOF = (a, s, type, adr, data) =>
 		{
-			Print(s, "write {0} {1}..{2} = {3}", type, adr, adr + data.Count - 1, String.Concat(data.Cast<bool>().Select(b => b ? "1" : "0")));
+			Print(s, "write {0} {1}..{2} = {3}", Name(type), adr, adr + data.Count - 1, String.Concat(data.Cast<bool>().Select(b => b ? "1" : "0")));
 			var m = Media(bits, type);
 			for (int i = 0; i < data.Count; i++) m[adr + i] = data[i];
 		};
