@@ -109,7 +109,7 @@ class Program
 				w = String.Concat(c.PcdRdIOF(type, address, int.Parse(a[1])).Cast<bool>().Take(int.Parse(a[1])).Select(b => b ? "1" : "0"));
 			else
 				w = String.Join(",", c.PcdRdRTC(type, address, int.Parse(a[1])));
-			Console.WriteLine("{0}{1} {2}: {3}", type, address, rw.Length > 1 ? "written" : "", w);
+			Console.WriteLine("{0}{1}{2}: {3}", type, address, rw.Length > 1 ? " written" : "", w);
 		}
 	}
 
