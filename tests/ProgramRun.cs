@@ -12,6 +12,10 @@ namespace ZALRIVO.Tests
 	[CollectionDefinition("Program", DisableParallelization = true)]
 	public class ProgramCollection { }
 
+	/// <summary>Windows Forms under Mono takes one UI thread at a time, so tests with windows run one at a time.</summary>
+	[CollectionDefinition("WinForms", DisableParallelization = true)]
+	public class WinFormsCollection { }
+
 	/// <summary>The program as its users start it: mono bin/ZALRIVO.Net.exe --name=value ...</summary>
 	public sealed class ProgramRun : IDisposable
 	{

@@ -10,6 +10,7 @@ using ZALRIVO.CS.SBMasterUtils.Interfaces;
 
 namespace ZALRIVO.Tests.SBMasterDlg
 {
+	[Collection("WinForms")]
 	public class SBMasterDlgTests : IDisposable
 	{
 		private readonly string dir = Path.Combine(Path.GetTempPath(), "sbmasterdlg-" + Guid.NewGuid().ToString("N"));

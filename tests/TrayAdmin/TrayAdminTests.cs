@@ -10,31 +10,14 @@ using ZALRIVO.CS.Core.Loader;
 
 namespace ZALRIVO.Tests.TrayAdmin
 {
+	[Collection("WinForms")]
 	public class TrayAdminTests
 	{
-		/// <summary>Runs each task on a UI thread with its own message loop and returns when it has run, as the GUI start does.</summary>
+		/// <summary>Runs each task at once on the calling thread, which plays the UI thread (Windows Forms
+		/// under Mono takes one UI thread per process, and the other window tests use the test thread).</summary>
 		private class UiRunner : ITaskRunner
 		{
-			public Control Ui;
-			public Thread Thread;
-
-			public UiRunner()
-			{
-				ManualResetEvent ready = new ManualResetEvent(false);
-				Thread = new Thread(delegate()
-				{
-					Ui = new Control();
-					Ui.CreateControl();
-					IntPtr h = Ui.Handle;
-					ready.Set();
-					Application.Run();
-				});
-				Thread.SetApartmentState(ApartmentState.STA);
-				Thread.Start();
-				ready.WaitOne();
-			}
-
-			public void RunTask(Task task) { Ui.Invoke(task); }
+			public void RunTask(Task task) { task(); }
 		}
 
 		[Fact]
@@ -74,8 +57,6 @@ namespace ZALRIVO.Tests.TrayAdmin
 			finally
 			{
 				Environment.SetEnvironmentVariable("PATH", path);
-				runner.Ui.BeginInvoke(new MethodInvoker(Application.ExitThread));
-				runner.Thread.Join();
 				File.Delete(urls);
 			}
 		}
