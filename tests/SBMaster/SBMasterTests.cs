@@ -11,6 +11,7 @@ using ZALRIVO.CS.SBMasterUtils;
 using ZALRIVO.CS.SBMasterUtils.ClientsServerComm;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 using ZALRIVO.CS.SBUtils;
+using ZALRIVO.CS.SB_PluginUtils;
 
 namespace ZALRIVO.Tests.SBMaster
 {
@@ -31,18 +32,6 @@ namespace ZALRIVO.Tests.SBMaster
 			thread.Start();
 		}
 
-		public static ushort Crc(IEnumerable<byte> bytes)
-		{
-			int crc = 0;
-			foreach (byte b in bytes)
-			{
-				crc ^= b << 8;
-				for (int i = 0; i < 8; i++)
-					crc = ((crc & 0x8000) != 0 ? (crc << 1) ^ 0x1021 : crc << 1) & 0xFFFF;
-			}
-			return (ushort)crc;
-		}
-
 		private void Run()
 		{
 			try
@@ -51,7 +40,7 @@ namespace ZALRIVO.Tests.SBMaster
 				{
 					IPEndPoint from = null;
 					byte[] d = udp.Receive(ref from);
-					if (d.Length < 13 || Crc(d) != 0 || d[8] != 0)
+					if (d.Length < 13 || PlgGlobals.SCCrcCalc(0, d, 0, d.Length) != 0 || d[8] != 0)
 						continue;
 					byte[] telegram = d.Skip(9).Take(d.Length - 11).ToArray();
 					lock (Telegrams) Telegrams.Add(telegram);
@@ -62,7 +51,7 @@ namespace ZALRIVO.Tests.SBMaster
 					int len = 8 + body.Length + 2;
 					reply.AddRange(new byte[] { (byte)(len >> 24), (byte)(len >> 16), (byte)(len >> 8), (byte)len, 1, 0, d[6], d[7] });
 					reply.AddRange(body);
-					ushort crc = Crc(reply);
+					ushort crc = PlgGlobals.SCCrcCalc(0, reply.ToArray(), 0, reply.Count);
 					reply.Add((byte)(crc >> 8));
 					reply.Add((byte)crc);
 					udp.Send(reply.ToArray(), reply.Count, from);

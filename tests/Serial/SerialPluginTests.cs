@@ -6,6 +6,7 @@ using ZALRIVO.CS.SBMaster_SerialPlugin;
 using ZALRIVO.CS.SBMasterUtils;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 using ZALRIVO.CS.SBUtils;
+using ZALRIVO.CS.SB_PluginUtils;
 using Xunit;
 
 namespace ZALRIVO.Tests.Serial
@@ -14,19 +15,6 @@ namespace ZALRIVO.Tests.Serial
 	// (Mono opens no pseudo-terminal as a SerialPort and raises no DataReceived).
 	public class SerialPluginTests
 	{
-		// S-Bus CRC-16: polynomial 0x1021, initial 0, over the bytes as they are on the wire
-		static ushort Crc(IEnumerable<byte> bytes)
-		{
-			int crc = 0;
-			foreach (byte b in bytes)
-			{
-				crc ^= b << 8;
-				for (int i = 0; i < 8; i++)
-					crc = ((crc & 0x8000) != 0 ? (crc << 1) ^ 0x1021 : crc << 1) & 0xFFFF;
-			}
-			return (ushort)crc;
-		}
-
 		// B5 00/C5 00, C5/C5 01
 		static void Stuff(List<byte> to, byte b)
 		{
@@ -39,7 +27,7 @@ namespace ZALRIVO.Tests.Serial
 		{
 			var wire = new List<byte> { 0xB5 };
 			foreach (byte b in atAndData) Stuff(wire, b);
-			ushort crc = Crc(wire);
+			ushort crc = PlgGlobals.SCCrcCalc(0, wire.ToArray(), 0, wire.Count);
 			Stuff(wire, (byte)(crc >> 8));
 			Stuff(wire, (byte)crc);
 			return wire;
@@ -70,7 +58,7 @@ namespace ZALRIVO.Tests.Serial
 			byte[] frame = ((IComm)comm).FormatTelegram(Request(DataMode.DM_Standard_DataMode, 4, 0x06, 0xB5, 0x00));
 			// station C5 and data B5 go out as C5 01 and C5 00
 			var body = new List<byte> { 0xB5, 0x00, 0xC5, 0x01, 0x06, 0xC5, 0x00, 0x00 };
-			ushort crc = Crc(body);
+			ushort crc = PlgGlobals.SCCrcCalc(0, body.ToArray(), 0, body.Count);
 			var expected = new List<byte>(body);
 			Stuff(expected, (byte)(crc >> 8));
 			Stuff(expected, (byte)crc);

@@ -10,6 +10,7 @@ using ZALRIVO.CS.SBMaster_UsbPlugin;
 using ZALRIVO.CS.SBMasterUtils;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 using ZALRIVO.CS.SBUtils;
+using ZALRIVO.CS.SB_PluginUtils;
 
 namespace ZALRIVO.Tests.Usb
 {
@@ -18,25 +19,13 @@ namespace ZALRIVO.Tests.Usb
 	// that exists instead of building one for the platform), and GARVANEXUsbDispatcher fed answer bytes.
 	public class UsbPluginTests
 	{
-		static ushort Crc(IEnumerable<byte> bytes)
-		{
-			int crc = 0;
-			foreach (byte b in bytes)
-			{
-				crc ^= b << 8;
-				for (int i = 0; i < 8; i++)
-					crc = ((crc & 0x8000) != 0 ? (crc << 1) ^ 0x1021 : crc << 1) & 0xFFFF;
-			}
-			return (ushort)crc;
-		}
-
 		// an Ether-S-Bus frame: size, version 1, protocol 0, sequence (big-endian), the body, CRC
 		static byte[] Frame(int seq, params byte[] body)
 		{
 			int len = 8 + body.Length + 2;
 			var f = new List<byte> { (byte)(len >> 24), (byte)(len >> 16), (byte)(len >> 8), (byte)len, 1, 0, (byte)(seq >> 8), (byte)seq };
 			f.AddRange(body);
-			ushort crc = Crc(f);
+			ushort crc = PlgGlobals.SCCrcCalc(0, f.ToArray(), 0, f.Count);
 			f.Add((byte)(crc >> 8));
 			f.Add((byte)crc);
 			return f.ToArray();
@@ -72,7 +61,7 @@ namespace ZALRIVO.Tests.Usb
 			public override void Write(byte[] buf, int count)
 			{
 				Assert.True(open);
-				Assert.Equal(0, Crc(buf.Take(count)));
+				Assert.Equal(0, PlgGlobals.SCCrcCalc(0, buf, 0, count));
 				byte[] t = buf.Skip(9).Take(count - 11).ToArray();
 				Telegrams.Add(t);
 				byte[] body = t.SequenceEqual(new byte[] { 0xFF, 0x1D }) ? (station < 0 ? null : new byte[] { 1, (byte)station }) : Reply(t);
