@@ -25,6 +25,19 @@ namespace ZALRIVO.CS.Core.Logger
         private const string SHORT_LOG_NAME = "Log";
         private const int LOG_BUFFER_LENGTH = 30;
         private const int THREAD_NAME_LENGTH = 6;
+        // aliases share their member's value: a type is named by the member declared first
+        private static readonly Dictionary<LogMessageType, string> logMsgTypeNames = FirstNames();
+
+        private static Dictionary<LogMessageType, string> FirstNames()
+        {
+            var names = new Dictionary<LogMessageType, string>();
+            foreach(FieldInfo f in typeof(LogMessageType).GetFields(BindingFlags.Public | BindingFlags.Static)) {
+                LogMessageType t = (LogMessageType)f.GetValue(null);
+                if(!names.ContainsKey(t))
+                    names.Add(t, f.Name);
+            }
+            return names;
+        }
 
         #region IWebConfigContentProvider implementation
         private WebConfigExtension[] settingsPageExts;
@@ -490,9 +503,9 @@ namespace ZALRIVO.CS.Core.Logger
             String threadName = thread.Name ?? thread.ManagedThreadId.ToString();
             if(threadName.Length>THREAD_NAME_LENGTH)
                 threadName = threadName.Substring(0, THREAD_NAME_LENGTH);
-            // aliases share their member's value: name the type by the member declared first
-            FieldInfo typeField = Array.Find(typeof(LogMessageType).GetFields(BindingFlags.Public | BindingFlags.Static), f => (LogMessageType)f.GetValue(null) == type);
-            string logMsgTypeName = typeField != null ? typeField.Name : type.ToString();
+            string logMsgTypeName;
+            if(!logMsgTypeNames.TryGetValue(type, out logMsgTypeName))
+                logMsgTypeName = type.ToString();
             if(logMsgTypeName.Length > 5)
                 logMsgTypeName = logMsgTypeName.Substring(0, 5);
             String timeString = time.ToString("yyyy'/'MM'/'dd'-'HH':'mm':'ss'.'ffff");
