@@ -104,6 +104,10 @@ namespace ZALRIVO.Stubs.WebConnect
 					case "GetAvailableSerialPorts":
 						reply = String.Join("\n", SerialPort.GetPortNames());
 						break;
+					case "settings.html":
+						request.Response.SendStringResponse("<!DOCTYPE html><title>WebConnect</title><p><a href=\"/~scs~/config/\">Setup</a></p>" +
+							"<h1>WebConnect (stand-in)</h1><p>" + stations.Count + " stations</p>", ".html");
+						return;
 					case "GetAvailableModems":
 					case "GetAvailableUsbStations":
 						reply = ""; // this machine has none

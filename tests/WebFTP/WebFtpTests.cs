@@ -6,15 +6,16 @@ using Xunit;
 
 namespace ZALRIVO.Tests.WebFTP
 {
-	/// <summary>The program with an FTP root, a user "bob" with rights on /pub and a user "eve" without.</summary>
+	/// <summary>The program on its default FTP root, the web pages folder that the build makes; a user "bob" with rights on /pub and a user "eve" without.</summary>
 	public sealed class WebFtpProgram : IDisposable
 	{
 		public const int Port = 18086;
-		public readonly string Root = Path.GetDirectoryName(ProgramRun.TempFile("x")) + "/";
+		public readonly string Root = Path.Combine(ProgramRun.Bin, "webpages") + "/";
 		public readonly ProgramRun Run;
 
 		public WebFtpProgram()
 		{
+			Assert.True(Directory.Exists(Root), Root + " is not made by the build");
 			Directory.CreateDirectory(Root + "pub/list/sub");
 			File.WriteAllText(Root + "pub/list/a.txt", "abc");
 			string accounts = "{\"accounts\":[{\"name\":\"admin\",\"password\":\"adm\"},{\"name\":\"eve\",\"password\":\"pw\"}," +
@@ -22,14 +23,16 @@ namespace ZALRIVO.Tests.WebFTP
 				"{\"Directory\":\"/pub\",\"CanBrowse\":true,\"CanPush\":true,\"CanGet\":true,\"CanDel\":true,\"CanMkDir\":true,\"CanRmDir\":true,\"Recursive\":true}]}}}]}";
 			string file = ProgramRun.TempFile("s.xml");
 			File.WriteAllText(file, "<scssettings version=\"1.0\"><components>" +
-				"<component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings cmdListenerPort=\"17586\"><components/></loader_settings></component>" +
-				"<component id=\"ZALRIVO.CS.WebFTPServer\"><webftpserver_settings useWebPageDirAsRoot=\"False\" rootDirectory=\"" + Root + "\"/></component>" +
 				"<component id=\"ZALRIVO.CS.Core.AccountManager\"><accountmanager_settings><![CDATA[" + accounts + "]]></accountmanager_settings></component>" +
 				"</components></scssettings>");
 			Run = new ProgramRun("--httpPort=" + Port, "--configFile=" + file);
 		}
 
-		public void Dispose() { Run.Dispose(); }
+		public void Dispose()
+		{
+			Run.Dispose();
+			Directory.Delete(Root + "pub", true);
+		}
 	}
 
 	[Collection("Program")]
@@ -127,6 +130,16 @@ namespace ZALRIVO.Tests.WebFTP
 		}
 
 		[Fact]
+		public void TheAccountPageListsThePrivilegesPage()
+		{
+			const string se = "/setup/comps/se/";
+			byte[] body;
+			Assert.Equal(200, Send(se + "ZALRIVO.CS.Core.AccountManager/GetPlugins", out body, auth: "admin:adm"));
+			Assert.Equal("[ { \"Id\": \"ZALRIVO.CS.WebFTPServer\" }]", Encoding.UTF8.GetString(body));
+			Assert.Equal(200, Send(se + "ZALRIVO.CS.WebFTPServer/privileges.html", out body, auth: "admin:adm"));
+		}
+
+		[Fact]
 		public void TheSettingsPageMovesTheRoot()
 		{
 			const string se = "/setup/comps/se/ZALRIVO.CS.WebFTPServer/";
@@ -143,7 +156,7 @@ namespace ZALRIVO.Tests.WebFTP
 			}
 			finally
 			{
-				Send(se + "SetWebFTPServerSettings?useWebPagesDirAsRoot=0&rootDir=" + Uri.EscapeDataString(p.Root), out body, auth: "admin:adm");
+				Send(se + "SetWebFTPServerSettings?useWebPagesDirAsRoot=1&rootDir=", out body, auth: "admin:adm");
 			}
 		}
 	}
