@@ -236,6 +236,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
               "CommManagerRun -> Format::Send block Error:{0}", lEx.Message);
             CExceptionData ceplg = new CExceptionData(lEx);
             m_CurrentRequest.Answer = ceplg.ToByteArray();
+            m_CurrentRequest.CommStatus = ceplg.m_ErrCode;
           }
           // No of retries
           m_RetryCnt++;

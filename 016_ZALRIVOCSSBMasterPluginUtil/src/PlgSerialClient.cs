@@ -251,7 +251,8 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
                 for (int i = 0; i < oPluginPortNames.Length; ++i)
                 {
                     string numOnly = oPluginPortNames[i].Substring(3, oPluginPortNames[i].Length - 3);
-                    int portNum = int.Parse(numOnly);
+                    // Mono names port n /dev/ttyS(n-1), as PcdOpenData.SerialPortName maps it back
+                    int portNum = oPluginPortNames[i].StartsWith("/dev/ttyS") ? int.Parse(oPluginPortNames[i].Substring(9)) + 1 : int.Parse(numOnly);
                     oPluginPorts[i] = portNum;
                 }
             }

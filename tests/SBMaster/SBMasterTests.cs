@@ -145,6 +145,18 @@ namespace ZALRIVO.Tests.SBMaster
 				int[] ids;
 				new CRequestDecoderEx(client.SendRequest(c, list)).pop(out ids);
 				Assert.Contains(1, ids);
+				// the serial plug-in (3) lists /dev/ttyS0 as port 1
+				IRequest ports = new CRequest(RequestType.DRV_SCMD, 0, 0, null);
+				builder = new CRequestBuilderEx(ports);
+				builder.push((short)SpecialCommands.GET_VENDOR_PORTS);
+				builder.push(3);
+				builder.update();
+				int id = 0;
+				int[] numbers;
+				CRequestDecoderEx d = new CRequestDecoderEx(client.SendRequest(c, ports));
+				d.pop(ref id);
+				d.pop(out numbers);
+				Assert.Equal(File.Exists("/dev/ttyS0"), numbers != null && numbers.Contains(1));
 
 				int conn = c.PcdConn;
 				c.PcdComClose(0);
@@ -170,6 +182,27 @@ namespace ZALRIVO.Tests.SBMaster
 					Assert.Equal(3, silent.Telegrams.Count);   // the open data's 3 tries
 					c.PcdComClose(0);
 				}
+			}
+			finally { client.Close(); }
+		}
+
+		[Fact]
+		public void ASendThatFailsGivesTheClientTheCause()
+		{
+			SBMasterProxyClient client = f.Client();
+			try
+			{
+				var open = new PcdOpenData();
+				open.InitTcpIp("no-such-host.invalid", 5050, 1);
+				SBMasterConnection c = client.GetConnection();
+				c.TransactionTimeout = 10000;
+				c.PcdComOpen(open, 0);
+				Assert.Contains("no-such-host.invalid", Assert.Throws<PcdException>(() => c.PcdRdRTC('R', 1, 2)).Message);
+				c.PcdComClose(0);
+				open.InitSerial(200, BaudRates.CBR_9600, 1);   // /dev/ttyS199
+				c.PcdComOpen(open, 0);
+				Assert.Contains("Cannot open port", Assert.Throws<PcdException>(() => c.PcdRdRTC('R', 1, 2)).Message);
+				c.PcdComClose(0);
 			}
 			finally { client.Close(); }
 		}
