@@ -49,8 +49,10 @@ namespace ZALRIVO.LibCgi {
             this.media = media;
             this.address = address;
             this.format = format;
-            if (media == MediaType.DB) this.element = countOrElement;
-            else this.count = countOrElement;
+            if (media == MediaType.DB) {
+                this.element = countOrElement;
+                this.single = true;
+            } else this.count = countOrElement;
         }
 
         public MediaType Media { get { return this.media; } }

@@ -99,7 +99,8 @@ namespace ZALRIVO.Stubs {
             }
         }
 
-        // start,size,filter,sort: the alarms in the list after alarm "start", in ID order
+        // start,size,filter,sort: the alarms of the list after alarm "start", in ID order; filter 0 (what
+        // PcdAlarmList passes) lists every alarm, one that is not on with zero times, 1 those gone, 2 those on or gone
         private string ListCurrent(ListState l, string args) {
             int[] a = ParseArgs(args, 4);
             if (a == null) return "-51";
@@ -107,7 +108,7 @@ namespace ZALRIVO.Stubs {
             int rows = 0;
             for (int i = a[0]; i < l.Alarms.Length; i++) {
                 AlarmState s = l.Alarms[i];
-                if (s.On == 0 || a[2] == 0 && s.Off != 0 || a[2] == 1 && s.Off == 0) continue;
+                if (a[2] == 1 && s.Off == 0 || a[2] == 2 && s.On == 0) continue;
                 if (a[1] > 0 && rows == a[1]) return sb.ToString();
                 sb.Append(i + 1).Append(';').Append(s.Counter).Append(';').Append(Hex(s.On)).Append(';').Append(Hex(s.Off)).Append(';').Append(s.Ack ? 1 : 0).Append(';').Append(s.HistId).Append("\r\n");
                 rows++;

@@ -35,11 +35,13 @@ namespace ZALRIVO.Tests.LibCgi {
                 c.WriteFlag(10, true);
                 c.WriteFlag(20, 4, new System.Collections.BitArray(new[] { true, false, true, true }));
                 c.WriteText(5, "hello world");
+                c.WriteDatablock(4000, 3, 77);
                 Assert.Equal(-1234, c.ReadRegisterInt(100));
                 Assert.Equal(2.5f, c.ReadRegisterFloat(101));
                 Assert.True(c.ReadFlagBinary(10));
                 Assert.Equal(13, c.ReadFlagInt(20, 4));
                 Assert.Equal("hello world", c.ReadText(5));
+                Assert.Equal(77, c.ReadDatablockInt(4000, 3));
 
                 IPdp[] pdps = { new Pdp(MediaType.Register, 100, Format.Decimal), new Pdp(MediaType.Flag, 10, Format.Binary) };
                 c.OrderValues(pdps, "list1");
@@ -123,21 +125,26 @@ namespace ZALRIVO.Tests.LibCgi {
         }
 
         [Fact]
-        public async Task AlarmList_KeepsEveryAlarmWhenThePcdListsFewerAndKeepsPolling() {
+        public async Task AlarmList_AnAlarmThatComesAndGoesStaysListedWithBothTimes() {
             using (PcdWebServer pcd = Pcd(true)) {
                 CgiPcdConnection c = Connect(pcd);
-                // L2 lists alarm 1 of 2 only: the constructor must end and still hold alarm 2
                 Task<PcdAlarmConnection> build = Task.Run(() => new PcdAlarmConnection(c));
                 Assert.True(await Task.WhenAny(build, Task.Delay(10000)) == build, "the alarm list constructor did not end");
-                PcdAlarmList l2 = (await build).GetPcdAlarmList("L2");
-                Assert.Equal(new ushort[] { 1, 2 }, l2.alarmCollection.Select(a => a.alarmID));
+                PcdAlarmList l1 = (await build).GetPcdAlarmList("L1");
+                Assert.Equal(new ushort[] { 1, 2, 3 }, l1.alarmCollection.Select(a => a.alarmID));
 
-                // a handler subscribed after the first poll tick still hears of a change the PCD makes
+                // a handler subscribed after the first poll tick still hears of each change the PCD makes
                 Thread.Sleep(1500);
-                ManualResetEventSlim changed = new ManualResetEventSlim();
-                l2.AlarmChanged += (s, e) => { if (e.alarm.alarmID == 2) changed.Set(); };
-                c.WriteValue(new Pdp(MediaType.Flag, 2101, Format.Binary), "1");
-                Assert.True(changed.Wait(5000), "no poll reported the new alarm");
+                AutoResetEvent changed = new AutoResetEvent(false);
+                l1.AlarmChanged += (s, e) => { if (e.alarm.alarmID == 2) changed.Set(); };
+                c.WriteValue(new Pdp(MediaType.Flag, 2001, Format.Binary), "1");
+                Assert.True(changed.WaitOne(5000), "no poll reported the alarm coming on");
+                Assert.NotEqual(0, l1.alarmCollection[1].histItem.timerOn);
+                Assert.Equal(0, l1.alarmCollection[1].histItem.timerOff);
+                c.WriteValue(new Pdp(MediaType.Flag, 2001, Format.Binary), "0");
+                Assert.True(changed.WaitOne(5000), "no poll reported the alarm going off");
+                Assert.NotEqual(0, l1.alarmCollection[1].histItem.timerOn);
+                Assert.NotEqual(0, l1.alarmCollection[1].histItem.timerOff);
             }
         }
     }

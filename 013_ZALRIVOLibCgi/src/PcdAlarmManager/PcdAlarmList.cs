@@ -182,9 +182,6 @@ namespace ZALRIVO.LibCgi.PcdAlarmManager
                 AlarmCurrent[] CgiAlarmsCurrent = m_PcdAlarmConnection.cgiPcdConnection.GetCurrentAlarms(m_listID, i, 0, 0, 0);
                 for (int n = 0; n < CgiAlarmsCurrent.Length; n++)
                 {
-                    // an alarm the PCD does not list (all left at its End row) is added empty, so a_Alarm[alarmID - 1] holds
-                    ushort upTo = CgiAlarmsCurrent[n].cgiResult ? (ushort)(CgiAlarmsCurrent[n].alarmID - 1) : m_nbrAlarm;
-                    while (i < upTo) { AlarmCurrent emptyAlarm = new AlarmCurrent(); emptyAlarm.alarmID = ++i; a_Alarm.Add(new Alarm(emptyAlarm, this)); }
                     if (CgiAlarmsCurrent[n].cgiResult)
                     {
                         Alarm NewAlarm = new Alarm(CgiAlarmsCurrent[n], this);
