@@ -338,7 +338,6 @@ namespace ZALRIVO.CS.SBMasterDlg
 				// BaseChannel holds the dialog type name (ch.Name), not the user's channel name;
 				// loading uses it to pick the type through GetDlgInstance.
 				Writer.WriteAttributeString("BaseChannel", ch.Name);
-				// Every channel writes its full data, whichever channel the caller has changed.
 				ch.SaveToFile(Writer);
 				Writer.WriteEndElement();
 			}

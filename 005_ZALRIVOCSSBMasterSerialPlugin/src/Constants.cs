@@ -19,7 +19,7 @@ namespace ZALRIVO.CS.SBMaster_SerialPlugin
         public const byte PCD_PROT_ACTION_SDM = 0x10;
         public const byte PCD_PROT_ACTION_RESET = 0xFF;
 
-        // data mode selector in the request flags' driver nibble (next to FD_BADSEQU..FD_NAKRESP); no caller sets it yet
+        // data mode selector in the request flags' driver nibble (next to FD_BADSEQU..FD_NAKRESP)
         public const RequestFlags PCD_REQ_DATAMODE_MASK = RequestFlags.FD_MASK;
         public const RequestFlags PCD_REQ_DATAMODE_DATA = (RequestFlags)(5ul << 28);
         public const RequestFlags PCD_REQ_DATAMODE_PROGRAM = (RequestFlags)(6ul << 28);

@@ -1,6 +1,7 @@
 using ZALRIVO.CS.SBUtils;
 using ZALRIVO.CS.SBMasterUtils.Interfaces;
 using ZALRIVO.CS.Core.Interfaces;
+using LoggerProxy = ZALRIVO.CS.Core.Interfaces.Logger;
 
 namespace ZALRIVO.CS.SBMasterUtils
 {
@@ -21,8 +22,8 @@ namespace ZALRIVO.CS.SBMasterUtils
         internal static byte[] PcdWebServer(ISBMasterConnection iISBMasterConnection, int RidNumber, int PackN, byte[] SrcData, out int AidNumber, out int ApackN)
         {
             RequestFlags lRF = Globals.m_RF;
-            iISBMasterConnection.SBMasterClient.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Info, "{0} pcdconn={1}", "PcdWebServerSComm", iISBMasterConnection.PcdConn);
-            iISBMasterConnection.SBMasterClient.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Debug, "RidNumber={0} PackN={1}", RidNumber, PackN);
+            iISBMasterConnection.SBMasterClient.Logger.Log(LoggerProxy.LogMessageType.Info, "{0} pcdconn={1}", "PcdWebServerSComm", iISBMasterConnection.PcdConn);
+            iISBMasterConnection.SBMasterClient.Logger.Log(LoggerProxy.LogMessageType.Debug, "RidNumber={0} PackN={1}", RidNumber, PackN);
 
             int SrcLen = (SrcData != null) ? SrcData.Length : 0;
             byte[] retData = new byte[0];
@@ -62,7 +63,7 @@ namespace ZALRIVO.CS.SBMasterUtils
 
             AidNumber = AidNum;
             ApackN = decodedApackN;
-            iISBMasterConnection.SBMasterClient.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Debug, "AidNumber={0} ApackN={1} DataSize={2}", AidNumber, ApackN, decodedSizeAux);
+            iISBMasterConnection.SBMasterClient.Logger.Log(LoggerProxy.LogMessageType.Debug, "AidNumber={0} ApackN={1} DataSize={2}", AidNumber, ApackN, decodedSizeAux);
 
             return retData;
         }
@@ -76,8 +77,8 @@ namespace ZALRIVO.CS.SBMasterUtils
         internal static IRequest BuildReq_PcdWebServerSComm(ISBMasterConnection iISBMasterConnection, int RidNumber, int PackN, byte[] SrcData)
         {
             RequestFlags lRF = Globals.m_RF;
-            iISBMasterConnection.SBMasterClient.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Info, "{0} pcdconn={1}", "PcdWebServerSComm", iISBMasterConnection.PcdConn);
-            iISBMasterConnection.SBMasterClient.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Debug, "RidNumber={0} PackN={1}", RidNumber, PackN);
+            iISBMasterConnection.SBMasterClient.Logger.Log(LoggerProxy.LogMessageType.Info, "{0} pcdconn={1}", "PcdWebServerSComm", iISBMasterConnection.PcdConn);
+            iISBMasterConnection.SBMasterClient.Logger.Log(LoggerProxy.LogMessageType.Debug, "RidNumber={0} PackN={1}", RidNumber, PackN);
 
             int SrcLen = (SrcData != null) ? SrcData.Length : 0;
 
@@ -125,7 +126,7 @@ namespace ZALRIVO.CS.SBMasterUtils
 
             AidNumber = decodedAidNumber;
             ApackN = decodedApackN;
-            iISBMasterConnection.SBMasterClient.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Debug, "AidNumber={0} ApackN={1} DataSize={2}", AidNumber, ApackN, decodedSizeAux);
+            iISBMasterConnection.SBMasterClient.Logger.Log(LoggerProxy.LogMessageType.Debug, "AidNumber={0} ApackN={1} DataSize={2}", AidNumber, ApackN, decodedSizeAux);
 
             return retData;
         }

@@ -76,8 +76,7 @@ namespace ZALRIVO.CS.TrayAdmin {
                 // Disposal runs through the same UI context runner that created adw.
                 loader.GetUIContextRunner().RunTask(
                    delegate {
-                       if( adw != null )
-                           adw.Dispose();
+                       adw.Dispose();
                    }
                 );
             } catch( Exception e ) {

@@ -58,7 +58,7 @@ namespace ZALRIVO.CS.WebFTPServer
                             {
                                 case -1: break;
                                 case 10: if (iBodyData.PeekChar() == 13) { iBodyData.Read(); }
-                                    if (builder.Length > 0 && CheckLWS(iBodyData)) // the blank line ending the headers folds nothing
+                                    if (builder.Length > 0 && CheckLWS(iBodyData)) // white space after a non-empty line continues it
                                     {
                                         builder.Append(' ');
                                         state = ELineParseState.overreadLWSP;
@@ -69,7 +69,7 @@ namespace ZALRIVO.CS.WebFTPServer
 
                                 case 13:
                                     if (iBodyData.PeekChar() == 10) { iBodyData.Read(); }
-                                    if (builder.Length > 0 && CheckLWS(iBodyData)) // the blank line ending the headers folds nothing
+                                    if (builder.Length > 0 && CheckLWS(iBodyData)) // white space after a non-empty line continues it
                                     {
                                         builder.Append(' ');
                                         state = ELineParseState.overreadLWSP;
@@ -171,7 +171,7 @@ namespace ZALRIVO.CS.WebFTPServer
 
                                 charCounter = 0;
                                 readUntilState = EReadUntilState.copying;
-                                goto case EReadUntilState.copying; // the byte that broke the match may start the boundary
+                                goto case EReadUntilState.copying; // the byte that ended the match is read as a new one
                             }
                         }
                         break;

@@ -18,9 +18,6 @@ namespace MiniHttpd
 {
 	public class HttpClient
 	{
-		private const int MaxHeaderBytes = 65536;
-		private const int IdleTimeout = 60000;
-
 		private readonly HttpServer server;
 		private readonly Socket socket;
 		private readonly NetworkStream stream;
@@ -34,7 +31,6 @@ namespace MiniHttpd
 		{
 			this.server = server;
 			this.socket = socket;
-			this.socket.ReceiveTimeout = IdleTimeout;
 			this.stream = new NetworkStream(socket, false);
 			IPEndPoint ep = (IPEndPoint)socket.RemoteEndPoint;
 			remoteAddress = ep.Address;
@@ -107,13 +103,9 @@ namespace MiniHttpd
 				return false;
 
 			HttpRequest request = new HttpRequest(this);
-			int headerBytes = requestLine.Length;
 			string line;
 			while ((line = ReadLine()) != null && line.Length > 0)
 			{
-				headerBytes += line.Length;
-				if (headerBytes > MaxHeaderBytes)
-					return Reject(request, "431");
 				int colon = line.IndexOf(':');
 				if (colon <= 0)
 					return Reject(request, "400");
@@ -148,16 +140,12 @@ namespace MiniHttpd
 			request.IfModifiedSince = ParseDate(request.Headers["If-Modified-Since"]);
 			request.IfUnmodifiedSince = ParseDate(request.Headers["If-Unmodified-Since"]);
 
-			if (request.Headers["Transfer-Encoding"] != null)
-				return Reject(request, "411");
 			long length = 0;
 			string lenStr = request.Headers["Content-Length"];
 			if (lenStr != null && (!long.TryParse(lenStr, NumberStyles.None, CultureInfo.InvariantCulture, out length)))
 				return Reject(request, "400");
 			if (length > server.MaxPostLength)
 				return Reject(request, "413");
-			if (length > 0 && string.Equals(request.Headers["Expect"], "100-continue", StringComparison.OrdinalIgnoreCase))
-				WriteRaw("HTTP/1.1 100 Continue\r\n\r\n");
 			MemoryStream body = new MemoryStream();
 			if (!ReadBody(body, length))
 				return false;
@@ -262,8 +250,6 @@ namespace MiniHttpd
 					return sb.ToString();
 				}
 				sb.Append((char)b);
-				if (sb.Length > MaxHeaderBytes)
-					return null;
 			}
 			return null;
 		}

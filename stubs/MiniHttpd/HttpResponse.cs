@@ -72,7 +72,7 @@ namespace MiniHttpd
 				return;
 			immediate = true;
 			SendHeaders(ContentLength, request.KeepAlive && ContentLength >= 0);
-			ResponseContent = new ChunkedStream(client.Stream, false);
+			ResponseContent = client.Stream;
 		}
 
 		/// <summary>Sends what the handler left; true when the connection stays open.</summary>
@@ -157,9 +157,6 @@ namespace MiniHttpd
 				sb.Append("Content-Length: ").Append(length).Append("\r\n");
 			else if (length == -1 && chunked)
 				sb.Append("Transfer-Encoding: chunked\r\n");
-			FileStream file = ResponseContent as FileStream;
-			if (file != null && !headers.Exists(h => string.Equals(h.Key, "Last-Modified", StringComparison.OrdinalIgnoreCase)))
-				sb.Append("Last-Modified: ").Append(File.GetLastWriteTimeUtc(file.Name).ToString("r", CultureInfo.InvariantCulture)).Append("\r\n");
 			foreach (KeyValuePair<string, string> h in headers)
 				sb.Append(h.Key).Append(": ").Append(h.Value).Append("\r\n");
 			sb.Append(keepAlive ? "Connection: keep-alive\r\n" : "Connection: close\r\n");
@@ -173,7 +170,6 @@ namespace MiniHttpd
 		{
 			switch (code)
 			{
-				case 100: return "Continue";
 				case 200: return "OK";
 				case 204: return "No Content";
 				case 301: return "Moved Permanently";
@@ -184,38 +180,27 @@ namespace MiniHttpd
 				case 403: return "Forbidden";
 				case 404: return "Not Found";
 				case 405: return "Method Not Allowed";
-				case 411: return "Length Required";
 				case 413: return "Payload Too Large";
-				case 431: return "Request Header Fields Too Large";
 				case 500: return "Internal Server Error";
 				case 503: return "Service Unavailable";
 				default: return "Status " + code;
 			}
 		}
 
-		/// <summary>Writes to the client, in HTTP chunks or as they come; closing it leaves the connection open.</summary>
+		/// <summary>Writes to the client in HTTP chunks; closing it leaves the connection open.</summary>
 		private class ChunkedStream : Stream
 		{
 			private readonly Stream inner;
-			private readonly bool chunks;
 
-			public ChunkedStream(Stream inner) : this(inner, true) { }
-
-			public ChunkedStream(Stream inner, bool chunks)
+			public ChunkedStream(Stream inner)
 			{
 				this.inner = inner;
-				this.chunks = chunks;
 			}
 
 			public override void Write(byte[] buffer, int offset, int count)
 			{
 				if (count == 0)
 					return;
-				if (!chunks)
-				{
-					inner.Write(buffer, offset, count);
-					return;
-				}
 				byte[] head = Encoding.ASCII.GetBytes(count.ToString("X", CultureInfo.InvariantCulture) + "\r\n");
 				inner.Write(head, 0, head.Length);
 				inner.Write(buffer, offset, count);

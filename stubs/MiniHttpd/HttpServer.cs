@@ -22,14 +22,12 @@ namespace MiniHttpd
 		private TcpListener listener;
 		private volatile bool running;
 		private readonly List<HttpClient> clients = new List<HttpClient>();
-		private readonly object logLock = new object();
 
 		public HttpServer(IPAddress localAddress, int port)
 		{
 			this.localAddress = localAddress;
 			this.port = port;
 			ServerName = "MiniHttpd";
-			Log = TextWriter.Null;
 			MaxPostLength = 4 * 1024 * 1024;
 		}
 
@@ -99,8 +97,6 @@ namespace MiniHttpd
 
 		internal void OnClientConnected(HttpClient client)
 		{
-			if (LogConnections)
-				WriteLog("connected " + client.RemoteAddress + ":" + client.RemotePort);
 			ClientEventHandler h = ClientConnected;
 			if (h != null)
 				h(this, new ClientEventArgs(client));
@@ -110,8 +106,6 @@ namespace MiniHttpd
 		{
 			lock (clients)
 				clients.Remove(client);
-			if (LogConnections)
-				WriteLog("disconnected " + client.RemoteAddress + ":" + client.RemotePort);
 			ClientEventHandler h = ClientDisconnected;
 			if (h != null)
 				h(this, new ClientEventArgs(client));
@@ -119,8 +113,6 @@ namespace MiniHttpd
 
 		internal void OnValidRequest(HttpClient client, HttpRequest request)
 		{
-			if (LogRequests)
-				WriteLog(request.Method + " " + request.Uri + " from " + client.RemoteAddress + ":" + client.RemotePort);
 			RequestEventHandler h = ValidRequestReceived;
 			if (h != null)
 				h(this, new RequestEventArgs(client, request));
@@ -128,20 +120,9 @@ namespace MiniHttpd
 
 		internal void OnInvalidRequest(HttpClient client, HttpRequest request)
 		{
-			if (LogRequests)
-				WriteLog("invalid request from " + client.RemoteAddress + ":" + client.RemotePort);
 			RequestEventHandler h = InvalidRequestReceived;
 			if (h != null)
 				h(this, new RequestEventArgs(client, request));
-		}
-
-		private void WriteLog(string line)
-		{
-			lock (logLock)
-			{
-				try { Log.WriteLine(DateTime.Now.ToString("s") + " " + line); }
-				catch (Exception) { }
-			}
 		}
 	}
 

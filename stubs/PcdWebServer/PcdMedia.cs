@@ -83,7 +83,7 @@ namespace ZALRIVO.Stubs {
 
         private string StatusString() {
             string state = this.plcState == "normal" ? "RUN" : this.plcState.ToUpperInvariant();
-            return "PCD3 1.10.16 " + state;
+            return "EMU 1.0 " + state;
         }
 
         private string ReadPdp(string tag) {

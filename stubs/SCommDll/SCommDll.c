@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the native communication driver SCommDll*.dll that 023 SCommNative's run-time
- * client imports (the 17 exports, same argument shapes, same PCD open data layout). Instead of
+ * client imports (the 18 exports, same argument shapes, same PCD open data layout). Instead of
  * reaching a PCD over a port it keeps one PCD's media in memory: registers, timers, counters,
  * inputs/outputs, flags, texts, DBs and a running clock, so that what is written is read back.
  * The PCD runs (status RUN) and has no program blocks. Connections are numbers handed out by

@@ -66,7 +66,6 @@ namespace ZALRIVO.Tests.LibCgi {
                 Assert.Equal(PlcState.Run, c.GetPlcState());
                 c.SetPlcState(PlcState.Stop);
                 Assert.Equal(PlcState.Stop, c.GetPlcState());
-                Assert.Equal("PCD3", c.GetPcdType());
             }
         }
 

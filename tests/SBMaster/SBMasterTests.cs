@@ -217,8 +217,8 @@ namespace ZALRIVO.Tests.SBMaster
 				f.Station.Answer = t => B(1, 'H');
 				Assert.Equal(PCDStatus.Halt, c.PcdRdStatus(2));
 				Assert.Equal(B(1, 22), f.Station.Last);             // read status of cpu 2
-				f.Station.Answer = t => new byte[] { 1 }.Concat(System.Text.Encoding.ASCII.GetBytes("PCD3M5540")).ToArray();
-				Assert.Equal("PCD3M5540", c.PcdRdVersion());
+				f.Station.Answer = t => new byte[] { 1 }.Concat(System.Text.Encoding.ASCII.GetBytes("EMU 1.0  ")).ToArray();
+				Assert.Equal("EMU 1.0  ", c.PcdRdVersion());
 				Assert.Equal(B(1, 32), f.Station.Last);
 				Assert.Throws<PcdException>(() => c.PcdRdStatus(8));
 				c.PcdComClose(0);

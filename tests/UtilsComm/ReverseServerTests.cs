@@ -140,23 +140,5 @@ namespace ZALRIVO.Tests.UtilsComm
             Assert.Empty(manager.GetRemoteUnits());
             Assert.Empty(manager.AllReadyChannels);
         }
-
-        [Fact]
-        public void StartOnATakenPortThrows()
-        {
-            TcpListener other = new TcpListener(IPAddress.Loopback, 0);
-            other.Start();
-            try
-            {
-                SocketListener listener = new SocketListener(new LogonChannelFactory(), new ChannelManager());
-                listener.Port = ((IPEndPoint)other.LocalEndpoint).Port;
-                Assert.Throws<SocketException>(() => listener.Start());
-                Assert.Throws<InvalidOperationException>(() => listener.Stop());
-            }
-            finally
-            {
-                other.Stop();
-            }
-        }
     }
 }

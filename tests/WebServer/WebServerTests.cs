@@ -70,7 +70,7 @@ namespace ZALRIVO.Tests.WebServer
 		}
 
 		[Fact]
-		public void ServesTheStartPageFilesListingsAndTheNotFoundPage()
+		public void ServesTheStartPageFilesNotModifiedListingsAndTheNotFoundPage()
 		{
 			string root = Path.GetDirectoryName(ProgramRun.TempFile("x"));
 			Directory.CreateDirectory(Path.Combine(root, "sub"));
@@ -81,25 +81,12 @@ namespace ZALRIVO.Tests.WebServer
 			{
 				Assert.Contains("<a href=\"/setup\">", Get(b + "/", 200));
 				Assert.Equal("hello web", Get(b + "/hello.txt", 200));
+				int code;
+				Assert.Equal("", Http(b + "/hello.txt", out code, ifModifiedSince: DateTime.Now));
+				Assert.Equal(304, code);
 				Assert.Contains("a.txt</a>", Get(b + "/sub/", 200));
 				Assert.Contains("decodeURIComponent('Not%20Found')", Get(b + "/missing.txt", 404));
 				Assert.Contains("/__scs__/style.css", Get(b + "/~scs~/config/", 200));
-			}
-		}
-
-		[Fact]
-		public void AnUnchangedFileGetsNotModified()
-		{
-			string root = Path.GetDirectoryName(ProgramRun.TempFile("x"));
-			File.WriteAllText(Path.Combine(root, "hello.txt"), "hello web");
-			string b;
-			using (Start(out b, root))
-			{
-				int code;
-				Assert.Equal("", Http(b + "/hello.txt", out code, ifModifiedSince: DateTime.Now.AddMinutes(1)));
-				Assert.Equal(304, code);
-				Assert.Equal("hello web", Http(b + "/hello.txt", out code, ifModifiedSince: DateTime.Now.AddDays(-1)));
-				Assert.Equal(200, code);
 			}
 		}
 

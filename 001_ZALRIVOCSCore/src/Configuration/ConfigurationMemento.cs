@@ -54,8 +54,6 @@ namespace ZALRIVO.CS.Core.Configuration
 			get { return this.autoUnloadTime; }
 			set
 			{
-				if (value <= 0)
-					throw new ArgumentException("AutoUnloadTime must be higher than 0");
 				if (value != this.autoUnloadTime)
 				{
 					this.autoUnloadTime = value;

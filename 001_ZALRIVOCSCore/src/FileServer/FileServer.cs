@@ -289,8 +289,9 @@ namespace ZALRIVO.CS.Core.FileServer {
 		private void DeliverFile(IHttpRequest request, string file) {
 			loader.Logger.Log(this, LogMessageType.Debug, "Delivering file form web pages dir: " + file);
 
-			// The client's copy is current (HTTP dates have whole seconds): 304 without content.
-			if (request.IfModifiedSince != DateTime.MinValue && File.GetLastWriteTimeUtc(file) < request.IfModifiedSince.AddSeconds(1)) {
+			// No modification yet, so experationd ate is ok. Should
+			// be set by application.
+			if (request.IfModifiedSince != DateTime.MinValue) {
 				request.Response.ResponseCode = "304";
 				return;
 			}

@@ -6,13 +6,11 @@ using ZALRIVO.CS.Core.Interfaces.FileServer;
 using ZALRIVO.CS.Core.Interfaces.Loader;
 using ZALRIVO.CS.Core.Interfaces.Logger;
 
-namespace ZALRIVO.CS.Core.FileServer
-{
+namespace ZALRIVO.CS.Core.FileServer {
 	/// <summary>
 	/// Settings of the file server: its web root and whether it lists directories.
 	/// </summary>
-	public class FileServerMemento : IMemento
-	{
+	public class FileServerMemento : IMemento {
 		private readonly ILoader loader;
 		private readonly FileServer server;
 		private readonly ILogSource logSrc;
@@ -22,8 +20,7 @@ namespace ZALRIVO.CS.Core.FileServer
 
 		public event WebPagesDirChangedHandler WebRootChanged;
 
-		public FileServerMemento(ILoader loader, FileServer comp, ILogSource src)
-		{
+		public FileServerMemento(ILoader loader, FileServer comp, ILogSource src) {
 			this.loader = loader;
 			this.server = comp;
 			this.logSrc = src;
@@ -32,8 +29,7 @@ namespace ZALRIVO.CS.Core.FileServer
 		}
 
 		#region IMemento Member
-		public void WriteToXmlDoc(XmlDocument doc)
-		{
+		public void WriteToXmlDoc(XmlDocument doc) {
 			XmlElement node = doc.CreateElement("fileserver_settings");
 			doc.AppendChild(node);
 
@@ -46,8 +42,7 @@ namespace ZALRIVO.CS.Core.FileServer
 			node.Attributes.Append(attr);
 		}
 
-		public void RestoreFormXmlDoc(XmlDocument doc)
-		{
+		public void RestoreFormXmlDoc(XmlDocument doc) {
 			if (doc.DocumentElement == null || doc.DocumentElement.Name != "fileserver_settings")
 				return;
 
@@ -55,14 +50,11 @@ namespace ZALRIVO.CS.Core.FileServer
 			if (attribute != null && attribute.Value.Length > 0)
 				this.webRoot = attribute.Value;
 
-			try
-			{
+			try {
 				attribute = (XmlAttribute)doc.DocumentElement.Attributes.GetNamedItem("allowDirectoryListing");
 				if (attribute != null)
 					this.allowDirectoryListing = Boolean.Parse(attribute.Value);
-			}
-			catch
-			{
+			} catch {
 				this.loader.Logger.Log(this.logSrc, LogMessageType.Warning, "Restoring settings: Found invalid allowDirectoryListing value. Using default.");
 			}
 		}
@@ -71,11 +63,9 @@ namespace ZALRIVO.CS.Core.FileServer
 		/// <summary>
 		/// The directory the files are served from; ends with a directory separator.
 		/// </summary>
-		public string WebRoot
-		{
+		public string WebRoot {
 			get { return this.webRoot; }
-			set
-			{
+			set {
 				if (value == this.webRoot)
 					return;
 				this.webRoot = value;
@@ -86,11 +76,9 @@ namespace ZALRIVO.CS.Core.FileServer
 			}
 		}
 
-		public bool AllowDirectoryListing
-		{
+		public bool AllowDirectoryListing {
 			get { return this.allowDirectoryListing; }
-			set
-			{
+			set {
 				if (value == this.allowDirectoryListing)
 					return;
 				this.allowDirectoryListing = value;

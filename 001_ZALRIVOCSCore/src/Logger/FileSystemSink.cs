@@ -122,7 +122,7 @@ namespace ZALRIVO.CS.Core.Logger
                         FileStream fs = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                         logFileWriter = new StreamWriter(fs);
                         logFileCharCount = 0;
-                        logger.Log((ILogSource)logger, LogMessageType.Info,
+                        logger.Log((ILogSource)logger, LogMessageType.Information,
                             "Created new log file {0}", logFile);
                     }
                     catch (Exception ex)
@@ -150,7 +150,7 @@ namespace ZALRIVO.CS.Core.Logger
                 FileStream fs = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                 logFileWriter = new StreamWriter(fs);
 
-                logger.Log((ILogSource)logger, LogMessageType.Info, "Created new log file {0}", logFile);
+                logger.Log((ILogSource)logger, LogMessageType.Information, "Created new log file {0}", logFile);
             }
             catch (Exception ex)
             {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Web;
 using ZALRIVO.CS.Core.Interfaces.AccountManager;
 using ZALRIVO.CS.Core.Interfaces.Component;
-using ZALRIVO.CS.Core.Interfaces.Loader;
 using ZALRIVO.CS.Core.Interfaces.WebServer;
 using ZALRIVO.CS.Utils.Data.Json;
 
@@ -54,14 +53,7 @@ namespace ZALRIVO.CS.Core.WebServer
 
         public JsonData GetAccountData(IComponent comp)
         {
-            IAccountManager am = AccountManager;
-            if (am == null)
-            {
-                JsonData empty = new JsonData();
-                empty.SetJsonType(JsonType.Object);
-                return empty;
-            }
-            return am.GetComponentData(Username, comp.Id);
+            return AccountManager.GetComponentData(Username, comp.Id);
         }
 
         public bool IsClientConnected { get { return realReq.Client.IsConnected; } }
@@ -109,11 +101,7 @@ namespace ZALRIVO.CS.Core.WebServer
 
         private static IAccountManager AccountManager
         {
-            get
-            {
-                ILoader loader = Loader.Loader.GetLoader();
-                return loader == null ? null : loader.GetComponentByInterface(typeof(IAccountManager)) as IAccountManager;
-            }
+            get { return Loader.Loader.GetLoader().GetComponentByInterface(typeof(IAccountManager)) as IAccountManager; }
         }
     }
 }

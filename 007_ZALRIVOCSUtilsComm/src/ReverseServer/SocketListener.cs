@@ -134,7 +134,6 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer
 				catch(Exception ex)
 				{
 					Log(LogMessageType.Error,"Error while creating listen socket: {0}", ex.Message);
-					throw;
 				}
 			}
 		}

@@ -1,6 +1,7 @@
 /*
- * The unmanaged-memory helpers the CE device finder and notification call: local heap blocks
- * and reads at a byte offset, over System.Runtime.InteropServices.Marshal.
+ * Stand-in for MarshalEx of the WinCEHelper library (no registry serves it): the unmanaged-memory
+ * helpers the CE device finder and notification call, local heap blocks and reads at a byte
+ * offset, over System.Runtime.InteropServices.Marshal. 018 compiles it in.
  */
 using System;
 using System.Runtime.InteropServices;
