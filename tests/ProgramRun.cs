@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -63,6 +64,16 @@ namespace ZALRIVO.Tests
 				byte[] req = Encoding.ASCII.GetBytes(cmd + "\n\n");
 				stream.Write(req, 0, req.Length);
 				return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
+			}
+		}
+
+		/// <summary>A port of 127.0.0.1 that nothing holds now: TCP, or UDP.</summary>
+		public static int FreePort(bool udp = false)
+		{
+			using (var s = new Socket(AddressFamily.InterNetwork, udp ? SocketType.Dgram : SocketType.Stream, udp ? ProtocolType.Udp : ProtocolType.Tcp))
+			{
+				s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+				return ((IPEndPoint)s.LocalEndPoint).Port;
 			}
 		}
 

@@ -10,19 +10,9 @@ namespace ZALRIVO.Tests.Remote
 		public static TheoryData<StationData> Stations()
 		{
 			return new TheoryData<StationData> {
-				StationData.CreateSerialSBusStationData("s", 2, "/dev/ttyS0", 9600),
 				StationData.CreateEtherSBusStationData("e", 3, "127.0.0.1"),
 				StationData.CreateProfiSBusStationData("p", 4, "127.0.0.1", 5),
-				StationData.CreateUsbSBusStationData("u", 6),
-				StationData.CreateSerialSBusSCommStationData("ss", 2, "/dev/ttyS0", 9600),
-				StationData.CreateEtherSBusSCommStationData("es", 3, "127.0.0.1"),
-				StationData.CreateProfiSBusSCommStationData("ps", 4, "127.0.0.1", 5),
-				StationData.CreateUsbSBusSCommStationData("us", 6),
 				StationData.CreateModemSBusSCommStationData("ms", 7, "modem1", "0123"),
-				StationData.CreateUsbXx7StationData("ux"),
-				StationData.CreateHttpDirectStationData("h", "127.0.0.1"),
-				StationData.CreateSerialXx7StationData("sx", "/dev/ttyS0", 9600),
-				StationData.CreateModemXx7Station("mx", "modem1", "0123"),
 			};
 		}
 

@@ -47,14 +47,8 @@ namespace ZALRIVO.Tests.SBMaster
 					byte[] body = Answer(telegram);
 					if (body == null)
 						continue;
-					var reply = new List<byte>();
-					int len = 8 + body.Length + 2;
-					reply.AddRange(new byte[] { (byte)(len >> 24), (byte)(len >> 16), (byte)(len >> 8), (byte)len, 1, 0, d[6], d[7] });
-					reply.AddRange(body);
-					ushort crc = PlgGlobals.SCCrcCalc(0, reply.ToArray(), 0, reply.Count);
-					reply.Add((byte)(crc >> 8));
-					reply.Add((byte)crc);
-					udp.Send(reply.ToArray(), reply.Count, from);
+					byte[] reply = EtherSBus.Frame(d[6] << 8 | d[7], body);
+					udp.Send(reply, reply.Length, from);
 				}
 			}
 			catch (Exception) { }   // closed
@@ -74,24 +68,15 @@ namespace ZALRIVO.Tests.SBMaster
 
 		public SBMasterFixture()
 		{
-			DriverPort = FreePort();
+			DriverPort = ProgramRun.FreePort();
 			string file = ProgramRun.TempFile("s.xml");
 			File.WriteAllText(file, "<scssettings version=\"1.0\"><components>" +
-				"<component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings cmdListenerPort=\"" + FreePort() + "\"><components /></loader_settings></component>" +
+				"<component id=\"ZALRIVO.CS.Core.Loader\"><loader_settings cmdListenerPort=\"" + ProgramRun.FreePort() + "\"><components /></loader_settings></component>" +
 				"<component id=\"ZALRIVO.CS.SBMasterDrv\">" +
 				"<sbmaster_drv_settings DriverIpAddress=\"127.0.0.1\" DriverPort=\"" + DriverPort + "\" PluginPath=\"SBMaster Plugins\" />" +
 				"</component></components></scssettings>");
 			Program = new ProgramRun("--configFile=" + file);
 			Program.WaitFor("Listening for remote clients started on socket: 127.0.0.1:" + DriverPort);
-		}
-
-		static int FreePort()
-		{
-			var l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
 		}
 
 		public SBMasterProxyClient Client()

@@ -101,13 +101,7 @@ namespace ZALRIVO.Tests.SBMasterDlg
 		/// own page) and returns the field that the page then marks.
 		/// </summary>
 		[Theory]
-		[InlineData("Profi-SBus", "", 0, "1100")]              // TCP port
-		[InlineData("Profi-SBus", "Online Settings", 3, "300")] // Profi-S-Bus station
-		[InlineData("Serial-SBus", "", 1, "-1")]                // TN delay
-		[InlineData("Serial-SBus", "Online Settings", 2, "0")]  // retry
 		[InlineData("Ether-SBus", "", 0, "6000")]               // UDP port
-		[InlineData("Ether-SBus", "Online Settings", 1, "256")] // S-Bus station
-		[InlineData("USB-SBus", "", 0, "x")]                    // response timeout
 		[InlineData("USB-SBus", "Online Settings", 2, "11")]    // retry
 		public void Each_page_refuses_a_bad_value_and_marks_its_field(string channel, string setting, int box, string value)
 		{

@@ -23,19 +23,10 @@ namespace ZALRIVO.Tests.SBSlave
 		public readonly int UdpPort;
 		private ushort sequence;
 
-		static int FreePort(SocketType type, ProtocolType protocol)
-		{
-			using (var s = new Socket(AddressFamily.InterNetwork, type, protocol))
-			{
-				s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-				return ((IPEndPoint)s.LocalEndPoint).Port;
-			}
-		}
-
 		public SBSlaveFixture()
 		{
-			int driverPort = FreePort(SocketType.Stream, ProtocolType.Tcp);
-			UdpPort = FreePort(SocketType.Dgram, ProtocolType.Udp);
+			int driverPort = ProgramRun.FreePort();
+			UdpPort = ProgramRun.FreePort(true);
 			string file = ProgramRun.TempFile("s.xml");
 			File.WriteAllText(file, "<scssettings version=\"1.0\"><components><component id=\"ZALRIVO.CS.SBSlaveDrv\">" +
 				"<sbSlave_drv_settings DriverIpAddress=\"127.0.0.1\" DriverPort=\"" + driverPort + "\" PluginPath=\"SBSlave Plugins\" />" +
@@ -53,18 +44,11 @@ namespace ZALRIVO.Tests.SBSlave
 		/// answer's attribute and data (after a CRC check), or null when none comes within a second.</summary>
 		public byte[] Request(int station, params int[] telegram)
 		{
-			var frame = new List<byte> { 0, 0, 0, 0, 1, 0, (byte)(++sequence >> 8), (byte)sequence, 0, (byte)station };
-			frame.AddRange(telegram.Select(b => (byte)b));
-			int len = frame.Count + 2;
-			frame[2] = (byte)(len >> 8);
-			frame[3] = (byte)len;
-			ushort crc = ZALRIVO.CS.SB_PluginUtils.PlgGlobals.SCCrcCalc(0, frame.ToArray(), 0, frame.Count);
-			frame.Add((byte)(crc >> 8));
-			frame.Add((byte)crc);
+			byte[] frame = EtherSBus.Frame(++sequence, new byte[] { 0, (byte)station }.Concat(telegram.Select(b => (byte)b)).ToArray());
 			using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
 			{
 				udp.Client.ReceiveTimeout = 1000;
-				udp.Send(frame.ToArray(), frame.Count, new IPEndPoint(IPAddress.Loopback, UdpPort));
+				udp.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, UdpPort));
 				try
 				{
 					IPEndPoint from = null;
@@ -107,6 +91,12 @@ namespace ZALRIVO.Tests.SBSlave
 			Assert.Null(f.Request(6, 20));                          // no one listens as station 6
 			Assert.Equal(NAK, f.Request(SBSlaveFixture.Station, 20, 0));   // wrong size
 			Assert.Equal(B(2, 0, 3), f.Request(SBSlaveFixture.Station, 99)); // unknown command: reduced NAK
+
+			// a second listener on the same station and port is refused; the first keeps it
+			var settings = new ConnectionSettings();
+			settings.InitTcpIp("127.0.0.1", f.UdpPort, new[] { SBSlaveFixture.Station });
+			Assert.Equal(ErrorCode.PCD_ADRESS_ALREADY_IN_USE, Assert.Throws<PcdException>(() => f.Client.GetConnection().StartListening(settings)).PcdErrCode);
+			Assert.Equal(B(1, 'H'), f.Request(SBSlaveFixture.Station, 22));
 		}
 
 		[Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -47,6 +49,27 @@ namespace ZALRIVO.Tests.SBUtils
 
 			frame[9] ^= 0x01;
 			Assert.NotEqual(0, PlgGlobals.SCCrcCalc(0, frame, 0, frame.Length));
+		}
+
+		[Fact]
+		public void RequestsCutIntoPiecesAreJoinedAgain()
+		{
+			// requests cross TCP between the clients and the drivers as one stream
+			var open = new CRequest(RequestType.ComOpen, 0, RequestFlags.F_NONE, new byte[] { 1, 2, 3 });
+			var read = new CRequest(RequestType.ePCD, 5, Globals.m_RF, new byte[] { 6, 3, 0, 100 });
+			read.TransacionID = 42;
+			byte[] stream = open.ToByteArray().Concat(read.ToByteArray()).ToArray();
+			var got = new List<CRequest>();
+			var factory = new PcdRequestFactory(got.Add, new LoggerProxy());
+			for (int i = 0; i < stream.Length; i += 7) // in pieces that cut through headers and data
+			{
+				byte[] piece = stream.Skip(i).Take(7).ToArray();
+				factory.add(piece, piece.Length);
+			}
+			Assert.Equal(2, got.Count);
+			Assert.True(open == got[0]);
+			Assert.True(read == got[1]);
+			Assert.Equal(42, got[1].TransacionID);
 		}
 	}
 }

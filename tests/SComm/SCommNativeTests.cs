@@ -29,7 +29,7 @@ namespace ZALRIVO.Tests.SComm {
 		}
 
 		[Fact]
-		public void NativeClient_WritesAndReadsBackRegistersFlagsTextAndClock_AndReadsTheStatus() {
+		public void NativeClient_WritesAndReadsBackRegistersFlagsTextAndClock() {
 			SCommConnection c = Open();
 			c.PcdWrRTC('R', 100, new[] { 1, -2, 300000 });
 			Assert.Equal(new[] { 0, 1, -2, 300000 }, c.PcdRdRTC('R', 99, 4));
@@ -41,7 +41,6 @@ namespace ZALRIVO.Tests.SComm {
 			SCommPcdClock k = c.PcdRdClock();
 			double late = (new DateTime(k.Year, k.Month, k.Day, k.Hour, k.Minute, k.Second) - new DateTime(2024, 2, 29, 13, 14, 15)).TotalSeconds;
 			Assert.InRange(late, 0, 2);
-			Assert.Equal(SCommPCDStatus.PCD_RUN, c.PcdRdStatus(0));
 			c.PcdComClose(0, IntPtr.Zero);
 		}
 

@@ -56,24 +56,18 @@ namespace ZALRIVO.Tests.Serial
 		{
 			var comm = new SerialComm();
 			byte[] frame = ((IComm)comm).FormatTelegram(Request(DataMode.DM_Standard_DataMode, 4, 0x06, 0xB5, 0x00));
-			// station C5 and data B5 go out as C5 01 and C5 00
-			var body = new List<byte> { 0xB5, 0x00, 0xC5, 0x01, 0x06, 0xC5, 0x00, 0x00 };
-			ushort crc = PlgGlobals.SCCrcCalc(0, body.ToArray(), 0, body.Count);
-			var expected = new List<byte>(body);
-			Stuff(expected, (byte)(crc >> 8));
-			Stuff(expected, (byte)crc);
-			Assert.Equal(expected.ToArray(), frame);
+			// station C5 and data B5 go out as C5 01 and C5 00; the CRC of the bytes before it is 4E1D
+			Assert.Equal(new byte[] { 0xB5, 0x00, 0xC5, 0x01, 0x06, 0xC5, 0x00, 0x00, 0x4E, 0x1D }, frame);
 		}
 
 		[Fact]
 		public void SecureDataModeWrapsTheFrameWithItsLengthAndASequenceSkippingB5AndC5()
 		{
 			var comm = new SerialComm();
-			byte[] inner = ((IComm)comm).FormatTelegram(Request(DataMode.DM_Standard_DataMode, 4, 0x06, 0x00));
 			var request = Request(DataMode.Secure, 4, 0x06, 0x00);
 			byte[] frame = ((IComm)comm).FormatTelegram(request);
-			Assert.Equal(new byte[] { 0xB5, 0x10, (byte)(inner.Length - 1), 0x01 }, new ArraySegment<byte>(frame, 0, 4));
-			Assert.Equal(inner, new ArraySegment<byte>(frame, 4, frame.Length - 4));
+			// B5 10, the data-mode frame's length less one, sequence 1, the data-mode frame (CRC 2ADA)
+			Assert.Equal(new byte[] { 0xB5, 0x10, 0x07, 0x01, 0xB5, 0x00, 0xC5, 0x01, 0x06, 0x00, 0x2A, 0xDA }, frame);
 			request.RetryCnt = 1; // a retry keeps the sequence
 			Assert.Equal(0x01, ((IComm)comm).FormatTelegram(request)[3]);
 			while (comm.GetSequence(false) < 0xB4) comm.GetSequence(true);

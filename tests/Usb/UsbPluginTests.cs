@@ -19,18 +19,6 @@ namespace ZALRIVO.Tests.Usb
 	// that exists instead of building one for the platform), and GARVANEXUsbDispatcher fed answer bytes.
 	public class UsbPluginTests
 	{
-		// an Ether-S-Bus frame: size, version 1, protocol 0, sequence (big-endian), the body, CRC
-		static byte[] Frame(int seq, params byte[] body)
-		{
-			int len = 8 + body.Length + 2;
-			var f = new List<byte> { (byte)(len >> 24), (byte)(len >> 16), (byte)(len >> 8), (byte)len, 1, 0, (byte)(seq >> 8), (byte)seq };
-			f.AddRange(body);
-			ushort crc = PlgGlobals.SCCrcCalc(0, f.ToArray(), 0, f.Count);
-			f.Add((byte)(crc >> 8));
-			f.Add((byte)crc);
-			return f.ToArray();
-		}
-
 		class DevName : IDeviceName
 		{
 			readonly string name;
@@ -65,7 +53,7 @@ namespace ZALRIVO.Tests.Usb
 				byte[] t = buf.Skip(9).Take(count - 11).ToArray();
 				Telegrams.Add(t);
 				byte[] body = t.SequenceEqual(new byte[] { 0xFF, 0x1D }) ? (station < 0 ? null : new byte[] { 1, (byte)station }) : Reply(t);
-				pending = body == null ? null : Frame(buf[6] << 8 | buf[7], body);
+				pending = body == null ? null : EtherSBus.Frame(buf[6] << 8 | buf[7], body);
 			}
 			public override int Read(byte[] buf, int count)
 			{
@@ -275,23 +263,23 @@ namespace ZALRIVO.Tests.Usb
 				var request = new PlgRequest(Open(1, ""), Telegram(RequestFlags.F_NONE, 2, 6, 0, 0, 7));
 
 				d.InitDispatcher(ref request, 2);
-				Assert.False(Feed(d, Frame(1, 1, 0xAB, 0xCD)));
+				Assert.False(Feed(d, EtherSBus.Frame(1, 1, 0xAB, 0xCD)));
 				Assert.Equal(0, request.CommStatus);
 				Assert.Equal(new byte[] { 0xAB, 0xCD }, request.Answer);
 
 				d.InitDispatcher(ref request, 2);
-				Assert.False(Feed(d, Frame(1, 2, 0, 0)));
+				Assert.False(Feed(d, EtherSBus.Frame(1, 2, 0, 0)));
 				Assert.Equal(11, request.CommStatus);   // ACK
 				Assert.Equal(new byte[] { 0 }, request.Answer);
 
 				d.InitDispatcher(ref request, 2);
-				Assert.Throws<PcdException>(() => Feed(d, Frame(1, 2, 0, 1)));
+				Assert.Throws<PcdException>(() => Feed(d, EtherSBus.Frame(1, 2, 0, 1)));
 				Assert.Equal(1, request.CommStatus);   // NAK: retried
 
 				// a request flagged FD_BADSEQU takes the answer under the next sequence
 				var flagged = new PlgRequest(Open(1, ""), Telegram(RequestFlags.FD_BADSEQU, 2, 6, 0, 0, 7));
 				d.InitDispatcher(ref flagged, 2);
-				Assert.False(Feed(d, Frame(2, 2, 0, 0)));
+				Assert.False(Feed(d, EtherSBus.Frame(2, 2, 0, 0)));
 				Assert.Equal(11, flagged.CommStatus);
 				((IComm)comm).Unload();
 			}
@@ -309,10 +297,10 @@ namespace ZALRIVO.Tests.Usb
 				var request = new PlgRequest(Open(1, ""), Telegram(RequestFlags.F_NONE, 2, 6, 0, 0, 7));
 
 				d.InitDispatcher(ref request, 2);
-				Assert.Throws<PcdException>(() => Feed(d, Frame(2, 1, 0xAB, 0xCD).Take(8).ToArray()));
+				Assert.Throws<PcdException>(() => Feed(d, EtherSBus.Frame(2, 1, 0xAB, 0xCD).Take(8).ToArray()));
 				Assert.Equal(2, request.CommStatus);
 
-				byte[] bad = Frame(1, 1, 0xAB, 0xCD);
+				byte[] bad = EtherSBus.Frame(1, 1, 0xAB, 0xCD);
 				bad[bad.Length - 1] ^= 1;
 				d.InitDispatcher(ref request, 2);
 				Assert.Throws<PcdException>(() => Feed(d, bad));

@@ -65,15 +65,6 @@ namespace ZALRIVO.Tests.UtilsComm
             }
         }
 
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static ChannelManager StartServer(int port)
         {
             ChannelManager manager = new ChannelManager();
@@ -108,7 +99,7 @@ namespace ZALRIVO.Tests.UtilsComm
         [Fact]
         public void UnitsConnectAreMatchedAndLent()
         {
-            int port = FreePort();
+            int port = ProgramRun.FreePort();
             ChannelManager manager = StartServer(port);
             Unit(port, "name=a\nserial=1\n\n");
             Unit(port, "name=b\n\n");
@@ -131,7 +122,7 @@ namespace ZALRIVO.Tests.UtilsComm
         [Fact]
         public void ChannelFailingTheValidatorIsClosedAndGivenToNoUnit()
         {
-            int port = FreePort();
+            int port = ProgramRun.FreePort();
             ChannelManager manager = StartServer(port);
             manager.ChannelValidator = new ChannelPropertyMatcher(new[,] { { "key", "secret" } });
             Socket intruder = Unit(port, "name=x\nkey=guess\n\n");

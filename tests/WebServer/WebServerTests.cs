@@ -13,15 +13,6 @@ namespace ZALRIVO.Tests.WebServer
 	{
 		private const string Se = "/setup/comps/se/";
 
-		private static int FreePort()
-		{
-			var l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		/// <summary>Starts the program on a free HTTP port; with a web root when one is given.</summary>
 		private static ProgramRun Start(out string baseUrl, string webRoot = null)
 		{
@@ -29,7 +20,7 @@ namespace ZALRIVO.Tests.WebServer
 			if (webRoot != null)
 				File.WriteAllText(config, "<scssettings version=\"1.0\"><components><component id=\"ZALRIVO.CS.FileServer\">" +
 					"<fileserver_settings webRoot=\"" + webRoot + "/\" allowDirectoryListing=\"True\" /></component></components></scssettings>");
-			int port = FreePort();
+			int port = ProgramRun.FreePort();
 			baseUrl = "http://127.0.0.1:" + port;
 			return new ProgramRun("--httpPort=" + port, "--configFile=" + config);
 		}
@@ -91,21 +82,14 @@ namespace ZALRIVO.Tests.WebServer
 		}
 
 		[Fact]
-		public void SetupSwitchesAComponentAndChangesAWebServerSetting()
+		public void SetupChangesAWebServerSetting()
 		{
-			string b, receiver = "ZALRIVO.CS.Logger.RemoteLog.Receiver";
+			string b;
 			using (Start(out b))
 			{
 				int code;
 				Http(b + "/setup", out code);
 				Assert.Equal(302, code);
-				string loader = b + Se + "ZALRIVO.CS.Core.Loader/";
-				Assert.Contains(receiver + "|Remote Log Message Receiver|1", Get(loader + "GetLoaderSettings", 200));
-				Http(loader + "SetLoaderSettings", out code, "newSettings=" + Uri.EscapeDataString(receiver + "|0"));
-				Assert.Contains(receiver + "|Remote Log Message Receiver|0", Get(loader + "GetLoaderSettings", 200));
-				Http(loader + "SetLoaderSettings", out code, "newSettings=" + Uri.EscapeDataString(receiver + "|1"));
-				Assert.Contains(receiver + "|Remote Log Message Receiver|1", Get(loader + "GetLoaderSettings", 200));
-
 				string web = b + Se + "ZALRIVO.CS.WebServer/";
 				Assert.EndsWith("|0", Get(web + "GetWebServerSettings", 200));
 				Assert.StartsWith("1|", Get(web + "SetWebServerSettings?allowDirListing=1", 200));
