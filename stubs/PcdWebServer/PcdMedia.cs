@@ -86,16 +86,24 @@ namespace ZALRIVO.Stubs {
             return "EMU 1.0 " + state;
         }
 
-        private string ReadPdp(string tag) {
+        // PDP,[count],<area>[address][[element]],<format>; false when the tag does not fit
+        private static bool ParseTag(string tag, out bool single, out int count, out string area, out string fmt, out bool hasAddr, out int addr, out int elem) {
             Match m = TagRx.Match(tag);
-            if (!m.Success) return SyntaxError;
-            bool single = m.Groups[1].Value.Length == 0;
-            int count = single ? 1 : int.Parse(m.Groups[1].Value);
-            string area = m.Groups[2].Value.ToUpperInvariant();
-            string fmt = m.Groups[5].Value.ToLowerInvariant();
-            bool hasAddr = m.Groups[3].Value.Length > 0;
-            int addr = hasAddr ? int.Parse(m.Groups[3].Value) : -1;
-            int elem = m.Groups[4].Success ? int.Parse(m.Groups[4].Value) : -1;
+            single = m.Groups[1].Value.Length == 0;
+            count = single ? 1 : int.Parse(m.Groups[1].Value);
+            area = m.Groups[2].Value.ToUpperInvariant();
+            fmt = m.Groups[5].Value.ToLowerInvariant();
+            hasAddr = m.Groups[3].Value.Length > 0;
+            addr = hasAddr ? int.Parse(m.Groups[3].Value) : -1;
+            elem = m.Groups[4].Success ? int.Parse(m.Groups[4].Value) : -1;
+            return m.Success;
+        }
+
+        private string ReadPdp(string tag) {
+            bool single, hasAddr;
+            int count, addr, elem;
+            string area, fmt;
+            if (!ParseTag(tag, out single, out count, out area, out fmt, out hasAddr, out addr, out elem)) return SyntaxError;
             switch (area) {
             case "STATUS":
                 if (hasAddr) return SyntaxError;
@@ -154,15 +162,10 @@ namespace ZALRIVO.Stubs {
 
         // returns null when written, else the PCD's error text
         private string WritePdp(string tag, string value) {
-            Match m = TagRx.Match(tag);
-            if (!m.Success) return SyntaxError;
-            bool single = m.Groups[1].Value.Length == 0;
-            int count = single ? 1 : int.Parse(m.Groups[1].Value);
-            string area = m.Groups[2].Value.ToUpperInvariant();
-            string fmt = m.Groups[5].Value.ToLowerInvariant();
-            bool hasAddr = m.Groups[3].Value.Length > 0;
-            int addr = hasAddr ? int.Parse(m.Groups[3].Value) : -1;
-            int elem = m.Groups[4].Success ? int.Parse(m.Groups[4].Value) : -1;
+            bool single, hasAddr;
+            int count, addr, elem;
+            string area, fmt;
+            if (!ParseTag(tag, out single, out count, out area, out fmt, out hasAddr, out addr, out elem)) return SyntaxError;
             string v = value.Trim();
             switch (area) {
             case "TEXT":
