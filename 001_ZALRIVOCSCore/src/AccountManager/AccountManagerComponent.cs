@@ -184,7 +184,7 @@ namespace ZALRIVO.CS.Core.AccountManager
 				String.Format(
 					"{{ \"settings\": {0}, \"msg\": \"{1}\", \"success\": {2} }}",
 					this.settings.GetJsonSettings(),
-					jsonMsg,
+					EscapeJson(jsonMsg),
 					jsonSuccess
 				);
 			request.Response.SendStringResponse(jsonResponse, ".json");
@@ -230,6 +230,28 @@ namespace ZALRIVO.CS.Core.AccountManager
 			// Add settings
 			this.settingsPageExts = new WebConfigExtension[]{new WebConfigExtension(ID, "Account Management", 2, this, false)};
 		} // InitExtensions()
+
+
+		private static string EscapeJson(string s)
+		{
+			StringBuilder sb = new StringBuilder();
+			foreach (char c in s ?? string.Empty)
+			{
+				if (c == '"' || c == '\\')
+				{
+					sb.Append('\\').Append(c);
+				}
+				else if (c < ' ')
+				{
+					sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "\\u{0:x4}", (int)c);
+				}
+				else
+				{
+					sb.Append(c);
+				}
+			}
+			return sb.ToString();
+		} // EscapeJson()
 
 
 		public void Log(LogMessageType lmt, string fmtMsg, params object[] objects)
