@@ -172,7 +172,7 @@ namespace ZALRIVO.CS.Core.AccountManager
 						}
 					}
 
-					string key = name.ToLower().Trim();
+					string key = name.ToLowerInvariant();
 					if (accountDict.ContainsKey(key))
 					{
 						throw new FormatException("User names have to be unique.");
