@@ -29,7 +29,7 @@ namespace ZALRIVO.CS.Core.Loader {
 			Id = idNode.Value;
 
 			XmlAttribute enaNode = (XmlAttribute)node.Attributes.GetNamedItem("enabled");
-			Enabled = bool.Parse(enaNode.Value);
+			Enabled = enaNode.Value == "1" || (enaNode.Value != "0" && bool.Parse(enaNode.Value));
 		}
 
 		public void AddToXmlNode(XmlDocument doc, XmlNode node) {
