@@ -161,9 +161,20 @@ namespace ZALRIVO.CS.Core.Loader
                         this.listener);
                 }
             }
-            catch
+            catch (Exception e)
             {
-                // things are messed up beyond comprehension. give up
+                // log the error and keep accepting further connections
+                this.loader.Logger.Log(this.loader, LogMessageType.Error | LogMessageType.IPC,
+                    "CommandListener, accepting connection failed: {0}", e.Message);
+                try
+                {
+                    lock (socketLock)
+                    {
+                        if (this.listener != null)
+                            this.listener.BeginAccept(new AsyncCallback(AcceptCallback), this.listener);
+                    }
+                }
+                catch (Exception) { }
             }
         }
 
@@ -173,13 +184,14 @@ namespace ZALRIVO.CS.Core.Loader
         /// <param name="ar">the async status</param>
         public void ReadCallback(IAsyncResult ar)
         {
+            Socket handler = null;
             try
             {
                 // Retrieve the state object and the handler socket
                 // from the asynchronous state object.
                 String content = String.Empty;
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
+                handler = state.workSocket;
 
                 // Read data from the client socket. 
                 int bytesRead = handler.EndReceive(ar);
@@ -211,10 +223,23 @@ namespace ZALRIVO.CS.Core.Loader
                         handler.BeginReceive(state.buffer, 0, 1024, 0, new AsyncCallback(ReadCallback), state);
                     }
                 }
+                else
+                {
+                    // the client closed the connection
+                    handler.Close();
+                }
             }
             catch
             {
                 // things are messed up beyond comprehension. give up
+                if (handler != null)
+                {
+                    try
+                    {
+                        handler.Close();
+                    }
+                    catch (Exception) { }
+                }
             }
         }
 
@@ -256,6 +281,7 @@ namespace ZALRIVO.CS.Core.Loader
             {
                 this.loader.Log(this.loader, LogMessageType.Debug | LogMessageType.IPC | LogMessageType.Error,
                              "CommandListener, Error, sending to {0} failed: {1}", handler.RemoteEndPoint, e.Message);
+                handler.Close();
             }
         }
 
