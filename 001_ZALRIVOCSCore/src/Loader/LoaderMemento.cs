@@ -125,7 +125,7 @@ namespace ZALRIVO.CS.Core.Loader
                 {
                     int temp = int.Parse(attrItem.Value);
                     // check if we got a invalid port number 
-                    if (temp < 0 || temp > 65536)
+                    if (temp < 0 || temp > 65535)
                         this.loader.Logger.Log(this.loader, LogMessageType.Warning,
                             "Restoring settings: Found invalid command listener port value ({0}). Using default.", temp);
                     else
@@ -153,6 +153,8 @@ namespace ZALRIVO.CS.Core.Loader
             }
 
             // read components
+            if (doc.DocumentElement.ChildNodes.Count == 0)
+                return;
             foreach (XmlNode compNode in doc.DocumentElement.ChildNodes[0].ChildNodes)
             {
                 // skip weird nodes
