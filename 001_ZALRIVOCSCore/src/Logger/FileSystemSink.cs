@@ -69,13 +69,13 @@ namespace ZALRIVO.CS.Core.Logger
                 {
                     try
                     {
+                        // reopen file stream and create a new writer
+                        string newLogFile = GetLogFileName();
+                        FileStream fs = new FileStream(newLogFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                         logFileWriter.Close();
                         logFileCharCount = 0;
-
-                        // reopen file stream and create a new writer
-                        logFile = GetLogFileName();
-                        FileStream fs = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                         logFileWriter = new StreamWriter(fs);
+                        logFile = newLogFile;
                     }
                     catch(Exception ex)
                     {
@@ -115,12 +115,12 @@ namespace ZALRIVO.CS.Core.Logger
                     try
                     {
                         TextWriter oldWriter = logFileWriter;
-                        logFileWriter = null;
-                        oldWriter.Close();
 
-                        logFile = GetLogFileName();
-                        FileStream fs = new FileStream(logFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                        string newLogFile = GetLogFileName();
+                        FileStream fs = new FileStream(newLogFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
                         logFileWriter = new StreamWriter(fs);
+                        logFile = newLogFile;
+                        oldWriter.Close();
                         logFileCharCount = 0;
                         logger.Log((ILogSource)logger, LogMessageType.Information,
                             "Created new log file {0}", logFile);
