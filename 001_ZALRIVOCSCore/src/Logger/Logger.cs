@@ -147,9 +147,12 @@ namespace ZALRIVO.CS.Core.Logger
             List<String> res = new List<String>();
             lock(logBufferLock) {
                 int i = 0;
-                if(logBuffer[(logBufferIdx+1)%LOG_BUFFER_LENGTH]!=null)
-                    i = (logBufferIdx+1)%LOG_BUFFER_LENGTH;
-                for(;i!=logBufferIdx; i++, i%=LOG_BUFFER_LENGTH) {
+                int count = logBufferIdx;
+                if(logBuffer[logBufferIdx]!=null) {
+                    i = logBufferIdx;
+                    count = LOG_BUFFER_LENGTH;
+                }
+                for(int n = 0; n < count; n++, i++, i%=LOG_BUFFER_LENGTH) {
                     res.Add(logBuffer[i]);
                 };
             }
@@ -225,23 +228,28 @@ namespace ZALRIVO.CS.Core.Logger
         {
             StringBuilder res = new StringBuilder();
             bool first = true;
-            foreach(ILogSink sink in runningSinks) {
-                if(first) {
-                    first = false;
-                } else {
-                    res.Append("\n");
+            logMutex.WaitOne();
+            try {
+                foreach(ILogSink sink in runningSinks) {
+                    if(first) {
+                        first = false;
+                    } else {
+                        res.Append("\n");
+                    }
+                    string stateInd = "1";
+                    res.AppendFormat(CultureInfo.InvariantCulture, "{0}|{1}|{2}", sink.Id, sink.DisplayName, stateInd);
                 }
-                string stateInd = "1";
-                res.AppendFormat(CultureInfo.InvariantCulture, "{0}|{1}|{2}", sink.Id, sink.DisplayName, stateInd);
-            }
-            foreach(ILogSink sink in stoppedSinks) {
-                if(first) {
-                    first = false;
-                } else {
-                    res.Append("\n");
+                foreach(ILogSink sink in stoppedSinks) {
+                    if(first) {
+                        first = false;
+                    } else {
+                        res.Append("\n");
+                    }
+                    string stateInd = "0";
+                    res.AppendFormat(CultureInfo.InvariantCulture, "{0}|{1}|{2}", sink.Id, sink.DisplayName, stateInd);
                 }
-                string stateInd = "0";
-                res.AppendFormat(CultureInfo.InvariantCulture, "{0}|{1}|{2}", sink.Id, sink.DisplayName, stateInd);
+            } finally {
+                logMutex.ReleaseMutex();
             }
             request.Response.SendStringResponse(res.ToString(), ".txt");
         }
@@ -250,15 +258,20 @@ namespace ZALRIVO.CS.Core.Logger
         {
             StringBuilder res = new StringBuilder();
             res.Append(settings.LoggingEnabled ? "1" : "0");
-            foreach(ILogSink sink in runningSinks) {
-                res.AppendFormat(CultureInfo.InvariantCulture,
-                                 "\n{0}|{1}|{2}", sink.Id, sink.DisplayName,
-                                 settings.IsSinkEnabled(sink) ? "1" : "0");
-            }
-            foreach(ILogSink sink in stoppedSinks) {
-                res.AppendFormat(CultureInfo.InvariantCulture,
-                                 "\n{0}|{1}|{2}", sink.Id, sink.DisplayName,
-                                 settings.IsSinkEnabled(sink) ? "1" : "0");
+            logMutex.WaitOne();
+            try {
+                foreach(ILogSink sink in runningSinks) {
+                    res.AppendFormat(CultureInfo.InvariantCulture,
+                                     "\n{0}|{1}|{2}", sink.Id, sink.DisplayName,
+                                     settings.IsSinkEnabled(sink) ? "1" : "0");
+                }
+                foreach(ILogSink sink in stoppedSinks) {
+                    res.AppendFormat(CultureInfo.InvariantCulture,
+                                     "\n{0}|{1}|{2}", sink.Id, sink.DisplayName,
+                                     settings.IsSinkEnabled(sink) ? "1" : "0");
+                }
+            } finally {
+                logMutex.ReleaseMutex();
             }
             request.Response.SendStringResponse(res.ToString(), ".txt");
         }
@@ -317,7 +330,7 @@ namespace ZALRIVO.CS.Core.Logger
             try {
                 sink = GetSinkById(beId);
             } catch {
-                loader.Logger.Log(this, LogMessageType.Error, "Received invalid request. Requested backend not running " + beId);
+                loader.Logger.Log(this, LogMessageType.Error, "Received invalid request. Requested backend not running {0}", beId);
                 throw new HttpRequestException("400");
             }
             StringBuilder b = new StringBuilder();
@@ -470,13 +483,18 @@ namespace ZALRIVO.CS.Core.Logger
         }
 
         private ILogSink GetSinkById(string id) {
-            foreach(ILogSink sink in runningSinks) {
-                if(sink.Id == id)
-                    return sink;
-            }
-            foreach(ILogSink sink in stoppedSinks) {
-                if(sink.Id == id)
-                    return sink;
+            logMutex.WaitOne();
+            try {
+                foreach(ILogSink sink in runningSinks) {
+                    if(sink.Id == id)
+                        return sink;
+                }
+                foreach(ILogSink sink in stoppedSinks) {
+                    if(sink.Id == id)
+                        return sink;
+                }
+            } finally {
+                logMutex.ReleaseMutex();
             }
             throw new InvalidOperationException("No log sink with id '" + id + " 'found.");
         }
@@ -536,17 +554,22 @@ namespace ZALRIVO.CS.Core.Logger
         private void StartSink(ILogSink sink) {
             string Id = sink.Id;
             Log(this, LogMessageType.Entry, "StartSink ({0})", Id);
-            if(stoppedSinks.Contains(sink)) {
-                stoppedSinks.Remove(sink);
-            }
+            logMutex.WaitOne();
             try {
-                sink.Start(settings, this, loader);
-                runningSinks.Add(sink);
-                Log(this, LogMessageType.Debug, "Sink '{0}' started sucessfully", sink.DisplayName);
-            } catch(Exception e) {
-                Log(this, LogMessageType.Error, "Can't start log sink " + Id + " Error: " + e.Message);
-                stoppedSinks.Add(sink);
-                settings.SetSinkEnabled(sink, false);
+                if(stoppedSinks.Contains(sink)) {
+                    stoppedSinks.Remove(sink);
+                }
+                try {
+                    sink.Start(settings, this, loader);
+                    runningSinks.Add(sink);
+                    Log(this, LogMessageType.Debug, "Sink '{0}' started sucessfully", sink.DisplayName);
+                } catch(Exception e) {
+                    Log(this, LogMessageType.Error, "Can't start log sink {0} Error: {1}", Id, e.Message);
+                    stoppedSinks.Add(sink);
+                    settings.SetSinkEnabled(sink, false);
+                }
+            } finally {
+                logMutex.ReleaseMutex();
             }
         }
 
@@ -558,17 +581,22 @@ namespace ZALRIVO.CS.Core.Logger
         private void StopSink(ILogSink sink) {
             string Id = sink.Id;
             Log(this, LogMessageType.Entry, "StopSink ({0})", Id);
-            if(runningSinks.Contains(sink)) {
-                runningSinks.Remove(sink);
-            }
+            logMutex.WaitOne();
             try {
-                sink.Stop();
-                Log(this, LogMessageType.Debug, "Sink '{0}' stopped sucessfully", sink.DisplayName);
-            } catch(Exception e) {
-                Log(this, LogMessageType.Error, "Can't stop log sink " + Id + " Error: " + e.Message);
+                if(runningSinks.Contains(sink)) {
+                    runningSinks.Remove(sink);
+                }
+                try {
+                    sink.Stop();
+                    Log(this, LogMessageType.Debug, "Sink '{0}' stopped sucessfully", sink.DisplayName);
+                } catch(Exception e) {
+                    Log(this, LogMessageType.Error, "Can't stop log sink {0} Error: {1}", Id, e.Message);
+                }
+                stoppedSinks.Add(sink);
+                settings.SetSinkEnabled(sink, false);
+            } finally {
+                logMutex.ReleaseMutex();
             }
-            stoppedSinks.Add(sink);
-            settings.SetSinkEnabled(sink, false);
         }
 
         /* 
