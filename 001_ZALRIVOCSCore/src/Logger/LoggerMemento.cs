@@ -73,7 +73,8 @@ namespace ZALRIVO.CS.Core.Logger
             this.comp = comp;
             this.sinkSettings = new Dictionary<string, SinkSettings>();
 
-            loader.Configuration.GetSettings(comp, this);
+            if (loader.Configuration != null)
+                loader.Configuration.GetSettings(comp, this);
         }
 
         /// <summary>
