@@ -31,6 +31,7 @@ namespace ZALRIVO.CS.Core.Logger.RemoteLog
         private UdpClient udpClient = null;
         private byte[] recvBuffer = null;
         private bool running = false;
+        private int? requestedPort = null;
 
         /// <summary>
         /// Standard constructor for IComponents.
@@ -48,6 +49,10 @@ namespace ZALRIVO.CS.Core.Logger.RemoteLog
 
             // read configuration
             settings = new RemoteLogReceiverMemento(loader, this, this);
+            if (loader.Configuration == null && requestedPort.HasValue)
+            {
+                settings.Port = requestedPort.Value;
+            }
             
             // start listener
             EndPoint iep = new IPEndPoint(settings.ListenerIpAddress, settings.Port);
@@ -125,18 +130,19 @@ namespace ZALRIVO.CS.Core.Logger.RemoteLog
         private void OnReceive(IAsyncResult ar)
         {
             // is socket lock enabled
-            if (socketMutex == null)
+            Mutex mutex = socketMutex;
+            if (mutex == null)
             {
                 return;
             }
 
             // acquire socket lock
-            socketMutex.WaitOne();
+            mutex.WaitOne();
 
             // should we run
             if (!running)
             {
-                socketMutex?.ReleaseMutex();
+                mutex.ReleaseMutex();
                 return;
             }
 
@@ -191,12 +197,12 @@ namespace ZALRIVO.CS.Core.Logger.RemoteLog
                 loader.Logger.Log(this, LogMessageType.Error,
                     "BeginReceive failed: {0}. Stopping remote log receiver.", ex.Message);
 
-                socketMutex.ReleaseMutex();
+                mutex.ReleaseMutex();
                 Stop();
                 return;
             }
 
-            socketMutex.ReleaseMutex();
+            mutex.ReleaseMutex();
         }
 
         #endregion
@@ -229,6 +235,7 @@ namespace ZALRIVO.CS.Core.Logger.RemoteLog
                 if (settings.Port != value)
                 {
                     settings.Port = value;
+                    requestedPort = value;
                     Stop();
                     Start(loader);
                 }
