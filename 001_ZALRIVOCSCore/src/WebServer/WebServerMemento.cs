@@ -43,7 +43,7 @@ namespace ZALRIVO.CS.Core.WebServer {
 
             // Write HTTP listening IP address.
             XmlAttribute attr = doc.CreateAttribute("httpListeningIpAddress");
-            attr.Value = this.ListeningIpAddress.ToString();
+            attr.Value = this.listeningIpAddress.ToString();
             webServerNode.Attributes.Append(attr);
 
             // Write port.
@@ -72,7 +72,7 @@ namespace ZALRIVO.CS.Core.WebServer {
                 XmlAttribute attribute = (XmlAttribute)doc.DocumentElement.Attributes.GetNamedItem("port");
                 if (attribute != null) {
                     int port = Int32.Parse(attribute.Value);
-                    if (port < 0 || port > UInt16.MaxValue + 1) {
+                    if (port < 0 || port > UInt16.MaxValue) {
                         this.loader.Logger.Log(this.logSrc, LogMessageType.Warning, "Restoring settings: Found invalid webserver port value ({0}). Using default.", port);
                     } else {
                         this.port = port;
