@@ -109,6 +109,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 			// menuItem4
 			// 
 			this.menuItem4.Text = "Add Channel";
+			this.menuItem4.Click += new System.EventHandler(this.btAddChannel_Click);
 			// 
 			// menuItem3
 			// 
@@ -286,6 +287,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 
 		private void btAddChannel_Click(object sender, EventArgs e)
 		{
+			SaveDialogData();
 			PluginListForm frm = new PluginListForm(this);
 			frm.ShowDialog();
 			string bname, name;
