@@ -353,21 +353,21 @@ namespace ZALRIVO.CS.SBMasterDlg
 				if(result != 1099)
 					return 0;
 			}
-			catch(FormatException){ return 0; }
+			catch(Exception){ return 0; }
 			try
 			{
 				result = int.Parse(Source);
 				if(result < 0 || result > 10000)	// Range 0..10000
 					return 1;
 			}
-			catch(FormatException){ return 1; }
+			catch(Exception){ return 1; }
 			try
 			{
 				result = int.Parse(Destination);
 				if(result < 0 || result > 10000)	// Range 0..10000
 					return 2;
 			}
-			catch(FormatException){ return 2; }
+			catch(Exception){ return 2; }
 
 			try
 			{
@@ -375,7 +375,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				if(result < 0 || result > 10000)	// Range 0..10000
 					return 3;
 			}
-			catch(FormatException){ return 3; }
+			catch(Exception){ return 3; }
 
 			foreach(onlinevalues ov in ovs)
 			{
@@ -386,14 +386,14 @@ namespace ZALRIVO.CS.SBMasterDlg
 					if(result < 0 || result > 6)	// Range 0..6
 						return 0;
 				}
-				catch(FormatException){ return 0; }
+				catch(Exception){ return 0; }
 				try
 				{
 					result = int.Parse(ov.SBusStation);
 					if(result < 0 || result > 255)	// Range 0..255
 						return 1;
 				}
-				catch(FormatException){ return 1; }
+				catch(Exception){ return 1; }
 
 				try
 				{
@@ -401,7 +401,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					if(result < 0 || result > 255)	// Range 0..255
 						return 3;
 				}
-				catch(FormatException){ return 3; }
+				catch(Exception){ return 3; }
 			}
 
 			return -1;
@@ -1008,14 +1008,14 @@ namespace ZALRIVO.CS.SBMasterDlg
 				if(result < 0 || result > 10000)	// Range 0..10000 ms
 					return 1;
 			}
-			catch(FormatException){ return 1; }
+			catch(Exception){ return 1; }
 			try
 			{
 				result = int.Parse(TNDelay);
 				if(result < 0 || result > 10000)	// Range 0..10000 ms
 					return 2;
 			}
-			catch(FormatException){ return 2; }
+			catch(Exception){ return 2; }
 
 			try
 			{
@@ -1023,7 +1023,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				if(result < 0 || result > 10000)	// Range 0..10000 ms
 					return 3;
 			}
-			catch(FormatException){ return 3; }
+			catch(Exception){ return 3; }
 
 			foreach(onlinevalues ov in ovs)
 			{
@@ -1034,14 +1034,14 @@ namespace ZALRIVO.CS.SBMasterDlg
 					if(result < 0 || result > 6)	// Range 0..6
 						return 0;
 				}
-				catch(FormatException){ return 0; }
+				catch(Exception){ return 0; }
 				try
 				{
 					result = int.Parse(ov.SBusStation);
 					if(result < 0 || result > 255)	// Range 0..255
 						return 1;
 				}
-				catch(FormatException){ return 1; }
+				catch(Exception){ return 1; }
 
 				try
 				{
@@ -1049,7 +1049,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					if(result < 1 || result > 10)	// Range 1..10
 						return 2;
 				}
-				catch(FormatException){ return 2; }
+				catch(Exception){ return 2; }
 			}
 
 			return -1;
