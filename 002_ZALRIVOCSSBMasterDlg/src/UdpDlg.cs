@@ -305,7 +305,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				temp = int.Parse(UDPPort);
 				if (temp!=5050) return 0; // badfield UDP port
 			}
-			catch (FormatException)
+			catch (Exception)
 			{
 				return 0; // badfield UDP port
 			}
@@ -315,7 +315,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				temp = int.Parse(TSDelay);
 				if (temp<0 || temp>10000) return 1;
 			}
-			catch (FormatException)
+			catch (Exception)
 			{
 				return 1;
 			}
@@ -325,7 +325,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				temp = int.Parse(TNDelay);
 				if (temp<0 || temp>10000) return 2;
 			}
-			catch (FormatException)
+			catch (Exception)
 			{
 				return 2;
 			}
@@ -335,7 +335,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				temp = int.Parse(Timeout);
 				if (temp<0 || temp>10000) return 3;
 			}
-			catch (FormatException)
+			catch (Exception)
 			{
 				return 3;
 			}
@@ -349,7 +349,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					temp = int.Parse(ov.CPUNumber);
 					if (temp<0 || temp>6) return 0;
 				}
-				catch (FormatException)
+				catch (Exception)
 				{
 					return 0;
 				}
@@ -359,7 +359,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					temp = int.Parse(ov.SBusStation);
 					if (temp<0 || temp>255) return 1;
 				}
-				catch (FormatException)
+				catch (Exception)
 				{
 					return 1;
 				}
@@ -369,7 +369,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					temp = int.Parse(ov.Retry);
 					if (temp<1 || temp>10) return 3;
 				}
-				catch (FormatException)
+				catch (Exception)
 				{
 					return 3;
 				}
