@@ -21,7 +21,7 @@ namespace ZALRIVO.CS.SBSlave_PluginUtil.ClientServerComm
 			mExpireTime = iExpireTime;
 		}
 		/// <summary>Ctor for async mode without expirey time</summary>
-		public PlgTransaction(ManualResetEvent iEvent) : this(iEvent, null, DateTime.Now)
+		public PlgTransaction(ManualResetEvent iEvent) : this(iEvent, null, DateTime.MaxValue)
 		{
 		}
 
