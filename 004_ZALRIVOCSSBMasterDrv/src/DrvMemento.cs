@@ -88,7 +88,8 @@ namespace ZALRIVO.CS.SBMasterDrv
                 if (m_DriverIpAddress == value)
                     return;
                 m_DriverIpAddress = value;
-                m_Configuration.SetSettings(m_Component, this);
+                if (m_Configuration != null)
+                    m_Configuration.SetSettings(m_Component, this);
             }
         }
 
@@ -100,7 +101,8 @@ namespace ZALRIVO.CS.SBMasterDrv
                 if (m_DriverPort == value)
                     return;
                 m_DriverPort = value;
-                m_Configuration.SetSettings(m_Component, this);
+                if (m_Configuration != null)
+                    m_Configuration.SetSettings(m_Component, this);
             }
         }
 
@@ -112,7 +114,8 @@ namespace ZALRIVO.CS.SBMasterDrv
                 if (m_PluginPath == value)
                     return;
                 m_PluginPath = value;
-                m_Configuration.SetSettings(m_Component, this);
+                if (m_Configuration != null)
+                    m_Configuration.SetSettings(m_Component, this);
             }
         }
         #endregion
