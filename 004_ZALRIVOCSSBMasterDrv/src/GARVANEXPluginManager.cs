@@ -51,7 +51,15 @@ namespace ZALRIVO.CS.SBMasterDrv
 
                     if (rvICommPlugin != null)
                     {
-                        rvICommPlugin.OpenPort(iPcdOpenData);
+                        try
+                        {
+                            rvICommPlugin.OpenPort(iPcdOpenData);
+                        }
+                        catch
+                        {
+                            rvICommPlugin.Unload();
+                            throw;
+                        }
 
                         m_pluginList.Add(
                             iPcdOpenData.Port,
@@ -180,6 +188,8 @@ namespace ZALRIVO.CS.SBMasterDrv
                 }
                 catch (Exception e)
                 {
+                    Globals.Logger.Log(Logger.LogMessageType.ltWarning,
+                       "GARVANEXPluginManager.GetPluginPorts: Plugin failed to enumerate ports! {0}", e.Message);
                 }
                 finally
                 {
@@ -248,8 +258,18 @@ namespace ZALRIVO.CS.SBMasterDrv
         {
             object iObject  = null;
 
-            System.Reflection.Assembly a =
-                System.Reflection.Assembly.LoadFrom(assemblyPath);
+            System.Reflection.Assembly a = null;
+            try
+            {
+                a = System.Reflection.Assembly.LoadFrom(assemblyPath);
+            }
+            catch (Exception e)
+            {
+                Globals.Logger.Log(Logger.LogMessageType.ltWarning,
+                        "GARVANEXPluginManager: Assembly load failed! {0}; Message:{1}",
+                        assemblyPath, e.Message);
+                return iObject;
+            }
 
             try
             {
