@@ -107,7 +107,7 @@ namespace ZALRIVO.CS.SBMasterDrv
             }
             catch
             {
-                Globals.Logger.Log(LogMessageType.Error, "Failed to listen for remote clients on socket: {0}", ipEndPoint.ToString());
+                Globals.Logger.Log(LogMessageType.Error, "Failed to listen for remote clients on socket: {0}", ipEndPoint != null ? ipEndPoint.ToString() : m_Settings.DriverPort.ToString());
             }
         }
 
@@ -183,8 +183,8 @@ namespace ZALRIVO.CS.SBMasterDrv
             {
                 try
                 { comClose(item); }
-                catch (Exception)
-                { }
+                catch (Exception e)
+                { Globals.Logger.Log(LogMessageType.Error, "{0} failed to close connection of unregistered client, error: {1}", "RemoveOpenPcdConnections", e.ToString()); }
             }
         }
 
