@@ -223,7 +223,7 @@ namespace ZALRIVO.CS.SBMaster_SerialPlugin
             }
             catch (Exception ex)
             {
-                Globals.Logger.Log(LogMessageType.Error, "{AckNak1Byte -> Error:{0}",ex.Message);
+                Globals.Logger.Log(LogMessageType.Error, "AckNak1Byte -> Error:{0}",ex.Message);
             }
             return true;
         }
