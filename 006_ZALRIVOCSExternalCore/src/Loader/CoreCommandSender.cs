@@ -57,6 +57,10 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 #endregion
 
                 stream = tcpc.GetStream();
+                if (timeout > 0)
+                {
+                    stream.ReadTimeout = timeout;
+                }
 
                 byte[] buf = System.Text.Encoding.ASCII.GetBytes(req + TERM_STRING);
                 stream.Write(buf, 0, buf.Length);
