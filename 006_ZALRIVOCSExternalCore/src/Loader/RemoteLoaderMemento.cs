@@ -117,7 +117,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (attr != null)
                 {
                     int tryVal = int.Parse(attr.Value);
-                    if (tryVal < 0 || tryVal > 65536)
+                    if (tryVal < 0 || tryVal > 65535)
                     {
                         // Invalid port value -> Fallback to default
                         loader.Logger.Log(
@@ -294,7 +294,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.commandPort != value)
                 {
                     this.commandPort = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get {
@@ -308,7 +308,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.coreHost != value)
                 {
                     this.coreHost = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get {
@@ -322,7 +322,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.coreStartupTimeout != value)
                 {
                     this.coreStartupTimeout = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get { return coreStartupTimeout; }
@@ -334,7 +334,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.coreCommandTimeout != value)
                 {
                     this.coreCommandTimeout = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get { return coreCommandTimeout; }
@@ -346,7 +346,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.corePath != value)
                 {
                     this.corePath = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get { return corePath; }
@@ -359,7 +359,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.coreArgs != value)
                 {
                     this.coreArgs = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get { return coreArgs; }
@@ -372,7 +372,7 @@ namespace ZALRIVO.CS.ExternalCore.Loader
                 if (this.startCore != value)
                 {
                     this.startCore = value;
-                    loader.Configuration.SetSettings(loader, this);
+                    if (loader.Configuration != null) loader.Configuration.SetSettings(loader, this);
                 }
             }
             get { return startCore; }
