@@ -499,7 +499,8 @@ namespace ZALRIVO.CS.Utils.Comm.HttpClient
                         // For example, "Content-Length: 0" finishes immediately, while no
                         // Content-Length leaves contentLength at -1 and reads until the connection
                         // closes.
-                        if ((contentLength == 0 && !chunked) || isResponseToHeadRequest)
+                        if ((contentLength == 0 && !chunked) || isResponseToHeadRequest ||
+                            statusCode == "204" || statusCode == "304" || statusCode[0] == '1')
                         {
                             // We're done
                             bodyData.IsBodyComplete = true;
@@ -559,15 +560,23 @@ namespace ZALRIVO.CS.Utils.Comm.HttpClient
                         string value = line.Substring(idx + 1);
 
                         // Add header or footer to the collection
-                        if (state == ResponseState.ReceivingHeader)
+                        try
                         {
-                            // The indexer replaces any earlier entry, so a repeated field name
-                            // keeps only its last value.
-                            headers[lastHeaderFooterName] = value;
+                            if (state == ResponseState.ReceivingHeader)
+                            {
+                                // The indexer replaces any earlier entry, so a repeated field name
+                                // keeps only its last value.
+                                headers[lastHeaderFooterName] = value;
+                            }
+                            else
+                            {
+                                footers[lastHeaderFooterName] = value;
+                            }
                         }
-                        else
+                        catch (ArgumentException)
                         {
-                            footers[lastHeaderFooterName] = value;
+                            HandleErrorUnLocked(new ProtocolViolationException("Invalid header/footer line."));
+                            return;
                         }
                     }
                 }
@@ -663,6 +672,11 @@ namespace ZALRIVO.CS.Utils.Comm.HttpClient
                             // line, bad digits or a value beyond Int32 throws and becomes an
                             // error, and a size of 0 starts the footer section.
                             chunkDataToRead = int.Parse(line, NumberStyles.HexNumber);
+                            if (chunkDataToRead < 0)
+                            {
+                                HandleErrorUnLocked(new ProtocolViolationException("Invalid chunk length."));
+                                return;
+                            }
                             chunkState = chunkDataToRead == 0 ? ChunkState.Footer : ChunkState.ChunkData;
                         }
                         catch
@@ -766,14 +780,14 @@ namespace ZALRIVO.CS.Utils.Comm.HttpClient
             bool first = true;
             string newEncoding = null;
 
-            // Splits on ';' and keeps every trimmed part except "chunked", joined with "; ". For
-            // example, "gzip; chunked" becomes "gzip", and "chunked" alone removes the header.
-            string[] parts = encStr.Split(';');
+            // Splits on ',' and keeps every trimmed part except "chunked" (any case), joined with ", ". For
+            // example, "gzip, chunked" becomes "gzip", and "chunked" alone removes the header.
+            string[] parts = encStr.Split(',');
             foreach (string part in parts)
             {
                 string trimmedPart = part.Trim();
 
-                if (trimmedPart == "chunked")
+                if (string.Compare(trimmedPart, "chunked", true, CultureInfo.InvariantCulture) == 0)
                 {
                     continue;
                 }
@@ -785,7 +799,7 @@ namespace ZALRIVO.CS.Utils.Comm.HttpClient
                 }
                 else
                 {
-                    newEncoding += "; " + trimmedPart;
+                    newEncoding += ", " + trimmedPart;
                 }
             }
 
