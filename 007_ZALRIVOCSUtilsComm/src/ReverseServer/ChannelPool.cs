@@ -32,16 +32,19 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
             channel.StateChanged += OnChannelStateChanged;
             // that means we were too slow we got an error exactly now
             // let's forget this channel
-            switch (channel.State) {
-                case ChannelState.Error:
-                case ChannelState.Closed:
+            lock (channels) {
+                // A channel that is already present is not stored or subscribed a second time.
+                if (channels.Contains(channel)) {
                     channel.StateChanged -= OnChannelStateChanged;
                     return;
-            }
-            lock (channels) {
-                // A channel that is already present is not stored a second time.
-                if (!channels.Contains(channel))
-                    channels.Add(channel);
+                }
+                switch (channel.State) {
+                    case ChannelState.Error:
+                    case ChannelState.Closed:
+                        channel.StateChanged -= OnChannelStateChanged;
+                        return;
+                }
+                channels.Add(channel);
             }
         }
 
@@ -60,8 +63,8 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
                 // The chooser sees a copy of the list, and choosing and removing happen under one
                 // lock, so two callers cannot take the same channel.
                 IChannel result = strategy.Choose(channels.ToArray());
-                if (result != null)
-                    channels.Remove(result);
+                if (result != null && channels.Remove(result))
+                    result.StateChanged -= OnChannelStateChanged;
                 return result;
             }
         }
