@@ -200,12 +200,15 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer
             }
 
             // Subscribing and then calling the handler with the current state means that a channel
-            // added while not Ready unsubscribes at once and sets the disconnect time, yet it
-            // still enters both pools.
+            // added while not Ready unsubscribes at once and sets the disconnect time; it enters
+            // only the pool of all channels.
             channel.StateChanged += new ChannelStateChangedHandler(ChannelStateChanged);
             ChannelStateChanged(channel, channel.State);
 
-            readyChannelPool.Add(channel);
+            if (channel.State == ChannelState.Ready)
+            {
+                readyChannelPool.Add(channel);
+            }
             allChannelPool.Add(channel);
 
             if (!firstChannelConnectTime.HasValue)
@@ -280,18 +283,20 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer
 
         public void ReturnChannel(IChannel channel)
         {
-            // A channel unknown to this unit is rejected only while it is Ready; one in another
-            // state passes this check.
-            if (!allChannelPool.Contains(channel) && channel.State == ChannelState.Ready)
+            // A channel unknown to this unit is rejected whatever its state.
+            if (!allChannelPool.Contains(channel))
             {
                 Log(LogMessageType.Error, "Trying to return a channel '{0}' that was never added to this unit.", channel);
                 throw new InvalidOperationException("Channel was not added to this unit by AddChannel().");
             }
 
             Log(LogMessageType.Trace, "ReturnChannel {0}. Total/Ready count: {1}/{2}.", channel, TotalChannelCount, ReadyChannelCount);
-            // The channel is cleared and put back into the ready pool whatever its current state.
+            // The channel is cleared and put back into the ready pool only while it is Ready.
             channel.IsInUse = false;
-            readyChannelPool.Add(channel);
+            if (channel.State == ChannelState.Ready)
+            {
+                readyChannelPool.Add(channel);
+            }
         }
 
         private void DefaultSettingsChanged(ChannelSettings channelSettings)
