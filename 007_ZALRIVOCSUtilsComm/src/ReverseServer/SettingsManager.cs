@@ -79,11 +79,11 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer {
                     }
                 if (!replaced)
                     specificSettings.Add(entry);
-                // Every managed channel these criteria accept receives the settings at once,
-                // whatever other entries hold.
+                // Every managed channel these criteria accept is updated at once with the
+                // settings of the earliest entry that accepts it.
                 IChannel[] chans = managedChannels.GetChannels(criteria);
                 foreach (IChannel c in chans)
-                    c.ApplySettings(settings);
+                    c.ApplySettings(GetSettingsForChannelUnlocked(c));
             }
         }
 
