@@ -134,6 +134,11 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer
 				catch(Exception ex)
 				{
 					Log(LogMessageType.Error,"Error while creating listen socket: {0}", ex.Message);
+					if (socket != null)
+					{
+						socket.Close();
+						socket = null;
+					}
 				}
 			}
 		}
@@ -201,6 +206,10 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer
 					}
 
 					Log(LogMessageType.Error, "Client '{0}' could not be added to channel manager: {1}", endpoint, ex.Message);
+					if (clientSocket != null)
+					{
+						clientSocket.Close();
+					}
 				}
 
 				// Wait for next client to connect.
