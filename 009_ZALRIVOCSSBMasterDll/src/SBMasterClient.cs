@@ -86,6 +86,7 @@ namespace ZALRIVO.CS.SBMasterDll
 				// the bare throw rethrows with the original stack trace, so construction fails.
 				m_Logger.Log(LogMessageType.Error, "Cannot connect to {0} {1}",
                                                         Globals.DrvIpPort(Settings.DriverIpAddress, Settings.DriverPort), ex.Message);
+				Dispose();
 				throw;
 			}
 		}
