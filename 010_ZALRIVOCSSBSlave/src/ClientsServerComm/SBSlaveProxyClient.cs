@@ -108,8 +108,9 @@ namespace ZALRIVO.CS.SBSlave.ClientsServerComm
 		/// <returns></returns>
 		protected virtual void OnConnectionClosed()
 		{
-			// Runs when the socket reports the link closed; it acts on the transaction list and
-			// leaves the open flag unchanged.
+			// Runs when the socket reports the link closed; it clears the open flag and closes
+			// the transaction list.
+			m_ServerConnectionOpen	= false;
 			m_TransactionList.CloseAllTransactions();
 		}
 
