@@ -531,7 +531,7 @@ namespace ZALRIVO.CS.SBSlave
 			decoder.pop(ref txtNumber);
 			decoder.pop(ref offset);
 
-			if (byteCount > 255)
+			if (byteCount > 254)
 				return PcdUtils.CreateNakResponse(iRequest);
 			IRequest iResp;
 			try
@@ -610,7 +610,7 @@ namespace ZALRIVO.CS.SBSlave
 			decoder.pop(ref txtNumber);
 			decoder.pop(ref offset);
 
-			if (byteCount < 4 || byteCount > 131)
+			if (byteCount < 4 || byteCount > 131 || iRequest.DataSize < byteCount + 3)
 				return PcdUtils.CreateNakResponse(iRequest);
 
 			byte dataSize = (byte)(byteCount - 3);
@@ -766,7 +766,7 @@ namespace ZALRIVO.CS.SBSlave
 			decoder.pop(ref dbNumber);
 			decoder.pop(ref offset);
 
-			if (byteCount < 7 || byteCount > 131)
+			if (byteCount < 7 || byteCount > 131 || iRequest.DataSize < byteCount + 3)
 				return PcdUtils.CreateNakResponse(iRequest);
 
 			byte cntWords = (byte)((byteCount - 3) / 4);
