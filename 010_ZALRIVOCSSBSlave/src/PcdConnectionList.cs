@@ -53,7 +53,7 @@ namespace ZALRIVO.CS.SBSlave
                     p.PcdConn = position;
                     m_pcdConnList.Add(position, p);
                 }
-                m_nextIndex = position + 1;
+                m_nextIndex = (position >= m_maxIndex) ? 1 : position + 1;
             }
 
             return position;
