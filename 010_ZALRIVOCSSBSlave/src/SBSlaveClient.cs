@@ -47,7 +47,7 @@ namespace ZALRIVO.CS.SBSlave
                 m_SBSlaveClient = null;
                 m_Settings = null;
                 m_Logger = null;
-                m_RemoteLoader.Stop();
+                if (null != m_RemoteLoader) m_RemoteLoader.Stop();
                 m_RemoteLoader = null;
                 disposed = true;          //mark object has been disposed
             }
@@ -116,6 +116,8 @@ namespace ZALRIVO.CS.SBSlave
                 // proxy.
                 m_Logger.Log(LogMessageType.Info, "Cannot connect to {0} {1}",
                     Globals.DrvIpPort(m_Settings.DriverIpAddress, m_Settings.DriverPort), exc.Message);
+                m_RemoteLoader.Stop();
+                m_RemoteLoader = null;
                 throw;
             }
         }
