@@ -89,12 +89,21 @@ namespace ZALRIVO.CS.SBSlave
             // Create socket
             m_Listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
                 ProtocolType.Tcp);
-            // port may be used in TIME_WAIT state of TCP
-            m_Listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-            // Bind socket to local endpoint
-            m_Listener.Bind(iIPEndPoint);
-            // Listen for the port to open up
-            m_Listener.Listen(10);
+            try
+            {
+                // port may be used in TIME_WAIT state of TCP
+                m_Listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+                // Bind socket to local endpoint
+                m_Listener.Bind(iIPEndPoint);
+                // Listen for the port to open up
+                m_Listener.Listen(10);
+            }
+            catch
+            {
+                m_Listener.Close();
+                m_Listener = null;
+                throw;
+            }
 
             // Listen for the first connection to be made
             m_Listener.BeginAccept(
@@ -138,7 +147,7 @@ namespace ZALRIVO.CS.SBSlave
             // Accept sucessful
             if (!error)
             {
-                // Errors while setting up the new client are only logged, so one bad connection
+                // Errors while setting up the new client are logged and the socket closed, so one bad connection
                 // does not stop the listener from accepting further ones.
                 try
                 {
@@ -158,10 +167,19 @@ namespace ZALRIVO.CS.SBSlave
                 {
                     Globals.Logger.Log(LogMessageType.Error,
                         "SBSlaveConnectionListerner.AcceptEventHandler: Error while creating SBSlaveStubClient: {0}", exc.Message);
+                    newSocket.Close();
                 }
 
                 // Listen for another connection
-                serverSocket.BeginAccept(new AsyncCallback(AcceptEventHandler), serverSocket);
+                try
+                {
+                    serverSocket.BeginAccept(new AsyncCallback(AcceptEventHandler), serverSocket);
+                }
+                catch (Exception)
+                {
+                    if (null != m_OnTerminate)
+                        m_OnTerminate(this);
+                }
             }
             // accept fails
             else if (null != m_OnTerminate)
