@@ -92,7 +92,15 @@ namespace ZALRIVO.CS.SBUtils
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      unchecked
+      {
+        int hash = m_ExceptionType;
+        hash = hash * 31 + ( m_Function == null ? 0 : m_Function.GetHashCode() );
+        hash = hash * 31 + m_ErrCode;
+        hash = hash * 31 + ( m_Msg == null ? 0 : m_Msg.GetHashCode() );
+        hash = hash * 31 + ( m_BaseMsg == null ? 0 : m_BaseMsg.GetHashCode() );
+        return hash;
+      }
     }
 
     public short m_ExceptionType;
