@@ -387,7 +387,7 @@ namespace ZALRIVO.CS.SBUtils
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return m_size ^ (m_command << 16) ^ m_sbusaddress ^ (m_rxCount << 8) ^ m_pcdConn ^ m_flags;
         }
 
         public override string ToString()
@@ -1047,7 +1047,7 @@ namespace ZALRIVO.CS.SBUtils
 
         public void pop(out String oString)
         {
-            oString = null;
+            oString = String.Empty;
             int lSize = 0;
             base.pop(ref lSize);
             pop(ref oString, lSize);
