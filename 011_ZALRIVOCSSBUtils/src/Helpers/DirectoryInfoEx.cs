@@ -23,7 +23,7 @@ namespace ZALRIVO.CS.SBUtils.Helpers
 
         protected void Copy(string dir)
         {
-            string DirPath = dir.Replace(this.m_SourcePath, m_DestinationPath);
+            string DirPath = m_DestinationPath + dir.Substring(this.m_SourcePath.Length);
             DirectoryInfo instance = new DirectoryInfo(DirPath);
 
             if (!instance.Exists)
@@ -31,7 +31,7 @@ namespace ZALRIVO.CS.SBUtils.Helpers
 
             foreach (string file in Directory.GetFiles(dir))
             {
-                string DestinationFilePath = file.Replace(this.m_SourcePath, m_DestinationPath);
+                string DestinationFilePath = m_DestinationPath + file.Substring(this.m_SourcePath.Length);
                 File.Copy(file, DestinationFilePath);
             }
             foreach (string subdir in Directory.GetDirectories(dir))
