@@ -57,7 +57,7 @@ namespace ZALRIVO.CS.SBUtils
       }
       try
       {
-        m_ConnectionSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, 1);
+        m_ConnectionSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, 1);
       }
       catch
       {
@@ -92,7 +92,15 @@ namespace ZALRIVO.CS.SBUtils
       }
       // Connect blocks and throws on failure, so the constructor fails instead of returning an
       // unconnected object.
-      m_ConnectionSocket.Connect( iRemoteEndPoint );
+      try
+      {
+        m_ConnectionSocket.Connect( iRemoteEndPoint );
+      }
+      catch
+      {
+        m_ConnectionSocket.Close();
+        throw;
+      }
       m_OnDataReceived = iOnDataReceived;
       m_OnConnectionClosed = iOnConnectionClosed;
 
@@ -136,7 +144,7 @@ namespace ZALRIVO.CS.SBUtils
 
     /// <summary>
     /// m_Closed is set even when shutdown throws, so a second Close does nothing. The closed
-    /// callback runs inside the lock, and only if both shutdown and close succeed.
+    /// callback runs inside the lock, and only if close succeeds, even when shutdown fails.
     /// </summary>
     public void Close()
     {
@@ -147,6 +155,12 @@ namespace ZALRIVO.CS.SBUtils
           try
           {
             m_ConnectionSocket.Shutdown( System.Net.Sockets.SocketShutdown.Both );
+          }
+          catch( Exception )
+          {
+          }
+          try
+          {
             m_ConnectionSocket.Close();
             FireOnConnectionClosed();
           }
@@ -177,6 +191,7 @@ namespace ZALRIVO.CS.SBUtils
       }
       catch( Exception )
       {
+        Close();
       }
     }
 
