@@ -2,7 +2,7 @@
  * Hands out integer IDs for open request transactions and stores them in a hashtable, so that a
  * later answer can be matched by ID, attached, and signalled to the waiting thread. Looking up an
  * unknown ID throws ETransactionNotOpen, and running out of free IDs throws EListFull. All public
- * operations except Clear lock the table.
+ * operations lock the table.
  */
 using System;
 using System.Collections;
@@ -64,13 +64,16 @@ namespace ZALRIVO.CS.SBUtils
     }
 
     /// <summary>
-    /// Resets the counter so that IDs restart at 1; unlike the other public members, it takes no
+    /// Resets the counter so that IDs restart at 1; like the other public members, it takes the
     /// lock.
     /// </summary>
     public virtual void Clear()
     {
-      mTransactionID_Counter = TRANSACTIONID_COUNTER_INIT;
-      mTransactions.Clear();
+      lock ( mTransactions )
+      {
+        mTransactionID_Counter = TRANSACTIONID_COUNTER_INIT;
+        mTransactions.Clear();
+      }
     }
 
     public virtual int AddTransaction( ITransaction iTransaction )
