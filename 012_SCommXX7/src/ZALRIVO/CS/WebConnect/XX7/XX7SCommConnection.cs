@@ -220,9 +220,11 @@ namespace ZALRIVO.CS.WebConnect.XX7
 				TEvtType evtType = (TEvtType) evtTypeNum;
 				TReason_Codes reason = (TReason_Codes) Reason;
 				wc.Log (LogMessageType.Debug, "xx7: <- Event: Type:{0} Reason: {1}, Id: {2}, data: {3}", evtType, reason, id, dataObj);
-				if (id != xx7conn)
+				if (id != xx7conn) {
 					wc.Log (LogMessageType.Debug, "xx7: x- Ignoring cause of id (curr: {4}) missmatch: Event: Type:{0} Reason: {1}, Id: {2}, data: {3}",
 						evtType, reason, id, dataObj, xx7conn);
+					return 1;
+				}
 				switch (reason) {
 				case TReason_Codes.NFY_DATA_SENT:
 					if (waitingForDataSent) {
