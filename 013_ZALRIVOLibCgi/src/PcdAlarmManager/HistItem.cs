@@ -246,6 +246,7 @@ namespace ZALRIVO.LibCgi.PcdAlarmManager
       {
          if (!this.m_Disposing)
          {
+            this.m_Disposing = true;
             this.GetAlarm();
             OnDisposed(EventArgs.Empty);
             this.m_PcdAlarmList = null;
