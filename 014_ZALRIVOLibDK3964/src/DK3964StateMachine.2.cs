@@ -39,6 +39,7 @@ namespace ZALRIVO.LibDK3964
 		private MemoryStream recvBuffer;
 
 		private Timer timer;
+		private int timerGeneration;
 		private byte bcc;
 
         Mutex stateMutex = new Mutex();
@@ -135,6 +136,7 @@ namespace ZALRIVO.LibDK3964
 
 		public void Dispose()
 		{
+			StopTimer();
 			if (port != null)
 			{
 				port.DataReceived -= new DataReceivedHandler(this.OnDataReceived);
@@ -671,6 +673,12 @@ namespace ZALRIVO.LibDK3964
 				byte expBCC = bcc;
 
 				StopTimer();
+				if (evnt.Timeout)
+				{
+					RecvSendNAKState();
+					FireErrorEvent("Timeout while receiving data.");
+					return;
+				}
 				bcc ^= evnt.DataByte;
 
 				if (bcc != 0)
@@ -770,8 +778,9 @@ namespace ZALRIVO.LibDK3964
                     stateMutex.WaitOne();
                     Dispatch(evnt);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    ResetAfterError(ex);
                 }
                 finally
                 {
@@ -792,12 +801,22 @@ namespace ZALRIVO.LibDK3964
 			DKStateMachineEvent evnt = new DKStateMachineEvent();
 			evnt.Timeout = true;
 			
+			stateMutex.WaitOne();
 			try
 			{
+				if ((int)o != timerGeneration)
+				{
+					return;
+				}
 				Dispatch(evnt);
 			}
-			catch
+			catch (Exception ex)
 			{
+				ResetAfterError(ex);
+			}
+			finally
+			{
+				stateMutex.ReleaseMutex();
 			}
 		}
 
@@ -807,16 +826,28 @@ namespace ZALRIVO.LibDK3964
 
 		private void StartTimer(int msec)
 		{
-			timer = new Timer(new TimerCallback(this.OnTimeout), null, msec, Timeout.Infinite);
+			StopTimer();
+			timer = new Timer(new TimerCallback(this.OnTimeout), Interlocked.Increment(ref timerGeneration), msec, Timeout.Infinite);
 		}
 
 		private void StopTimer()
 		{
+			Interlocked.Increment(ref timerGeneration);
 			if (timer != null)
 			{
 				timer.Dispose();
 				timer = null;
 			}
+		}
+
+		private void ResetAfterError(Exception ex)
+		{
+			StopTimer();
+			Dispatch = idleStateDelegate;
+			stxSent = false;
+			sending = false;
+			receiving = false;
+			FireErrorEvent("State machine error: " + ex.Message);
 		}
 
 		private void FireDataReceivedEvent(byte[] data)
