@@ -39,6 +39,7 @@ namespace ZALRIVO.LibDK3964
 		private MemoryStream recvBuffer;
 
 		private Timer timer;
+		private int timerGeneration = 0;
 		private byte bcc;
 
         Mutex stateMutex = new Mutex();
@@ -137,8 +138,12 @@ namespace ZALRIVO.LibDK3964
 		{
 			if (port != null)
 			{
+				stateMutex.WaitOne();
+				StopTimer();
 				port.DataReceived -= new DataReceivedHandler(this.OnDataReceived);
 				port = null;
+				stateMutex.ReleaseMutex();
+				stateMutex.Close();
 			}
 		}
 
@@ -672,6 +677,14 @@ namespace ZALRIVO.LibDK3964
 				byte expBCC = bcc;
 
 				StopTimer();
+
+				if (evnt.Timeout)
+				{
+					RecvSendNAKState();
+					FireErrorEvent("Timeout while receiving data.");
+					return;
+				}
+
 				bcc ^= evnt.DataByte;
 
 				if (bcc != 0)
@@ -773,8 +786,13 @@ namespace ZALRIVO.LibDK3964
 					stateMutex.WaitOne();
 					Dispatch(evnt);
 				}
-				catch
+				catch (Exception ex)
 				{
+					StopTimer();
+					Dispatch = idleStateDelegate;
+					sending = false;
+					receiving = false;
+					FireErrorEvent(ex.Message);
 				}
 				finally
 				{
@@ -793,13 +811,29 @@ namespace ZALRIVO.LibDK3964
 		{
 			DKStateMachineEvent evnt = new DKStateMachineEvent();
 			evnt.Timeout = true;
-			
+
 			try
 			{
-				Dispatch(evnt);
+				stateMutex.WaitOne();
+			}
+			catch (ObjectDisposedException)
+			{
+				return;
+			}
+
+			try
+			{
+				if (timer != null && (int)o == timerGeneration)
+				{
+					Dispatch(evnt);
+				}
 			}
 			catch
 			{
+			}
+			finally
+			{
+				stateMutex.ReleaseMutex();
 			}
 		}
 
@@ -809,7 +843,7 @@ namespace ZALRIVO.LibDK3964
 
 		private void StartTimer(int msec)
 		{
-			timer = new Timer(new TimerCallback(this.OnTimeout), null, msec, Timeout.Infinite);
+			timer = new Timer(new TimerCallback(this.OnTimeout), ++timerGeneration, msec, Timeout.Infinite);
 		}
 
 		private void StopTimer()
