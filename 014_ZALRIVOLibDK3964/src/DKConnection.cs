@@ -122,11 +122,14 @@ namespace ZALRIVO.LibDK3964
 
 		public void Close()
 		{
-			dkStateMachine.DataReceived -= new DKDataEventHandler(dkStateMachine_DataReceived);
-			dkStateMachine.Error -= new DKErrorEventHandler(dkStateMachine_Error);
-			dkStateMachine.Progress -= new DKProgressEventHandler(dkStateMachine_Progress);
+			if (dkStateMachine != null)
+			{
+				dkStateMachine.DataReceived -= new DKDataEventHandler(dkStateMachine_DataReceived);
+				dkStateMachine.Error -= new DKErrorEventHandler(dkStateMachine_Error);
+				dkStateMachine.Progress -= new DKProgressEventHandler(dkStateMachine_Progress);
 
-			dkStateMachine = null;
+				dkStateMachine = null;
+			}
 
             try
             {
