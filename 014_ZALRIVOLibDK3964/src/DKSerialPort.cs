@@ -19,7 +19,7 @@ namespace ZALRIVO.LibDK3964
 			this.port = new SerialPort( name );
 			this.port.RtsEnable = true;
 			this.port.ErrorReceived += new SerialErrorReceivedEventHandler( port_ErrorReceived );
-			this.port.BaudRate = 19200; // force baudrate
+			this.port.BaudRate = baudrate;
 			this.port.Handshake = handShake;
 			this.port.StopBits = stopBits;
 			this.port.Parity = parity;
@@ -99,6 +99,7 @@ namespace ZALRIVO.LibDK3964
 				}
 				catch
 				{
+					throw;
 				}
 			}
 		}
