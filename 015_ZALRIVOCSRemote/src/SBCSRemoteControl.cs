@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Reflection;
@@ -109,7 +110,11 @@ namespace ZALRIVO.CS.Remote
             {
                 return 0;
             }
-            return -1;
+            int c = String.CompareOrdinal(name, ruple.name);
+            if (c == 0) c = String.CompareOrdinal(group, ruple.group);
+            if (c == 0) c = connType.CompareTo(ruple.connType);
+            if (c == 0) c = channel.CompareTo(ruple.channel);
+            return c;
         }
     }
 
@@ -598,10 +603,17 @@ namespace ZALRIVO.CS.Remote
             if (!string.IsNullOrEmpty(Password))
             {
                 url.Append("admin:");
-                url.Append(Password);
+                url.Append(EscapeQueryComponent(Password));
                 url.Append("@");
             }
-            url.Append(Host);
+            if (Host.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                url.Append("[" + Host + "]");
+            }
+            else
+            {
+                url.Append(Host);
+            }
             if (Port != 80)
             {
                 url.Append(":");
@@ -620,6 +632,10 @@ namespace ZALRIVO.CS.Remote
                 }
             }
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url.ToString());
+            if (!string.IsNullOrEmpty(Password))
+            {
+                request.Credentials = new NetworkCredential("admin", Password);
+            }
             if (postQuery != null)
             {
                 StringBuilder sb = new StringBuilder();
@@ -636,6 +652,7 @@ namespace ZALRIVO.CS.Remote
                 request.ContentType = "application/x-www-form-urlencoded";
                 Stream s = request.GetRequestStream();
                 s.Write(postData,0,postData.Length);
+                s.Close();
             }
 
             WebResponse response = request.GetResponse();
@@ -661,7 +678,7 @@ namespace ZALRIVO.CS.Remote
             {
                 if (rows[i] != null)
                 {
-                    String[] vals = rows[i].Split('=');
+                    String[] vals = rows[i].Split(new char[] { '=' }, 2);
                     if (vals.Length == 2)
                     {
                         if (vals[0] != null && vals[1] != null)
