@@ -116,9 +116,10 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
         // Checks invoked from Plugin on Dispose call.
         Terminate = true;
 
-        if (m_CurrentRequest != null)
+        PlgRequest lRequest = m_CurrentRequest;
+        if (lRequest != null)
         {
-          m_CurrentRequest.SetReady();
+          lRequest.SetReady();
         }
       }
     }
@@ -280,7 +281,8 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
         for (int i = 0; i < lCnt; i++)
         {
           m_CurrentRequest = (PlgRequest)m_Requests.Dequeue();
-          CRequestBuilder lBuilder = new CRequestBuilder(m_CurrentRequest.iRequest, m_CurrentRequest.Answer.Length);
+          CRequestBuilder lBuilder = new CRequestBuilder(m_CurrentRequest.iRequest,
+            (m_CurrentRequest.Answer != null) ? m_CurrentRequest.Answer.Length : 0);
           m_CurrentRequest.CommStatus = 3;
           m_CurrentRequest.iRequest.Command = RequestType.Err;
           lBuilder.update();
