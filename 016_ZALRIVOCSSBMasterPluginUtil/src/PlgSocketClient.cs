@@ -158,6 +158,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
             catch (Exception ex)
             {
                 Globals.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Error, "Send -> Error:{0}", ex.Message);
+                throw;
             }
         }
 
@@ -216,6 +217,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
             {
                 CloseSocket();
                 Globals.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Error, "SenderRun -> Error:{0}", ex.Message);
+                throw;
             }
         }
         private void ReceiverRun(object stateInfo)
@@ -256,6 +258,10 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
                             {
                                 Globals.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Error, "Socket Receive Error! Socket:{0}; Msg:{1}", m_Socket.Handle, ex.Message);
                                 CloseSocket();
+                                m_IsDispatching = false;
+                                if (m_OnSocketError != null)
+                                    m_OnSocketError(0, "Receive TCP SocketError");
+                                break;
                             }
                         }
                         else
@@ -276,6 +282,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
                                 m_IsDispatching = false;
                                 if (m_OnSocketError != null)
                                     m_OnSocketError(0, "Receive UDP SocketError");
+                                break;
                             }
                         }
 
