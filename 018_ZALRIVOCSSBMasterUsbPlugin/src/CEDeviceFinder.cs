@@ -213,8 +213,8 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
 
         /// <summary>
         /// Reads cnt UTF-16 code units (cnt*2 bytes) starting at offs. It advances offs by the full
-        /// field width whatever the string length, so the next field starts in the right place. NUL
-        /// padding is trimmed from both ends. For example, cnt 6 reads 12 bytes and moves offs from
+        /// field width whatever the string length, so the next field starts in the right place. The
+        /// string ends at the first NUL. For example, cnt 6 reads 12 bytes and moves offs from
         /// 12 to 24.
         /// </summary>
         private static string GetString(IntPtr ptr, ref int offs, int cnt)
@@ -223,7 +223,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
             name = MarshalEx.ReadByteArray(ptr, offs, cnt * 2);
             offs += (cnt * 2);
 
-            return System.Text.Encoding.Unicode.GetString(name, 0, cnt * 2).Trim('\0');
+            return System.Text.Encoding.Unicode.GetString(name, 0, cnt * 2).Split('\0')[0];
         }
     }
 
