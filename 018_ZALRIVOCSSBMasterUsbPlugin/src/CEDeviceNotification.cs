@@ -79,7 +79,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
             msgopts.cbMaxMessage = SIZEOF_DEV_DETAILS;
             msgopts.dwFlags = MSGQUEUE_NOPRECOMMIT;
             msgopts.dwMaxMessages = 0;
-            msgopts.dwSize = 1024;
+            msgopts.dwSize = (uint)Marshal.SizeOf(msgopts);
 
             IntPtr pBuffer = MarshalEx.AllocHLocal(Marshal.SizeOf(msgopts));
 			
@@ -116,6 +116,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
 
             stopListening = false;
             Thread listenerThread = new Thread(new ThreadStart(Listener));
+            listenerThread.IsBackground = true;
             listenerThread.Start();
             
         }
