@@ -145,6 +145,11 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
         {
             Globals.Logger.Log(LogMessageType.C_PLUGIN_USB_DEBUG, "UsbPlugin UsbPcdManager.Dispose ({0}). Disposed is: {1}", disposing, disposed);
 
+            if (tableMutex == null)
+            {
+                return;
+            }
+
             lock (tableMutex)
             {
                 if (!disposed)
@@ -170,7 +175,10 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
                     nameDeviceTable.Clear();
                     devicePortTable.Clear();
                     serialPortTable.Clear();
-                    instance = null;
+                    if (instance == this)
+                    {
+                        instance = null;
+                    }
                 }
             }
         }
@@ -520,6 +528,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
                                 port.Dispose();
                                 devicePortTable.Remove(devName);
                             }
+                            nameDeviceTable.Remove(devName.Name);
                         }
                     }
                 }
