@@ -142,7 +142,17 @@ namespace ZALRIVO.CS.SBMasterUtils.ClientsServerComm
                     new SBMasterStubClient(this.m_ISBMasterServer, clientSocket);
                 }
 
-                listener.BeginAccept(this.AcceptEventHandler, listener);
+                try
+                {
+                    listener.BeginAccept(this.AcceptEventHandler, listener);
+                }
+                catch (ObjectDisposedException)
+                {
+                    if (this.m_OnTerminate != null)
+                    {
+                        this.m_OnTerminate(this);
+                    }
+                }
             }
             else if (this.m_OnTerminate != null)
             {
