@@ -354,7 +354,10 @@ namespace ZALRIVO.CS.SBMasterUtils.ClientsServerComm
             {
                 /* wait for thread to be terminated */
                 ar.AsyncWaitHandle.WaitOne();
-                status = (PCDStatus)ar.Result;
+                if (ar.Failer == null)
+                {
+                    status = (PCDStatus)ar.Result;
+                }
                 ar.HandleFailed();
             }
             return status;
