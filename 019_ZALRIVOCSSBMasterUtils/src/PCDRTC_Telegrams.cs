@@ -221,6 +221,8 @@ namespace ZALRIVO.CS.SBMasterUtils
         iRequestBuilder.update();
         iRequest.RxCount = size * Marshal.SizeOf(typeof(int));
         IRequest iReqResp = iISBMasterConnection.SBMasterClient.SendRequest(iISBMasterConnection, iRequest);
+        if (iReqResp.Command == RequestType.eNAK)
+          PcdUtils.ProcessAckNak("PcdRdRTC", iReqResp);
         CRequestDecoder iRequestDecoder = new CRequestDecoder(iReqResp);
         iRequestDecoder.pop(ref values, start_index, size);
         start_index += size;
