@@ -49,7 +49,7 @@ namespace ZALRIVO.CS.SBMasterUtils
 				{
 					this.m_pcdConnList.Add(index, p);
 				}
-				this.m_nextIndex = index + 1;
+				this.m_nextIndex = (index >= m_maxIndex) ? 1 : index + 1;
 			}
 			return index;
 		}
