@@ -117,7 +117,16 @@ namespace ZALRIVO.CS.SBSlave_UdpPlugin
 
 				IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, (int)iConnectionSettings.TcpPort);
 
-				m_UdpSocket.Bind(ipEndPoint);
+				try
+				{
+					m_UdpSocket.Bind(ipEndPoint);
+				}
+				catch
+				{
+					m_UdpSocket.Close();
+					m_UdpSocket = null;
+					throw;
+				}
 
 				StartReceiving();
 			}
@@ -126,10 +135,13 @@ namespace ZALRIVO.CS.SBSlave_UdpPlugin
 
 		protected void CloseSocket()
 		{
-			if (m_UdpSocket != null)
+			lock (m_SocketSyncObject)
 			{
-				m_UdpSocket.Close();
-				m_UdpSocket = null;
+				if (m_UdpSocket != null)
+				{
+					m_UdpSocket.Close();
+					m_UdpSocket = null;
+				}
 			}
 		}
 
@@ -242,7 +254,6 @@ namespace ZALRIVO.CS.SBSlave_UdpPlugin
 				catch (Exception e)
 				{
                     Globals.Logger.Log(LogMessageType.Error, "AsyncReceiveCallback -> connection closed by the server: {0}", e.Message);
-					CloseSocket();
 				}
 
 				StartReceiving();
@@ -250,7 +261,8 @@ namespace ZALRIVO.CS.SBSlave_UdpPlugin
 			catch (Exception e)
 			{
                 Globals.Logger.Log(LogMessageType.Error, "AsyncReceiveCallback -> connection closed by the server: {0}", e.Message);
-				CloseSocket();
+				if (e is SocketException)
+					StartReceiving();
 			}
 		}
 
@@ -266,7 +278,6 @@ namespace ZALRIVO.CS.SBSlave_UdpPlugin
 			catch (Exception e)
 			{
 				Globals.Logger.Log(LogMessageType.Error, "AsyncSendCallback -> failed to send data: {0}", e.Message);
-				CloseSocket();
 			}
 		}
 
