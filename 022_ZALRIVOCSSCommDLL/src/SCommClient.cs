@@ -115,7 +115,7 @@ namespace ZALRIVO.CS.SCommDLL
                         // Trying next one in policy
                         continue;
                     }
-                    break;
+                    if (m_SCommNativeClient != null) break;
                 }
             }
 
@@ -140,7 +140,7 @@ namespace ZALRIVO.CS.SCommDLL
         {
             if (m_SCommNativeClient == null)
             {
-                m_SCommNativeClient = GetSCommNativeClient("");
+                m_SCommNativeClient = GetSCommNativeClient(m_SCommDllPath);
             }
 
             SCommConnection conn = null;
@@ -258,7 +258,7 @@ namespace ZALRIVO.CS.SCommDLL
                                     {
                                         obj = t.GetConstructor(new Type[] { typeof(string) }).Invoke(new object[] { dllPath });
 
-                                        break;
+                                        return obj;
                                     }
                                     catch (Exception e)
                                     {
@@ -351,6 +351,10 @@ namespace ZALRIVO.CS.SCommDLL
                             }
                             catch
                             {
+                            }
+                            finally
+                            {
+                                regKey.Close();
                             }
                         }
 
