@@ -74,6 +74,13 @@ namespace ZALRIVO.CS.SCommNative {
             CompilerResults results = provider.CompileAssemblyFromSource(compilerParams, code);
             SaveSetPwd(oldPwd);
             
+            if (results.Errors.HasErrors) {
+                StringBuilder errors = new StringBuilder("Compiling the dynamic native client failed:");
+                foreach (CompilerError error in results.Errors) {
+                    errors.AppendLine().Append(error.ToString());
+                }
+                throw new InvalidOperationException(errors.ToString());
+            }
             return results.CompiledAssembly;
         }
 
