@@ -270,7 +270,7 @@ namespace ZALRIVO.CS.SCommNative
                     // live data are transmitted via stack which must be read here
                     // the size of the following data
 
-                    var ptrData = m.LParam.ToInt32(); // here a pointer to bytes
+                    var ptrData = m.LParam.ToInt64(); // here a pointer to bytes
 
                     // In following lines I'll use this pointer and increment it in order to read bytes sequentially.
                     var sizeCopyDataWithoutIntAndChars = Marshal.ReadInt32(new IntPtr(ptrData));
@@ -280,7 +280,7 @@ namespace ZALRIVO.CS.SCommNative
                     ptrData += Marshal.SizeOf(sizeCopyDataWithoutIntAndChars);
                     // display type
                     var callbackCode = (ComCallbackCode)Marshal.ReadInt32(new IntPtr(ptrData));
-                    ptrData += Marshal.SizeOf(callbackCode);
+                    ptrData += sizeof(int);
                     // section identifier
                     var uni = Marshal.ReadInt32(new IntPtr(ptrData));
                     ptrData += Marshal.SizeOf(uni);
