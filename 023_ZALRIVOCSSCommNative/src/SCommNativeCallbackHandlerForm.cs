@@ -57,14 +57,14 @@ namespace ZALRIVO.CS.SCommNative
         };
 
         /// <summary>
-        /// All three fields are read as 32-bit ints, so lpData is used as a 32-bit address in the
+        /// dwData and lpData are pointer-sized, so lpData is used as a full native address in the
         /// pointer arithmetic below.
         /// </summary>
         protected struct COPYDATASTRUCT
         {
-            public int dwData;
+            public IntPtr dwData;
             public int cbData;
-            public int lpData;
+            public IntPtr lpData;
         }
 
         /// <summary>
@@ -144,9 +144,9 @@ namespace ZALRIVO.CS.SCommNative
                 int headerSize = Marshal.SizeOf(typeof(PCALLBACKSTRUCT));
                 // Messages that are not DRV_CALLBACK, carry no data, or are too short for the
                 // header are left to base.WndProc.
-                if ((int)CallbackCode.DRV_CALLBACK == ds.dwData && ds.lpData != 0 && ds.cbData >= headerSize)
+                if ((int)CallbackCode.DRV_CALLBACK == ds.dwData.ToInt64() && ds.lpData != IntPtr.Zero && ds.cbData >= headerSize)
                 {
-                    PCALLBACKSTRUCT pcs = (PCALLBACKSTRUCT)Marshal.PtrToStructure(new IntPtr(ds.lpData), typeof(PCALLBACKSTRUCT));
+                    PCALLBACKSTRUCT pcs = (PCALLBACKSTRUCT)Marshal.PtrToStructure(ds.lpData, typeof(PCALLBACKSTRUCT));
 
                     // Min keeps the read inside what was actually copied. Example: m_Size 20,
                     // cbData 32 gives 20 - 12 = 8 text bytes; m_Size 40, cbData 16 gives 4.
@@ -154,7 +154,7 @@ namespace ZALRIVO.CS.SCommNative
                     string iniString = "";
                     if (len > 0)
                     {
-                        IntPtr ptr = new IntPtr(ds.lpData + headerSize);
+                        IntPtr ptr = new IntPtr(ds.lpData.ToInt64() + headerSize);
                         byte[] mbstr = new byte[len];
                         Marshal.Copy(ptr, mbstr, 0, len);
                         // ASCII decoding turns bytes above 127 into '?'.
