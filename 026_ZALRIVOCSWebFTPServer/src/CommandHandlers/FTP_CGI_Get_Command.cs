@@ -65,8 +65,8 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
 
         String absolutePath = CommandContext.getAbsolutePath(path);
         String dstAbsolutePath = CombineInside(absolutePath, filename);
-        DateTime currentDate = DateTime.Now;
-        DateTime lastModifiedDate = System.IO.File.GetLastWriteTime(dstAbsolutePath);
+        DateTime currentDate = DateTime.UtcNow;
+        DateTime lastModifiedDate = System.IO.File.GetLastWriteTimeUtc(dstAbsolutePath);
 
         iRequest.Response.SetHeader("Date", currentDate.ToString("R"));
         iRequest.Response.SetHeader("LastModified", lastModifiedDate.ToString("R"));
