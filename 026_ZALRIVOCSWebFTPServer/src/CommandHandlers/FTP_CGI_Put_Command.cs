@@ -77,6 +77,9 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
           }
         }
 
+        if (filename == null)
+          isValid = false;
+
         if (isValid)
         {
           if (!CommandContext.AccessManager.GrantAccess(user, password, path, EAction.canPush))
@@ -88,6 +91,10 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
           String dstAbsolutePath = CombineInside(absolutePath, filename);
           FileInfo dstFile = new FileInfo(dstAbsolutePath);
           StreamUtils.WriteToFile(fileData, dstFile);
+        }
+        else
+        {
+          iRequest.Response.ResponseCode = "400";
         }
       }
       catch (IOException)
