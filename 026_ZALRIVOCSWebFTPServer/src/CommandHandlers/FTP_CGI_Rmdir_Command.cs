@@ -66,8 +66,8 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
 
         String absolutePath = CommandContext.getAbsolutePath(path);
         String dstAbsolutePath = CombineInside(absolutePath, subdir);
-        DateTime currentDate = DateTime.Now;
-        DateTime lastModifiedDate = System.IO.Directory.GetLastWriteTime(dstAbsolutePath);
+        DateTime currentDate = DateTime.UtcNow;
+        DateTime lastModifiedDate = System.IO.Directory.GetLastWriteTimeUtc(dstAbsolutePath);
 
         iRequest.Response.SetHeader("Date", currentDate.ToString("R"));
         iRequest.Response.SetHeader("LastModified", lastModifiedDate.ToString("R"));
