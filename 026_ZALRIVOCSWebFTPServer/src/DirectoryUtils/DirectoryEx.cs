@@ -39,6 +39,7 @@ namespace ZALRIVO.CS.WebFTPServer.DirectoryUtils
 			if (iDirectory.Exists)
 			{
 				DirectoryEx.SetAttributes(iDirectory, FileAttributes.Normal, FileAttributes.ReadOnly, iRecursive);
+				iDirectory.Attributes &= ~FileAttributes.ReadOnly;
 				iDirectory.Delete(iRecursive);
 			}
 		}
