@@ -90,7 +90,8 @@ namespace ZALRIVO.CS.WebFTPServer.DirectoryUtils
             }
           case "..":
             {
-              cleanUpElements.Pop();
+              if (cleanUpElements.Count > 0)
+                cleanUpElements.Pop();
               break;
             }
           default:
@@ -104,7 +105,7 @@ namespace ZALRIVO.CS.WebFTPServer.DirectoryUtils
       String[] cleanedUpDirNames = cleanUpElements.ToArray();
       for (int i = cleanedUpDirNames.Length - 1; i >= 0; i--)
       {
-        if (stringBuilder.Length > 0)
+        if (i < cleanedUpDirNames.Length - 1)
           stringBuilder.Append(Path.DirectorySeparatorChar);
         stringBuilder.Append(cleanedUpDirNames[i]);
       }
