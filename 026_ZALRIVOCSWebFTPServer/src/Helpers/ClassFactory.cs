@@ -34,7 +34,7 @@ namespace ZALRIVO.CS.WebFTPServer.Helpers
 			Type t;
 			if (m_Classes.TryGetValue(iClassName, out t))
 			{
-				cmd = (C)Activator.CreateInstance(t);
+				cmd = (C)Activator.CreateInstance(t, iParameters);
 			}
 			return cmd;
 		}
