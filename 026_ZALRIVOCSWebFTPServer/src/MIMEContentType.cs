@@ -154,9 +154,13 @@ namespace ZALRIVO.CS.WebFTPServer
                         break;
 
                     case EParserStates.ParsingParameterName:
-                        if (readChar == -1 || contentType == null)
+                        if (contentType == null || (readChar == -1 && builder.ToString().Trim().Length > 0))
                         {
                             contentType = null;
+                        }
+                        else if (readChar == -1)
+                        {
+                            // trailing separator with no further parameter
                         }
                         else if (character == '=')
                         {
