@@ -259,6 +259,10 @@ namespace ZALRIVO.CS.WebFTPServer
         /// </summary>
         protected override void DoStop()
         {
+			loader.ComponentStarted -= new ComponentStateChangedHandler(
+				HandleComponentStateChanged);
+			loader.ComponentStopped -= new ComponentStateChangedHandler(
+				HandleComponentStateChanged);
 			this.FileServer = null;
 			
 			stopping = true;
