@@ -42,7 +42,7 @@ namespace ZALRIVO.CS.WebFTPServer
                 return null;
             }
 
-            if (!jsonData.HasProperty("hasFullAccess"))
+            if (!jsonData.HasProperty("privileges"))
             {
                 return null;
             }
@@ -118,13 +118,13 @@ namespace ZALRIVO.CS.WebFTPServer
                 }
                 if (privilege.RootRelativePath == "")
                 {
-                    sortList.Add(privilege.RootRelativePath, privilege);
+                    sortList[privilege.RootRelativePath] = privilege;
                 }
                 else
                 {
                     if (IsWithinRoot(iRelDir, privilege.RootRelativePath))
                     {
-                        sortList.Add(privilege.RootRelativePath, privilege);
+                        sortList[privilege.RootRelativePath] = privilege;
                     }
                 }
             }
