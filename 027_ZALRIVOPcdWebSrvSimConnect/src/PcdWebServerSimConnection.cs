@@ -124,10 +124,10 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
             cgiVars.Append("TYPE=" + iType +  "&");
-            cgiVars.Append("DATADIR=" + iDataDir +  "&");
+            cgiVars.Append("DATADIR=" + Uri.EscapeDataString(iDataDir) +  "&");
 
             CgiPcdConnection pcdConn = new Xx7Pcd(m_pcdHostName);
             string resp = pcdConn.SendRequestString(ADDSTATION_CGI + cgiVars);
@@ -141,8 +141,8 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
             string removeDataDir = iRemoveDataDir ? "1" : "0";
             cgiVars.Append("REMOVEDATADIR=" + removeDataDir +  "&");
             
@@ -173,9 +173,9 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
-            cgiVars.Append("DATADIR=" + iDataDir +  "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
+            cgiVars.Append("DATADIR=" + Uri.EscapeDataString(iDataDir) +  "&");
             string state = iState ? "1" : "0";
             cgiVars.Append("STATE=" + state +  "&");
 
@@ -191,14 +191,14 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
             cgiVars.Append("COMMAND=START&");
             cgiVars.Append("REMOTESTATION=PCDOPENDATA&");
             foreach (string key in iParameters.Keys)
             {
                 string val = iParameters[key];
-                cgiVars.Append(key + "=" + val +  "&");
+                cgiVars.Append(key + "=" + Uri.EscapeDataString(val) +  "&");
             }
 
             CgiPcdConnection pcdConn = new Xx7Pcd(m_pcdHostName);
@@ -213,8 +213,8 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
             cgiVars.Append("COMMAND=START&");
             cgiVars.Append("REMOTESTATION=PCDOPENDATA&");
             byte[] bytesPcdOpenData = iPcdOpenData.Serialize();
@@ -233,8 +233,8 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
             cgiVars.Append("COMMAND=STOP&");
 
             CgiPcdConnection pcdConn = new Xx7Pcd(m_pcdHostName);
@@ -249,8 +249,8 @@ namespace ZALRIVO.PcdWebSrvSimConnect
         {
             StringBuilder cgiVars = new StringBuilder();
 
-            cgiVars.Append("STATION=" + iName + "&");
-            cgiVars.Append("GROUP=" + iGroup + "&");
+            cgiVars.Append("STATION=" + Uri.EscapeDataString(iName) + "&");
+            cgiVars.Append("GROUP=" + Uri.EscapeDataString(iGroup) + "&");
             cgiVars.Append("COMMAND=GETSTATE&");
 
             CgiPcdConnection pcdConn = new Xx7Pcd(m_pcdHostName);
