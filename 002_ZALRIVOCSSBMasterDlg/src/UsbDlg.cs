@@ -337,7 +337,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 				if (i < 0 || i > 10000)
 					return 3;
 			}
-			catch (FormatException)
+			catch (Exception)
 			{
 				return 3;
 			}
@@ -349,7 +349,7 @@ namespace ZALRIVO.CS.SBMasterDlg
                     i = int.Parse(ov.CPUNumber);
                     if (i < 0 || i > 6) return  0;
                 }
-                catch (FormatException) 
+                catch (Exception) 
                 {
                     return 0;
                 }
@@ -359,7 +359,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					i = int.Parse(ov.SBusStation);
 					if (i < 0 || i > 255) return 1;
                 }
-                catch (FormatException)
+                catch (Exception)
                 {
                     return 1;
                 }
@@ -368,7 +368,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 					i = int.Parse(ov.Retry);
 					if (i < 1 || i > 10) return 2;
 				}
-				catch (FormatException)
+				catch (Exception)
 				{
 					return 2;
 				}
