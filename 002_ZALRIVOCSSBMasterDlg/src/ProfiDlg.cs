@@ -469,6 +469,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public void Remove()
 		{
 			HostPanel.Controls.Clear();
+			this.Dispose();
 		}
 
 		//Mark the first invalid Field in the dialog
@@ -600,6 +601,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public void Remove()
 		{
 			HostPanel.Controls.Clear();
+			this.Dispose();
 		}
 
 		//Mark the first invalid Field in the dialog

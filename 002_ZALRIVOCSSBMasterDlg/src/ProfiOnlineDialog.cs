@@ -89,6 +89,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public void Remove()
 		{
 			HostPanel.Controls.Clear();
+			this.Dispose();
 		}
         /// <summary>
         /// Index 0 is the CPU number, 1 the S-Bus station, 2 the IP address and 3 the FLD station.

@@ -78,6 +78,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public void Remove() // this panel 
 		{
 			HostPanel.Controls.Clear();
+			this.Dispose();
 		}
 		
 		public void ShowError(int badfield)

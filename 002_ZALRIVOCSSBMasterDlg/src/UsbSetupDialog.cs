@@ -39,6 +39,7 @@ namespace ZALRIVO.CS.SBMasterDlg
         public void Remove () 
         {
             HostPanel.Controls.Clear();
+            this.Dispose();
         }
 
 		public void ShowError(int badfield)
@@ -126,6 +127,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public void Remove () 
         {
             HostPanel.Controls.Clear();
+            this.Dispose();
 		}
 
 		#endregion
