@@ -54,6 +54,7 @@ namespace ZALRIVO.CS.SBMasterUtils.ClientsServerComm
 
 		protected virtual void OnConnectionClosed()
 		{
+			this.m_ServerConnectionOpen = false;
 			this.m_TransactionList.CloseAllTransactions();
 		}
 
