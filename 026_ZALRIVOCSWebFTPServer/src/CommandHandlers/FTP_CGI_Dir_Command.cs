@@ -73,7 +73,7 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
           stringBuilder.Append(f);
         }
 
-        DateTime currentDate = DateTime.Now;
+        DateTime currentDate = DateTime.UtcNow;
         DateTime lastModifiedDate = currentDate;
 
         iRequest.Response.SetHeader("Date", currentDate.ToString("R"));

@@ -65,7 +65,7 @@ namespace ZALRIVO.CS.WebFTPServer.CommandHandlers
 
         String absolutePath = CommandContext.getAbsolutePath(path);
         String dstAbsolutePath = CombineInside(absolutePath, dirname);
-        DateTime currentDate = DateTime.Now;
+        DateTime currentDate = DateTime.UtcNow;
         DateTime lastModifiedDate = currentDate;
 
         iRequest.Response.SetHeader("Date", currentDate.ToString("R"));
