@@ -79,6 +79,12 @@ namespace ZALRIVO.Tests.Remote
 				rc.DisableAndRemoveSimStation("sim1", "");
 				Assert.StartsWith("NumberOfStations=0", new System.Net.WebClient().DownloadString(simStations));
 
+				// Once the admin password is set, the calls carry it.
+				new System.Net.WebClient().UploadValues("http://127.0.0.1:18080/setup/comps/se/ZALRIVO.CS.Core.AccountManager/SetSettings",
+					new System.Collections.Specialized.NameValueCollection { { "settings", "{\"accounts\":[{\"name\":\"admin\",\"password\":\"s3cret\"}]}" } });
+				rc.Password = "s3cret";
+				Assert.Equal(18080, rc.GetWebServerSettings().Port);
+
 				try { rc.ShutdownWebConnect(); } catch (System.Net.WebException) { }
 				Assert.True(run.WaitForExit(20000));
 			}

@@ -103,6 +103,7 @@ namespace ZALRIVO.Tests.SBMasterDlg
 		[Theory]
 		[InlineData("Ether-SBus", "", 0, "6000")]               // UDP port
 		[InlineData("USB-SBus", "Online Settings", 2, "11")]    // retry
+		[InlineData("Ether-SBus", "", 0, "99999999999")]        // beyond an int
 		public void Each_page_refuses_a_bad_value_and_marks_its_field(string channel, string setting, int box, string value)
 		{
 			ICommDlg ch = new ChannelManager(file).GetChannel(channel);

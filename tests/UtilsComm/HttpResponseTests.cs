@@ -56,5 +56,12 @@ namespace ZALRIVO.Tests.UtilsComm
             Assert.Equal("not here", Body(r));
             Assert.True(r.KeepAlive);
         }
+
+        [Fact]
+        public void NoContentResponseEndsWithItsHeader()
+        {
+            HttpResponse r = Feed("HTTP/1.1 204 No Content\r\nConnection: keep-alive\r\n\r\n", 4, new List<ResponseState>());
+            Assert.Equal(ResponseState.Done, r.State);
+        }
     }
 }

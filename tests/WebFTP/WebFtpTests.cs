@@ -119,6 +119,8 @@ namespace ZALRIVO.Tests.WebFTP
 			File.WriteAllText(p.Root + "pub/gone.txt", "x");
 			Get(Ftp + "?del=gone.txt&pwd=/pub&usr=bob,pw");
 			Assert.False(File.Exists(p.Root + "pub/gone.txt"));
+			byte[] body;
+			Assert.Equal(404, Send(Ftp + "?del=gone.txt&pwd=/pub&usr=bob,pw", out body));
 		}
 
 		[Fact]
