@@ -86,21 +86,14 @@ namespace ZALRIVO.LibDK3964
 				if( this.port.IsOpen )
 					throw new InvalidOperationException( "Port is already open" );
 
-				try
-				{
-					this.port.Open();
+				this.port.Open();
 
-					this.conn.Log( LogMessageType.Port, "LibDK: Serial port {0} open> Baudrate: {1}, DataBits: {2}, Parity: {3}, StopBits: {4}, Handshake: {5}",
-						this.port.PortName, this.port.BaudRate, this.port.DataBits, this.port.Parity, this.port.StopBits, this.port.Handshake );
+				this.conn.Log( LogMessageType.Port, "LibDK: Serial port {0} open> Baudrate: {1}, DataBits: {2}, Parity: {3}, StopBits: {4}, Handshake: {5}",
+					this.port.PortName, this.port.BaudRate, this.port.DataBits, this.port.Parity, this.port.StopBits, this.port.Handshake );
 
-					this.port.DiscardInBuffer();
+				this.port.DiscardInBuffer();
 
-					StartReader();
-				}
-				catch
-				{
-					throw;
-				}
+				StartReader();
 			}
 		}
 
