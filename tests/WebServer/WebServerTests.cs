@@ -26,7 +26,7 @@ namespace ZALRIVO.Tests.WebServer
 		}
 
 		/// <summary>Status code and body of a request; post is a url-encoded body.</summary>
-		private static string Http(string url, out int code, string post = null, string auth = null, DateTime? ifModifiedSince = null)
+		private static string Http(string url, out int code, string post = null, string auth = null, DateTime? ifModifiedSince = null, string header = null)
 		{
 			var req = (HttpWebRequest)WebRequest.Create(url);
 			req.AllowAutoRedirect = false;
@@ -34,6 +34,8 @@ namespace ZALRIVO.Tests.WebServer
 				req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(auth));
 			if (ifModifiedSince != null)
 				req.IfModifiedSince = ifModifiedSince.Value;
+			if (header != null)
+				req.Headers.Add(header);
 			if (post != null)
 			{
 				req.Method = "POST";
@@ -67,6 +69,8 @@ namespace ZALRIVO.Tests.WebServer
 			Directory.CreateDirectory(Path.Combine(root, "sub"));
 			File.WriteAllText(Path.Combine(root, "hello.txt"), "hello web");
 			File.WriteAllText(Path.Combine(root, "sub", "a.txt"), "a");
+			Directory.CreateDirectory(Path.Combine(root, "d<i>"));
+			File.WriteAllText(Path.Combine(root, "d<i>", "n<b>.txt"), "n");
 			string b;
 			using (Start(out b, root))
 			{
@@ -75,8 +79,15 @@ namespace ZALRIVO.Tests.WebServer
 				int code;
 				Assert.Equal("", Http(b + "/hello.txt", out code, ifModifiedSince: DateTime.Now));
 				Assert.Equal(304, code);
+				Assert.Equal("hello web", Http(b + "/hello.txt", out code, header: "If-Unmodified-Since: " + DateTime.UtcNow.ToString("R")));
+				Assert.Equal(200, code);
+				string listing = Get(b + "/d%3Ci%3E/", 200);
+				Assert.Contains("Index of /d&lt;i&gt;/", listing);
+				Assert.Contains(">n&lt;b&gt;.txt</a>", listing);
+				Assert.DoesNotContain("<i>", listing);
 				Assert.Contains("a.txt</a>", Get(b + "/sub/", 200));
 				Assert.Contains("decodeURIComponent('Not%20Found')", Get(b + "/missing.txt", 404));
+				Assert.Contains(Uri.EscapeDataString("/no&lt;b&gt;"), Get(b + "/no%3Cb%3E", 404));
 				Assert.Contains("/__scs__/style.css", Get(b + "/~scs~/config/", 200));
 			}
 		}

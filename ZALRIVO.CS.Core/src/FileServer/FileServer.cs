@@ -5,6 +5,7 @@ using ZALRIVO.CS.Core.Interfaces.Component;
 using ZALRIVO.CS.Core.Interfaces.Logger;
 using ZALRIVO.CS.Core.Interfaces.WebServer;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using ZALRIVO.CS.Core.Interfaces.Loader;
 using ZALRIVO.CS.Core.Interfaces.FileServer;
@@ -85,7 +86,7 @@ namespace ZALRIVO.CS.Core.FileServer {
 		}
 
 		public RequestHandableResponse CanHandleWebRequest(IHttpRequest request, bool lookInRoot) {
-			string localPath = GetLocalPath(request.Uri);
+			string localPath = request.UrlDecode(GetLocalPath(request.Uri));
 			string absPath = request.DecodedAbsoluteUri;
 
 			string rootFile = settings.WebRoot + Path.GetFileName(localPath);
@@ -295,9 +296,6 @@ namespace ZALRIVO.CS.Core.FileServer {
 				request.Response.ResponseCode = "304";
 				return;
 			}
-			if (request.IfUnmodifiedSince != DateTime.MinValue) {
-				return;
-			}
 			if (Path.GetFileName(file).StartsWith(".")) {
 				request.Response.ResponseCode = "403";
 				return;
@@ -326,7 +324,7 @@ namespace ZALRIVO.CS.Core.FileServer {
 
 			// Create File List
 			StringBuilder tableRowList = new StringBuilder();
-			string absPath = request.Uri.ToString();
+			string absPath = WebUtility.HtmlEncode(request.Uri.ToString());
 
 			string tblRowFormat = "<tr><td class=\"ditType\">{0}</td>" +
 				"<td class=\"ditName\" value=\"{2}\"><a href=\"{1}\">{2}</a></td>" +
@@ -338,7 +336,7 @@ namespace ZALRIVO.CS.Core.FileServer {
 				parentDir = parentDir.Parent;
 				tableRowList.Append(string.Format(tblRowFormat,
 					"[DIR]",
-					request.Uri + "../",
+					absPath + "../",
 					"Parent Directory",
 					parentDir.LastWriteTime.Ticks,
 					parentDir.LastWriteTime.ToString(),
@@ -358,7 +356,7 @@ namespace ZALRIVO.CS.Core.FileServer {
 					tableRowList.Append(string.Format(tblRowFormat,
 						"[DIR]",
 						absPath + request.UrlEncode(dirInfo.Name) + "/",
-						dirInfo.Name,
+						WebUtility.HtmlEncode(dirInfo.Name),
 						dirInfo.LastWriteTime.Ticks,
 						dirInfo.LastWriteTime.ToString(),
 						"-1",
@@ -381,7 +379,7 @@ namespace ZALRIVO.CS.Core.FileServer {
 					tableRowList.Append(string.Format(tblRowFormat,
 						type,
 						absPath + request.UrlEncode(fileInfo.Name),
-						fileInfo.Name,
+						WebUtility.HtmlEncode(fileInfo.Name),
 						fileInfo.LastWriteTime.Ticks,
 						fileInfo.LastWriteTime.ToString(),
 						fileInfo.Length,
@@ -396,7 +394,7 @@ namespace ZALRIVO.CS.Core.FileServer {
 			string returnText = returnReader.ReadToEnd();
 			returnText = string.Format(
 				returnText,
-				request.DecodedAbsoluteUri,
+				WebUtility.HtmlEncode(request.DecodedAbsoluteUri),
 				tableRowList.ToString(),
 				request.ServerName
 				);

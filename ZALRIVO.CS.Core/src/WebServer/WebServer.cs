@@ -496,7 +496,7 @@ namespace ZALRIVO.CS.Core.WebServer
                     }
                     else if (httpEx.ErrorCode == "404")
                     {
-                        req.Response.SendErrorPage("Not Found", httpEx.ErrorCode, "The requested resource ('" + req.DecodedAbsoluteUri + "') was not found.");
+                        req.Response.SendErrorPage("Not Found", httpEx.ErrorCode, "The requested resource ('" + System.Net.WebUtility.HtmlEncode(req.DecodedAbsoluteUri) + "') was not found.");
                     }
                     else
                     {
