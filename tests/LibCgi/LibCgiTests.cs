@@ -120,6 +120,13 @@ namespace ZALRIVO.Tests.LibCgi {
                     Assert.True(list.DeleteAlarm(1));
                     Assert.Equal("1ack 1gone ", seen.ToString());
                 }
+
+                // a handler that throws reaches the caller once; the next scan still runs
+                int checks = 0;
+                l1.PcdAlarmListChecked += (s, e) => { if (checks++ == 0) throw new InvalidOperationException("handler"); };
+                Assert.Throws<InvalidOperationException>(() => l1.ScanAlarms(1));
+                l1.ScanAlarms(1);
+                Assert.True(checks > 1, "the scan after the handler's exception did not run");
             }
         }
 

@@ -75,8 +75,8 @@ namespace ZALRIVO.LibCgi.PcdAlarmManager
         public ushort currentHistorySize { get { ScanAlarms(0); return m_currentHistorySize; } }
         /// <value> Returns the alarms as a list. </value>
         public List<Alarm> alarmCollection { get { ScanAlarms(0); return a_Alarm; } }
-        /// <value> Returns the history items as a list. </value>
-        public List<HistItem> historyItemCollection { get { ScanAlarms(0); return a_History; } }
+        /// <value> Returns a copy of the history items as a list. </value>
+        public List<HistItem> historyItemCollection { get { ScanAlarms(0); lock (a_History) { return new List<HistItem>(a_History); } } }
         /// <value> lastDateTime. </value>
         public long lastTimeCheck { get { return m_lastDateTime; } }
         public int cycleTime
@@ -285,6 +285,7 @@ namespace ZALRIVO.LibCgi.PcdAlarmManager
                             // Recalculate alarms
                             ushort i = 0;
                             ushort j = 0;
+                            lock (a_History)
                             if (m_historyEnable != 0)
                             {
                                 ushort[] alrmCnt = new ushort[m_nbrAlarm];
@@ -508,7 +509,9 @@ namespace ZALRIVO.LibCgi.PcdAlarmManager
             catch (Exception e)
             {
                 if (Disposing) { return; }
-                throw e;
+                m_timer.Change(m_cycleTime, Timeout.Infinite);
+                m_NoMonitorScan = true;
+                if (force != null) { throw e; }
             }
         }
 
