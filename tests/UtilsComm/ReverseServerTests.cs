@@ -117,6 +117,7 @@ namespace ZALRIVO.Tests.UtilsComm
             Assert.Equal(1, a.ReadyChannelCount);
             a.ReturnChannel(lent);
             Assert.Equal(2, a.ReadyChannelCount);
+            Assert.ThrowsAny<SocketException>(() => StartServer(port));   // the port is taken
         }
 
         [Fact]

@@ -139,6 +139,7 @@ namespace ZALRIVO.CS.Utils.Comm.ReverseServer
 						socket.Close();
 						socket = null;
 					}
+					throw;
 				}
 			}
 		}
