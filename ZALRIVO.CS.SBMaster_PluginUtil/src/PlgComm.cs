@@ -202,13 +202,13 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
         Globals.Logger.Log(Core.Interfaces.Logger.LogMessageType.ErrorEx, "OnError -> Error:{0}",
           aErrorMsg);
         DeviceErrorHandling();
-        OnNoResponse();
       }
       catch (Exception ex)
       {
         Globals.Logger.Log(Core.Interfaces.Logger.LogMessageType.Error, "OnError -> Error:{0}",
           ex.Message);
       }
+      OnNoResponse();
     }
 
 

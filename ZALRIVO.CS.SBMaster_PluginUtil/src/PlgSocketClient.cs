@@ -129,6 +129,7 @@ namespace ZALRIVO.CS.SBMaster_PluginUtil
             {
                 CloseSocket();
                 Globals.Logger.Log(ZALRIVO.CS.Core.Interfaces.Logger.LogMessageType.Error, "Connect -> Error:{0}", ex.Message);
+                throw;
             }
         }
         public bool IsConnected

@@ -41,7 +41,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
                 SBUtils.Globals.Logger.Log(Logger.LogMessageType.Error, "UsbPlugin GARVANEXUsbComm.ctor: Error creating mdispatcher: " + e.Message);
                 throw e;
             }
-            lock (this)
+            lock (typeof(GARVANEXUsbComm))
             {
                 if (m_pcdManager == null )
                 {
@@ -280,7 +280,7 @@ namespace ZALRIVO.CS.SBMaster_UsbPlugin
             if (m_Disposed) return;
             try
             {
-                lock (this)  
+                lock (typeof(GARVANEXUsbComm))  
                 {
                     if ((--m_refcount) == 0 )
                     {

@@ -188,6 +188,8 @@ namespace ZALRIVO.Tests.SBMaster
 				c.PcdComOpen(open, 0);
 				Assert.Contains("Cannot open port", Assert.Throws<PcdException>(() => c.PcdRdRTC('R', 1, 2)).Message);
 				c.PcdComClose(0);
+				var tcp = new ZALRIVO.CS.SBMaster_PluginUtil.PlgSocketClient(true, null, null, null);
+				Assert.ThrowsAny<SocketException>(() => tcp.Connect(new IPEndPoint(IPAddress.Loopback, ProgramRun.FreePort())));
 			}
 			finally { client.Close(); }
 		}
