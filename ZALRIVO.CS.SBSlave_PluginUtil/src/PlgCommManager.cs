@@ -125,10 +125,9 @@ namespace ZALRIVO.CS.SBSlave_PluginUtil
 			m_PendingTransactions.Clear();
 			m_WaitResponse.Reset();
 			m_Terminate = false;
+			m_WaitTerminated.Reset();
 			m_CommManagerThread = new Thread(new ThreadStart(CommManagerRun));
 			m_CommManagerThread.Start();
-
-			m_WaitTerminated.Reset();
 		}
 
 		/// <summary>Close port for communication.</summary>
