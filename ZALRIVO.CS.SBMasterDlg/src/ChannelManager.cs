@@ -315,8 +315,7 @@ namespace ZALRIVO.CS.SBMasterDlg
 		public void SaveConfiguredChannels(ICommDlg channel)
 		{
 			XmlTextWriter Writer;
-			// ASCII encoding writes any non-ASCII character in names or values as '?'.
-			Writer = new XmlTextWriter(XMLFileName, System.Text.Encoding.ASCII);
+			Writer = new XmlTextWriter(XMLFileName, System.Text.Encoding.UTF8);
 			Writer.Formatting = Formatting.Indented;
 
             Writer.WriteStartDocument();

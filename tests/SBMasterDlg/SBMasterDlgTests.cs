@@ -43,12 +43,12 @@ namespace ZALRIVO.Tests.SBMasterDlg
 		{
 			ChannelManager cm = new ChannelManager(file);
 			UdpDlg udp = new UdpDlg();
-			udp.ChannelName = "Plant UDP";
+			udp.ChannelName = "Plant Süd";
 			Assert.True(cm.AddNewChannel(udp));
-			Assert.True(cm.AddNewSetting("Plant UDP", "Line 1"));
+			Assert.True(cm.AddNewSetting("Plant Süd", "Line 1"));
 			Type(udp, "Line 1", 1, "5");
 			Type(udp, "Line 1", 2, "127.0.0.1");
-			cm.SetLastSelected("Plant UDP", "Line 1");
+			cm.SetLastSelected("Plant Süd", "Line 1");
 			cm.SaveConfiguredChannels(null);
 
 			// a new run reads Channels.xml, opens with the saved setting selected and the user presses OK
@@ -74,7 +74,7 @@ namespace ZALRIVO.Tests.SBMasterDlg
 			Assert.Equal(5, data.SBusStation);
 
 			IPcdOpenData init = new PcdOpenData();
-			Assert.True(new ChannelManager(file).Initialize(ref init, "Plant UDP", "Line 1"));
+			Assert.True(new ChannelManager(file).Initialize(ref init, "Plant Süd", "Line 1"));
 			Assert.Equal(data.ToString(), init.ToString());
 		}
 
