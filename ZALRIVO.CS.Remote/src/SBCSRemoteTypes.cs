@@ -107,7 +107,7 @@ namespace ZALRIVO.CS.Remote
             }
             set
             {
-                if (value < 0 || value > 65335)
+                if (value < 0 || value > 65535)
                 {
                     throw new ArgumentException("Port value not valid port number");
                 }

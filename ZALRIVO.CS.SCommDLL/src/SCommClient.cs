@@ -50,6 +50,7 @@ namespace ZALRIVO.CS.SCommDLL
                 try
                 {
                     m_SCommNativeClient = GetSCommNativeClient(iSCommDllPath);
+                    if (m_SCommNativeClient == null) throw new FileNotFoundException(iSCommDllPath);
                 }
                 catch
                 {

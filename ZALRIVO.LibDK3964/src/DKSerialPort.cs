@@ -116,7 +116,6 @@ namespace ZALRIVO.LibDK3964
 					{
 					}
 					this.conn.Log( LogMessageType.Port, "LibDK: Serial port {0} closed", this.port.PortName );
-					this.port = null;
 				}
 				catch
 				{
